@@ -1,0 +1,38 @@
+using System.Windows.Controls;
+using App;
+using Localization;
+
+namespace CalreZa.UC;
+
+public partial class UCMainContent : UserControl
+{
+    #region Variables 
+
+    private static UCSetting? ucSetting = null;
+
+    #endregion
+
+    public UCMainContent(string title, string subTitle)
+    {
+        InitializeComponent();
+
+        titleText.Text = title;
+        subTitleText.Text = subTitle;
+
+        // The page is chosen by comparing the title with localized strings, so a title that
+        // matches neither leaves the content host empty.
+        if (title == StringTable.LocalizedText211())
+        {
+            UCDownloadList uCDownloadList = new();
+            contentHost.Content = uCDownloadList;
+            SharedState.Current(uCDownloadList);
+        }
+        else if (title == StringTable.LocalizedText212())
+        {
+            // The settings control is static and built once, so every instance shows the same one
+            // object.
+            if (ucSetting == null) ucSetting = new();
+            contentHost.Content = ucSetting;
+        }
+    }
+}
