@@ -95,6 +95,11 @@ public static class BeanfunUrlBuilder
 
     public static string ResolveBaseUrl(int environment)
     {
+        // DORROLIX_SERVICE_URL, where set, replaces the base address (a local service).
+        var serviceUrl = Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL");
+        if (!string.IsNullOrWhiteSpace(serviceUrl))
+            return serviceUrl.TrimEnd('/') + "/";
+
         // Any value other than 0, including negative ones, selects the sandbox base URL.
         return environment == 0 ? BaseUrlProduction : BaseUrlSandbox;
     }

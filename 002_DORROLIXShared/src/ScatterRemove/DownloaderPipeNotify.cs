@@ -24,7 +24,7 @@ public static class DownloaderPipeNotify
         {
             using var pipe = new NamedPipeClientStream(
                 ".",
-                DORROLIX.Shared.Update.ServiceInstallCoordinator.PIPE_NAME,
+                ScatterRemoveConstants.PipeName,
                 PipeDirection.Out);
             // Waits at most two seconds for the downloader; if none is listening, it times out and
             // is only logged.

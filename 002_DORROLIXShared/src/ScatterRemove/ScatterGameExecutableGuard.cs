@@ -5,6 +5,8 @@ using System.Text;
 
 namespace DORROLIX.Shared.ScatterRemove;
 
+using Process = System.Diagnostics.Process;
+
 /// <summary>移除前偵測遊戲仍在執行。</summary>
 public static class ScatterGameExecutableGuard
 {

@@ -4,6 +4,8 @@ using DORROLIX.Shared.ScatterRemove.Shortcuts;
 
 namespace DORROLIX.Shared.ScatterRemove;
 
+using Process = System.Diagnostics.Process;
+
 /// <summary>Scatter 複本移除流程（可獨立執行檔呼叫）。</summary>
 public static partial class ScatterRemoveCore
 {

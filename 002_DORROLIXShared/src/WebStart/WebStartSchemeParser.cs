@@ -48,7 +48,7 @@ public static class WebStartSchemeParser
             // Turning the scheme into '?' lets one split on '?' separate the "launch" segment from
             // the query. Only '?' separates pairs, so an "&" stays inside a value:
             // "launch?region=TW&data=X" gives region = "TW&data=X".
-            var queryString = startupUri.Replace(SchemePrefix, "?", StringComparison.OrdinalIgnoreCase);
+            var queryString = System.Text.RegularExpressions.Regex.Replace(startupUri, System.Text.RegularExpressions.Regex.Escape(SchemePrefix), "?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // Segments without '=' are dropped; only the first '=' splits, so values may contain
             // '='.
             cmdArgs = queryString
