@@ -57,15 +57,18 @@ internal static class ResourceStrings
     internal static string bT() => "O";
     internal static string bt() => "bt";
     internal static string BU() => "BU";
-    internal static string Bu() => "Bu";
+    // INI key, looked up ignoring case: must differ from BU beyond case
+    internal static string Bu() => "Bu_";
     internal static string bU() => "bU";
     internal static string bu() => "bu";
     internal static string BV() => "BV";
-    internal static string Bv() => "Bv";
+    // INI key, looked up ignoring case: must differ from BV beyond case
+    internal static string Bv() => "Bv_";
     internal static string bV() => "bV";
     internal static string bv() => "bv";
     internal static string BW() => "BW";
-    internal static string Bw() => "Bw";
+    // INI key, looked up ignoring case: must differ from BW beyond case
+    internal static string Bw() => "Bw_";
     // number format of the rollover suffix
     internal static string bW() => "D";
     // Directory.GetFiles pattern that finds the files Write makes (stem + bv)

@@ -11,6 +11,9 @@ public static class ScatterRemoveConstants
     public const string RuntimeConfigFileName = "DORROLIXScatterRemove.runtimeconfig.json";
     public const string ManifestFileName = "DORROLIXScatterRemove.manifest.json";
 
+    /// <summary>The shared library that the tool references.</summary>
+    public const string SharedDllFileName = "DORROLIX.Shared.dll";
+
     /// <summary>
     /// Files needed to start the framework-dependent tool; the manifest is written separately.
     /// </summary>
@@ -20,6 +23,7 @@ public static class ScatterRemoveConstants
         ManagedDllFileName,
         DepsJsonFileName,
         RuntimeConfigFileName,
+        SharedDllFileName,
     ];
 
     /// <summary>

@@ -1,0 +1,56 @@
+using DORROLIX.Shared.Beanfun;
+using DORROLIX.Shared.Update;
+using DORROLIX.Shared.WebStart;
+using Xunit;
+
+namespace DORROLIX.Shared.Tests;
+
+public class LaunchLinkTests
+{
+    [Fact]
+    public void Cmd06007LinkCarriesTheGameTargetOnlyWhenComplete()
+    {
+        Assert.Equal("brivoliogames://launch?cmd=launch&region=TW;Production&sn=7&data=610074|T9|false",
+            UpdateService.BuildCmd06007Uri(" ", "610074", "T9", checkUpdate: false, sn: "7"));
+        Assert.EndsWith("&sn=&data=", UpdateService.BuildCmd06007Uri("HK", "610074", null, true, null));
+        var target = WebStartLaunchParameter.Parse06007("TW;Production", "610074%7CT9%7Cfalse");
+        Assert.Equal("TW;Production|610074|T9|false", target.ToPipeString());
+    }
+
+    [Fact]
+    public void SchemeIsMatchedIgnoringCaseAndOnlyQuestionMarksSeparatePairs()
+    {
+        Assert.True(WebStartSchemeParser.TryParseOuterArgs("BRIVOLIOGAMES://launch?region=TW&data=X?cmd=a=b", out var args));
+        Assert.Equal("TW&data=X", args!["region"]);
+        Assert.Equal("a=b", args["cmd"]);
+        Assert.False(WebStartSchemeParser.TryParseOuterArgs("brivoliogames://launch", out _));
+    }
+
+    [Fact]
+    public void PipeArgumentKeepsOnlyTheRegionWithoutAFullGameTarget()
+    {
+        Assert.Equal("TW;Production", WebStartLaunchParameter.Parse("TW;Production|X").ToPipeString());
+        var full = WebStartLaunchParameter.Parse("HK|610074|T9|nonsense");
+        Assert.True(full.CheckUpdate);
+        Assert.Equal("HK|610074|T9|true", full.ToPipeString());
+        Assert.Equal("TW;Production", WebStartLaunchParameter.Parse06007(null, "A%7CB%7Cfalse").Region);
+        Assert.Equal("A", WebStartLaunchParameter.Parse06007(null, "A%7CB%7Cfalse").ServiceCode);
+    }
+
+    [Fact]
+    public void ServiceUrlSettingReplacesTheBaseAddress()
+    {
+        Assert.StartsWith("https://tw.beanfun.com/install.report?sn=1&", BeanfunUrlBuilder.BuildReportInstalledUrl("1", "ok", 0));
+        Environment.SetEnvironmentVariable("DORROLIX_SERVICE_URL", "http://127.0.0.1:8765");
+        try
+        {
+            var url = BeanfunUrlBuilder.BuildGameInfoIniUrl("610074", "T9", BeanfunUrlBuilder.ResolveEnvironment("5"), "1.0", "h", "x64");
+            Assert.StartsWith("http://127.0.0.1:8765/GameInfo/GameInfo.ini?service=610074&region=T9&", url);
+            Assert.EndsWith("&cv=1.0&hash=h&arch=x64", url);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DORROLIX_SERVICE_URL", null);
+        }
+    }
+}
