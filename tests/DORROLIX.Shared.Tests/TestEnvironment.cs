@@ -24,6 +24,7 @@ internal static class TestEnvironment
     internal static void Initialize()
     {
         Directory.CreateDirectory(Desktop);
+        Directory.CreateDirectory(Path.Combine(Root, "home", "data"));
         Environment.SetEnvironmentVariable("DORROLIX_REGISTRY_ROOT", Path.Combine(Root, "registry"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home", "data"));
