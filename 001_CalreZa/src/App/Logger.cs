@@ -31,7 +31,7 @@ namespace App
             AppLogger.InitializeSession(launchArgs, () =>
             {
                 DiagnosticLog.Initialize();
-                AppLogger.Write(StringTable.LocalizedText389() + (DiagnosticLog.IsEnabled() ? StringTable.LocalizedText391() : StringTable.LocalizedText390()), new LogOptions
+                AppLogger.Write(StringTable.LocalizedText389() + (DiagnosticLog.IsEnabled ? StringTable.LocalizedText391() : StringTable.LocalizedText390()), new LogOptions
                 {
                     SkipRedaction = true
                 });
@@ -83,8 +83,7 @@ namespace App
             }
             else
             {
-                LogOptions logOptions = new LogOptions();
-                logOptions.Category = StringTable.LocalizedText98();
+                LogOptions logOptions = new LogOptions { Category = StringTable.LocalizedText98() };
                 options = logOptions;
             }
             AppLogger.Write(text, options);

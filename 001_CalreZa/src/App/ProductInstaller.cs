@@ -348,7 +348,7 @@ namespace App {
                     // verification starts immediately instead of showing the tile as ready.
                     if (installMode == 1 && !manifestVersionChanged && IsManifestTrustRevoked(productId, data, setting, savePath))
                     {
-                        SharedState.Current?.ReSortGameList(productId);
+                        SharedState.Current()?.ReSortGameList(productId);
                         item.SetProgressForeground(100);
                         item.SetProgressValue(100, StringTable.LocalizedText18());
                         item.RefreshButtonsOnUi();
@@ -1377,12 +1377,12 @@ namespace App {
                             int failureKind = 0;
                             try
                             {
-                                DownloadResult result = await Service.DownloadFileAsync(file, ProgressCallback).ConfigureAwait(false);
+                                DownloadService.DownloadResult result = await Service.DownloadFileAsync(file, ProgressCallback).ConfigureAwait(false);
                                 // Downloaded means the service finished the file itself. Any other
                                 // result is re-checked against disk, since the file may already be
                                 // complete (for example written by an earlier attempt), and only
                                 // then verified against the manifest hash.
-                                if (result == DownloadResult.Downloaded)
+                                if (result == DownloadService.DownloadResult.Downloaded)
                                     return;
                                 DownloadService.RefreshFileProgress(file);
                                 if (file.Completed)

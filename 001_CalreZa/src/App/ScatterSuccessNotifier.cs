@@ -16,6 +16,6 @@ internal static class ScatterSuccessNotifier
 
         WebStartLauncher.StopServiceFor(productId);
         // Shared state may not exist, and then only the service stop takes place.
-        SharedState.Current?.NotifyScatterRemoveSuccess(productId);
+        SharedState.Current()?.NotifyScatterRemoveSuccess(productId);
     }
 }

@@ -22,15 +22,15 @@ namespace App
     {
         internal static void StopService()
         {
-            ConfigProvider.GetInstance().Save();
+            ConfigProvider.GetInstance().Stop();
         }
         internal static void StopServiceFor(string path)
         {
-            ConfigProvider.GetInstance().Load(path);
+            ConfigProvider.GetInstance().Notify(path);
         }
         internal static void RestartService()
         {
-            ConfigProvider.GetInstance().Load();
+            ConfigProvider.GetInstance().Start();
         }
         internal static void ClearScatterClientStates()
         {

@@ -321,7 +321,7 @@ namespace CalreZa
                 await Task.Delay(1000);
 
                 AppState.ProductEntries = productDataList;
-                Logger.InitializeSession(productDataList);
+                Logger.LogProducts(productDataList);
 
                 LogToWindow(StringTable.LocalizedText599());
 

@@ -440,7 +440,7 @@ namespace CalreZa.UC
                 + StringTable.LocalizedText141();
             // The count text likewise starts as the file count over itself, which reads as the
             // full set.
-            downloadTask = StartDownloadTaskAsync(setting, productData, torrent, fileCount, sizeText, $"{fileCount}{StringTable.LocalizedText54()}{fileCountText}", ProductInstaller.ManifestCheckMode.Resume);
+            downloadTask = StartDownloadTaskAsync(setting, productData, torrent, fileCount, sizeText, $"{fileCount}{StringTable.LocalizedText54()}{fileCountText}", ProductInstaller.ManifestCheckMode.Manual);
         }
 
         internal void InvokeCompleteInstall()

@@ -205,7 +205,7 @@ namespace CalreZa.UC
 
             foreach (var entry in parsed)
             {
-                string kindName = entry.Kind == ShortcutKind.CommandLine ? StringTable.LocalizedText236() : StringTable.LocalizedText235();
+                string kindName = entry.Kind == ShortcutKind.App ? StringTable.LocalizedText236() : StringTable.LocalizedText235();
                 sb.AppendLine(StringTable.LocalizedText237() + entry.Section + StringTable.LocalizedText238() + kindName + StringTable.LocalizedText239() + entry.IsValid);
                 foreach (var err in entry.Errors)
                     sb.AppendLine(StringTable.LocalizedText240() + err);
@@ -339,7 +339,7 @@ namespace CalreZa.UC
 
             // After a successful run the shared data and the mode list are reloaded, so the panel
             // reflects the new state before the summary is shown.
-            SharedState.Current?.ReloadData();
+            SharedState.Current()?.ReloadData();
             await LoadModesAsync().ConfigureAwait(true);
 
             var summary = new StringBuilder();
@@ -416,7 +416,7 @@ namespace CalreZa.UC
                 return;
             }
 
-            SharedState.Current?.ReloadData();
+            SharedState.Current()?.ReloadData();
             CustomMessageBox.Show(StringTable.LocalizedText250(), StringTable.LocalizedText248(), false, WindowObj);
         }
 
@@ -431,7 +431,7 @@ namespace CalreZa.UC
             }
 
             VersionBox.Text = StringTable.LocalizedText18();
-            SharedState.Current?.ReloadData();
+            SharedState.Current()?.ReloadData();
             CustomMessageBox.Show(StringTable.LocalizedText252(), StringTable.LocalizedText248(), false, WindowObj);
         }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using DORROLIX.Shared.Utility;
 using CalreZa.Models;
 using Localization;
 namespace CalreZa.Utility
