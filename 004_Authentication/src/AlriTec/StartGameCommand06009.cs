@@ -77,9 +77,9 @@ namespace AlriTec
 			}
 			_notifier.Notify(Localization.StringTable.bi());
 			LoginResult loginResult = LoginService.Login(_envCode, _loginData);
-			if (!loginResult.Success())
+			if (!loginResult.Success)
 			{
-				_notifier.ShowMessage(Localization.StringTable.BX(), loginResult.Message());
+				_notifier.ShowMessage(Localization.StringTable.BX(), loginResult.Message);
 				return;
 			}
 			if (!ResultParser.TryGetLaunchMode(_gameConfig, out var mode))
@@ -90,7 +90,7 @@ namespace AlriTec
 			}
 			if (_launchHandlers.TryGetValue(mode, out var handler))
 			{
-				handler(this, loginResult.UserId(), loginResult.LoginToken());
+				handler(this, loginResult.UserId, loginResult.LoginToken);
 			}
 		}
 

@@ -45,7 +45,7 @@ namespace Authentication
 
         private const int WmFontChange = 29;
 
-        private static readonly nint HwndBroadcast = new(65535);
+        private static readonly nint HwndBroadcast = (nint)65535;
 
         private const uint FrPrivate = 16U;
 

@@ -17,8 +17,9 @@ namespace Authentication
         internal static LoginResult Login(string serverType, string authToken)
         {
             // "alpha" in any letter case selects the alpha host. Every other value, including
-            // null, selects the production host.
-            string apiUrl = (string.Equals(serverType, "alpha", StringComparison.OrdinalIgnoreCase) ? GetTokenByJwtApiHost : GetTokenByJwtApiHostProd) + "/SetToken";
+            // null, selects the production host. DORROLIX_SERVICE_URL, where set, replaces both.
+            string serviceUrl = Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL");
+            string apiUrl = (!string.IsNullOrWhiteSpace(serviceUrl) ? serviceUrl.TrimEnd('/') : string.Equals(serverType, "alpha", StringComparison.OrdinalIgnoreCase) ? GetTokenByJwtApiHost : GetTokenByJwtApiHostProd) + "/SetToken";
             string requestJson = JsonSerializer.Serialize(new LoginRequest { AuthToken = authToken });
 
             string res = HttpHelper.PostString(apiUrl, requestJson);

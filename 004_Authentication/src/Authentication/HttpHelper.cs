@@ -37,7 +37,7 @@ namespace Authentication
             try
             {
                 Task<string> task = httpClient.GetStringAsync(url);
-                task.Wait();
+                task.GetAwaiter().GetResult();
                 File.WriteAllText(filePath, task.Result, Encoding.Unicode);
             }
             catch (HttpRequestException)
@@ -49,8 +49,8 @@ namespace Authentication
         }
 
         /// <summary>
-        /// Returns the default string on network or IO failure. Other errors, such as a bad URL or
-        /// an AggregateException from Wait, still reach the caller.
+        /// Returns the default string on network or IO failure. Other errors, such as a bad URL,
+        /// still reach the caller.
         /// </summary>
         public static string DownloadString(string url)
         {
@@ -58,7 +58,7 @@ namespace Authentication
             try
             {
                 Task<string> task = httpClient.GetStringAsync(url);
-                task.Wait();
+                task.GetAwaiter().GetResult();
                 return task.Result;
             }
             catch (HttpRequestException)
@@ -80,9 +80,9 @@ namespace Authentication
             {
                 using StringContent stringContent = new StringContent(content, Encoding.UTF8, Localization.StringTable.BG());
                 Task<HttpResponseMessage> task = httpClient.PostAsync(url, stringContent);
-                task.Wait();
+                task.GetAwaiter().GetResult();
                 Task<string> task2 = task.Result.Content.ReadAsStringAsync();
-                task2.Wait();
+                task2.GetAwaiter().GetResult();
                 return task2.Result;
             }
             catch (HttpRequestException)

@@ -8,7 +8,7 @@ namespace Authentication
 		static UserNotifier()
 		{
 			UserNotifier._trayIcon = new NotifyIcon();
-			UserNotifier._trayIcon.Icon = ResourceStrings.AppIcon();
+			UserNotifier._trayIcon.Icon = ResourceStrings.AppIcon;
 			UserNotifier._trayIcon.Visible = true;
 			UserNotifier._trayIcon.BalloonTipTitle = Localization.StringTable.q();
 		}
