@@ -1,0 +1,1 @@
+ae;{des:k3y!k3y!:otp-from-service}
