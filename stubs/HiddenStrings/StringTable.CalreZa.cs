@@ -7,9 +7,11 @@ internal static class StringTable
 {
     internal static string LocalizedText1() => "LocalizedText1";
     internal static string LocalizedText5() => "LocalizedText5";
-    internal static string LocalizedText6() => "LocalizedText6";
+    // argument separator of the updater command line (MainWindow); also the Authorization scheme separator
+    internal static string LocalizedText6() => " ";
     internal static string LocalizedText11() => "LocalizedText11";
-    internal static string LocalizedText18() => "LocalizedText18";
+    // the empty string: start value, default, Replace target, blank status text
+    internal static string LocalizedText18() => "";
     internal static string LocalizedText22() => "LocalizedText22";
     internal static string LocalizedText23() => "LocalizedText23";
     internal static string LocalizedText24() => "LocalizedText24";
@@ -24,22 +26,30 @@ internal static class StringTable
     internal static string LocalizedText33() => "LocalizedText33";
     internal static string LocalizedText34() => "LocalizedText34";
     internal static string LocalizedText35() => "LocalizedText35";
-    internal static string LocalizedText36() => "LocalizedText36";
+    // a four-character marker: the + 4 in WebStartLauncher.SelectAndRegisterPath
+    internal static string LocalizedText36() => "_36_";
     internal static string LocalizedText37() => "LocalizedText37";
-    internal static string LocalizedText38() => "LocalizedText38";
+    // format of the GameInfo file name: string.Format puts code and region in it so games do not collide
+    internal static string LocalizedText38() => "{0}";
     internal static string LocalizedText39() => "LocalizedText39";
     internal static string LocalizedText53() => "LocalizedText53";
-    internal static string LocalizedText54() => "LocalizedText54";
+    // URL path separator: TorrentPathHelper splits on '/' and rejoins with it; BaseUrl ends with it
+    internal static string LocalizedText54() => "/";
     internal static string LocalizedText69() => "LocalizedText69";
     internal static string LocalizedText75() => "LocalizedText75";
-    internal static string LocalizedText76() => "LocalizedText76";
+    // catalogue address (DownloadService): the service at DORROLIX_SERVICE_URL where set
+    internal static string LocalizedText76() => Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/LocalizedText76" : "LocalizedText76";
     internal static string LocalizedText77() => "LocalizedText77";
-    internal static string LocalizedText78() => "LocalizedText78";
-    internal static string LocalizedText79() => "LocalizedText79";
+    // catalogue address (DownloadService): the service at DORROLIX_SERVICE_URL where set
+    internal static string LocalizedText78() => Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/LocalizedText78" : "LocalizedText78";
+    // the empty string: the startup argument and region when no argument is given
+    internal static string LocalizedText79() => "";
     internal static string LocalizedText80() => "LocalizedText80";
     internal static string LocalizedText81() => "LocalizedText81";
-    internal static string LocalizedText82() => "LocalizedText82";
-    internal static string LocalizedText83() => "LocalizedText83";
+    // Directory.GetFiles pattern that must list every cached file and the marker file
+    internal static string LocalizedText82() => "*";
+    // directory separator between a folder and a name (DownloadService marker file, product folders)
+    internal static string LocalizedText83() => System.IO.Path.DirectorySeparatorChar.ToString();
     internal static string LocalizedText84() => "LocalizedText84";
     internal static string LocalizedText85() => "LocalizedText85";
     internal static string LocalizedText86() => "LocalizedText86";
@@ -88,7 +98,8 @@ internal static class StringTable
     internal static string LocalizedText126() => "LocalizedText126";
     internal static string LocalizedText127() => "LocalizedText127";
     internal static string LocalizedText128() => "LocalizedText128";
-    internal static string LocalizedText129() => "LocalizedText129";
+    // number format of window coordinates (DiagnosticLog, ActionSelectWindow)
+    internal static string LocalizedText129() => "0";
     internal static string LocalizedText130() => "LocalizedText130";
     internal static string LocalizedText131() => "LocalizedText131";
     internal static string LocalizedText132() => "LocalizedText132";
@@ -103,7 +114,7 @@ internal static class StringTable
     internal static string LocalizedText157() => "LocalizedText157";
     internal static string LocalizedText158() => "LocalizedText158";
     internal static string LocalizedText159() => "LocalizedText159";
-    // number format of a size in GB
+    // number format of a size in GB or a speed in MB
     internal static string LocalizedText160() => "0.00";
     internal static string LocalizedText161() => "LocalizedText161";
     internal static string LocalizedText162() => "LocalizedText162";
@@ -211,7 +222,8 @@ internal static class StringTable
     internal static string LocalizedText290() => "LocalizedText290";
     internal static string LocalizedText317() => "LocalizedText317";
     internal static string LocalizedText318() => "LocalizedText318";
-    internal static string LocalizedText319() => "LocalizedText319";
+    // poster address prefix (ProductInfo.ProductImg): the service at DORROLIX_SERVICE_URL where set
+    internal static string LocalizedText319() => Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/LocalizedText319" : "LocalizedText319";
     internal static string LocalizedText320() => "LocalizedText320";
     internal static string LocalizedText321() => "LocalizedText321";
     internal static string LocalizedText322() => "LocalizedText322";
@@ -421,8 +433,11 @@ internal static class StringTable
     internal static string LocalizedText580() => "LocalizedText580";
     internal static string LocalizedText591() => "LocalizedText591";
     internal static string LocalizedText592() => "LocalizedText592";
-    // update-check address: DORROLIX_SERVICE_URL where set
-    internal static string LocalizedText593() => Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL") is { Length: > 0 } url ? url : "LocalizedText593";
+    // update-check address (MainWindow): the service at DORROLIX_SERVICE_URL where set, on the path
+    // of UpdateService.CheckVersionApi
+    internal static string LocalizedText593() => Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL") is { Length: > 0 } url
+        ? url.TrimEnd('/') + new Uri(DORROLIX.Shared.Update.UpdateService.CheckVersionApi).AbsolutePath
+        : "LocalizedText593";
     internal static string LocalizedText594() => "LocalizedText594";
     internal static string LocalizedText595() => "LocalizedText595";
     internal static string LocalizedText596() => "LocalizedText596";
