@@ -196,14 +196,18 @@ public sealed class CalreZaTests : IDisposable
     }
 
     [Fact]
-    public async Task Install_manifest_names_the_registry_value_from_the_game_info()
+    public async Task Web_start_finds_the_product_and_its_install_manifest_names_the_registry_value()
     {
         var (catalogue, data) = await LoadCatalogueAsync();
         ProductInfo info = catalogue.Products[0];
         string section = info.ServiceCode + StringTable.LocalizedText322() + info.ServiceRegion;
         Answer("/GameInfo/GameInfo.ini", $"[{section}]\r\n{StringTable.LocalizedText29()}=Software\\Scatter\\BeanfunLauncher\\{StringTable.LocalizedText30()}Game1\r\n"
             + $"{StringTable.LocalizedText32()}=InstallPath\r\n");
-        await GameInfoLoader.LoadGameInfoAsync(StringTable.LocalizedText79(), info.ServiceCode, info.ServiceRegion);
+        AppState.ProductCatalog = catalogue;
+        AppState.StartupArguments = "TW|610000|T9|false";
+        WebStartParaModel para = WebStartLauncher.CreateWebStartParams();
+        await WebStartLauncher.ResolveProductAsync(para, new WebStartDataModel { ServiceCode = para.ServiceCode, ServiceRegion = para.ServiceRegion }, true);
+        Assert.Equal(("P1", false), (AppState.StatusMessage, para.CheckUpdate));
         string folder = NewFolder("install");
 
         ScatterRemoveManifest manifest = ManifestFactory.BuildManifest("P1", data, new ProductSetting { ProductID = "P1", FileSavePath = folder }, info.ServiceCode, info.ServiceRegion);
