@@ -21,7 +21,7 @@ namespace Authentication.Tests
     /// boxes closed with Enter (their titles kept in <see cref="Windows"/>). The Mono registry is the
     /// tests' own (test.runsettings).
     /// </summary>
-    internal sealed class AuthRun
+    internal sealed class AuthRun : IDisposable
     {
         internal const string StartLink = "brivoliogames://launch?c=j?ad=TW?aD=sn1?BS=game?Bs=tw?bE=w?be=s?bF=p?bf=acct?bG=ct";
 
@@ -53,6 +53,8 @@ namespace Authentication.Tests
         internal string Game => Path.Combine(Root, "game", "game_aX_");
         internal string Requests => Read(Path.Combine(Data, "requests.log"));
         internal string Log => string.Concat(Directory.GetFiles(Path.Combine(App, "LOGS")).Select(Read));
+
+        public void Dispose() => Directory.Delete(Root, true);
 
         internal void Serve(string name, string text) => File.WriteAllText(Path.Combine(Data, name), text);
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -6,9 +7,11 @@ using Xunit;
 namespace Authentication.Tests
 {
     /// <summary>ARCHITECTURE.md jobs 1 to 8: Authentication.exe started with a link against the service stand-in.</summary>
-    public class JobTests
+    public class JobTests : IDisposable
     {
         private readonly AuthRun _run = new AuthRun();
+
+        public void Dispose() => _run.Dispose();
 
         [Fact]
         public void NoLink_LogsCleansLeftoverPatchFilesAndExitsQuietly()

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -8,9 +9,11 @@ using Xunit;
 namespace Authentication.Tests
 {
     /// <summary>The rules the jobs rest on, in process.</summary>
-    public class RuleTests
+    public class RuleTests : IDisposable
     {
         private readonly AuthRun _run = new AuthRun();
+
+        public void Dispose() => _run.Dispose();
 
         static RuleTests() => AppLogger.Configure("Authentication.Tests");
 
