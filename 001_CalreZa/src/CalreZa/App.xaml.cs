@@ -14,6 +14,8 @@ namespace CalreZa
         private void OnStartup(object sender, StartupEventArgs e)
         {
             Logger.InitializeSession(e.Args);
+            // Saved version overrides of the settings page; nothing else reads them back.
+            VersionCatalog.Reload();
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
             using Process current = Process.GetCurrentProcess();
