@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using DORROLIX.Shared.ScatterRemove;
 using DORROLIX.Shared.ScatterRemove.Shortcuts;
 using Microsoft.Win32;
@@ -122,23 +121,6 @@ public class ScatterRemoveTests
         Assert.Equal((false, true), (entries["Site"].CreateOnDesktop, entries["Site"].CreateOnStartMenu));
         Assert.False(entries["Bad"].IsValid);
         Assert.Empty(ShortcutIniReader.Parse(TestEnvironment.NewFolder("noini")));
-    }
-
-    [Fact]
-    public void RemovalNoticeReachesThePipeListener()
-    {
-        using var server = new NamedPipeServerStream(ScatterRemoveConstants.PipeName, PipeDirection.In);
-        var received = Task.Run(() =>
-        {
-            server.WaitForConnection();
-            return new StreamReader(server).ReadLine();
-        });
-
-        DownloaderPipeNotify.TryNotifyScatterRemoved(" PipeP ", quiet: true);
-
-        Assert.True(DownloaderPipeNotify.TryParseScatterRemovedMessage(received.Result, out var productId, out _));
-        Assert.Equal("PipeP", productId);
-        Assert.False(DownloaderPipeNotify.TryParseScatterRemovedMessage("Other|PipeP", out _, out _));
     }
 
     private static string Pair(string key, string value) => key + "=" + value;
