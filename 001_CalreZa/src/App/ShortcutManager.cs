@@ -1,3 +1,4 @@
+using DORROLIX.Shared.ScatterRemove;
 using DORROLIX.Shared.ScatterRemove.Shortcuts;
 
 namespace App;
@@ -23,20 +24,8 @@ internal static class ShortcutManager
         return created;
     }
 
-    internal static int RemoveShortcuts(string root)
-    {
-        int removed = 0;
-        foreach (ShortcutEntry entry in ShortcutIniReader.Parse(root))
-        {
-            // An entry whose executable is already gone is invalid but still names its link.
-            if (string.IsNullOrEmpty(entry.SanitizedLinkFileNameStem))
-                continue;
-
-            removed += ShortcutFileOperations.RemoveLinksForEntry(root, entry, Log, Log);
-        }
-
-        return removed;
-    }
+    /// <summary>The removal core's own pass; it logs through ScatterRemoveLog, which the start points at Logger.</summary>
+    internal static int RemoveShortcuts(string root) => ScatterShortcutRemover.RemoveFromIni(root);
 
     private static void Log(string message) => Logger.Log(message, false);
 }
