@@ -427,7 +427,8 @@ internal static class StringTable
     internal static string LocalizedText574() => "LocalizedText574";
     internal static string LocalizedText575() => "LocalizedText575";
     internal static string LocalizedText576() => "LocalizedText576";
-    internal static string LocalizedText577() => "LocalizedText577";
+    // licence text address prefix (GameSettingsWindow, APISender builds a Uri): the service at DORROLIX_SERVICE_URL where set
+    internal static string LocalizedText577() => Environment.GetEnvironmentVariable("DORROLIX_SERVICE_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/LocalizedText577" : "LocalizedText577";
     internal static string LocalizedText578() => "LocalizedText578";
     internal static string LocalizedText579() => "LocalizedText579";
     internal static string LocalizedText580() => "LocalizedText580";
