@@ -196,6 +196,31 @@ public sealed class CalreZaTests : IDisposable
     }
 
     [Fact]
+    public void Removing_one_version_override_keeps_the_others_for_the_next_start()
+    {
+        // Overrides work in diagnostic mode, switched on by the marker file beside the program.
+        string marker = Path.Combine(AppContext.BaseDirectory, StringTable.LocalizedText117());
+        System.IO.File.WriteAllText(marker, "");
+        try
+        {
+            VersionCatalog.Initialize();
+            Assert.True(VersionCatalog.SetOverride("P1", "1.3", out _));
+            Assert.True(VersionCatalog.SetOverride("P2", "2.1", out _));
+
+            Assert.True(VersionCatalog.RemoveOverride("P1", out _));
+            VersionCatalog.Reload();
+
+            Assert.Equal(new[] { ("P2", "2.1") }, VersionCatalog.GetOverrides());
+            Assert.True(VersionCatalog.RemoveOverride("P2", out _));
+        }
+        finally
+        {
+            System.IO.File.Delete(marker);
+            VersionCatalog.Initialize();
+        }
+    }
+
+    [Fact]
     public async Task Web_start_finds_the_product_and_its_install_manifest_names_the_registry_value()
     {
         var (catalogue, data) = await LoadCatalogueAsync();

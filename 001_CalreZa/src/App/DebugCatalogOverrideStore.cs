@@ -225,9 +225,10 @@ namespace App
             try
             {
                 string storagePath = GetStorageFilePath();
-                // The whole file is deleted even when only one entry was removed, so the overrides
-                // left in memory are not persisted and disappear on the next LoadCatalog.
-                if (File.Exists(storagePath))
+                // The overrides that remain are written back; the file is deleted only when none remain.
+                if (!Overrides.IsEmpty)
+                    SaveToDebugCatalogSchema();
+                else if (File.Exists(storagePath))
                     File.Delete(storagePath);
 
                 Logger.Log(StringTable.LocalizedText288() + (productId ?? StringTable.LocalizedText82()), false);
