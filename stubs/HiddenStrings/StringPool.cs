@@ -1,7 +1,7 @@
 // Stand-in for the hidden-string class of the remover's files (part 003, and its shortcut files
 // compiled into DORROLIX.Shared). The maker's texts are not part of this project: every accessor
-// returns its own name, except where the code's own use admits nothing else (see
-// shared/hidden-strings.md); those carry a comment.
+// returns its own name, except where the code's own use admits nothing else; those carry a
+// comment naming that use.
 namespace Strings;
 
 internal static class StringPool
@@ -42,8 +42,7 @@ internal static class StringPool
     internal static string GetString116() => "GetString116";
     // four characters: the URL line is read back with Substring(4)
     internal static string GetString117() => "G117";
-    // nine characters: the icon key prefix
-    internal static string GetString118() => "GetString";
+    internal static string GetString118() => "GetString118";
     internal static string GetString119() => "GetString119";
     internal static string GetString120() => "GetString120";
     internal static string GetString121() => "GetString121";

@@ -1,12 +1,12 @@
 /*
  * Stand-in for the Win32 functions that Authentication (part 004) calls through DllImport and that
- * Mono cannot load off Windows: kernel32 GetPrivateProfileString / WritePrivateProfileString
- * (AlriTec.Utils.IniFile) and ntdll RtlGetVersion (AlriTec.Utils.Utils). The Authentication build
- * compiles it with gcc into libkernel32.so and libntdll.so beside the exe, where Mono finds them.
+ * Mono cannot load off Windows: kernel32 GetPrivateProfileString (AlriTec.Utils.IniFile) and ntdll
+ * RtlGetVersion (AlriTec.Utils.Utils). The Authentication build compiles it with gcc into
+ * libkernel32.so and libntdll.so beside the exe, where Mono finds them.
  *
  * Strings arrive as UTF-8 (CharSet.None). An INI file is read as UTF-16LE when it starts with that
- * byte-order mark (HttpHelper.DownloadToFile writes Encoding.Unicode), else as UTF-8, and written back
- * in the encoding it had. Sections and keys match without regard to ASCII case, as on Windows.
+ * byte-order mark (HttpHelper.DownloadToFile writes Encoding.Unicode), else as UTF-8. Sections and
+ * keys match without regard to ASCII case, as on Windows.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -61,32 +61,6 @@ static ini_text load(const char *path)
     }
     free(raw);
     return t;
-}
-
-static int save(const char *path, const char *text, int utf16)
-{
-    FILE *f = fopen(path, "wb");
-    if (!f) return 0;
-    if (!utf16) {
-        fputs(text, f);
-    } else {
-        const unsigned char *s = (const unsigned char *)text;
-        fputc(0xFF, f); fputc(0xFE, f);
-        while (*s) {
-            uint32_t c = *s++;
-            int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-            c &= more == 3 ? 0x07 : more == 2 ? 0x0F : more == 1 ? 0x1F : 0x7F;
-            while (more-- > 0 && *s) c = c << 6 | (*s++ & 0x3F);
-            if (c >= 0x10000) {
-                c -= 0x10000;
-                uint32_t hi = 0xD800 + (c >> 10), lo = 0xDC00 + (c & 0x3FF);
-                fputc(hi & 0xFF, f); fputc(hi >> 8, f); fputc(lo & 0xFF, f); fputc(lo >> 8, f);
-            } else {
-                fputc(c & 0xFF, f); fputc(c >> 8, f);
-            }
-        }
-    }
-    return fclose(f) == 0;
 }
 
 /* Trims blanks (and a CR) from both ends of [*b, *e). */
@@ -169,57 +143,6 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     ret[n] = 0;
     free(t.text);
     return n;
-}
-
-/* Sets key=value in section (adding either as needed); a null value removes the key and a null key
- * removes the whole section. */
-int64_t WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
-{
-    ini_text t;
-    const char *p, *cut = NULL, *cut_end = NULL, *insert = NULL;
-    ini_line l;
-    int in = 0, found = 0, ok;
-    size_t extra;
-    char *out;
-    if (!section || !path) return 0;
-    t = load(path);
-    p = t.text;
-    while (next_line(&p, &l)) {
-        if (l.header) {
-            if (in && !key) { cut_end = l.line; break; }
-            in = same(l.name, l.name_end, section);
-            if (in) { found = 1; insert = l.next; if (!key) cut = l.line; }
-        } else if (in && key) {
-            if (l.name && same(l.name, l.name_end, key)) { cut = l.line; cut_end = l.next; break; }
-            if (l.line != l.end && !(l.end - l.line == 1 && *l.line == '\r')) insert = l.next;
-        }
-    }
-    if (cut && !cut_end) cut_end = p;
-    extra = strlen(section) + (key ? strlen(key) : 0) + (value ? strlen(value) : 0) + 16;
-    out = malloc(strlen(t.text) + extra);
-    out[0] = 0;
-    if (cut) {
-        strncat(out, t.text, cut - t.text);
-        if (key && value) sprintf(out + strlen(out), "%s=%s\r\n", key, value);
-        strcat(out, cut_end);
-    } else if (key && value && found) {
-        size_t head = insert - t.text;
-        strncat(out, t.text, head);
-        if (head && insert[-1] != '\n') strcat(out, "\r\n");
-        sprintf(out + strlen(out), "%s=%s\r\n", key, value);
-        strcat(out, insert);
-    } else {
-        strcpy(out, t.text);
-        if (key && value) {
-            size_t n = strlen(out);
-            if (n && out[n - 1] != '\n') strcat(out, "\r\n");
-            sprintf(out + strlen(out), "[%s]\r\n%s=%s\r\n", section, key, value);
-        }
-    }
-    ok = save(path, out, t.utf16);
-    free(out);
-    free(t.text);
-    return ok;
 }
 
 /* Fills the OSVERSIONINFO head: Windows 10 (10.0), platform NT. Returns STATUS_SUCCESS. */

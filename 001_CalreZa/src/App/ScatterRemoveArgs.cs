@@ -49,10 +49,7 @@ internal sealed class ScatterRemoveArgs
         return true;
     }
 
-    /// <summary>
-    /// The uninstall entry recorded for the remover's folder names the product; failing that, the
-    /// manifest beside the remover does when it records that same folder.
-    /// </summary>
+    /// <summary>The uninstall entry recorded for the remover's folder names the product.</summary>
     private static string ResolveProductId(string removerExePath)
     {
         try
@@ -64,11 +61,6 @@ internal sealed class ScatterRemoveArgs
             string? registered = ScatterArpRegistry.TryGetProductIdForInstallLocation(folder);
             if (!string.IsNullOrWhiteSpace(registered))
                 return registered;
-
-            if (ScatterRemoveManifest.TryRead(folder, out ScatterRemoveManifest? manifest)
-                && manifest != null
-                && ScatterRemoveManifestGuard.IsTrusted(manifest, manifest.ProductId, folder))
-                return manifest.ProductId.Trim();
         }
         catch (Exception ex)
         {

@@ -51,13 +51,6 @@ public static class ScatterRemoveManifestGuard
             return false;
         }
 
-        // A drive or file-system root is never an install folder to delete.
-        if (string.Equals(Path.GetPathRoot(recorded), recorded, StringComparison.OrdinalIgnoreCase))
-        {
-            ScatterRemoveLog.Write($"[DORROLIXScatterRemove] 拒絕根目錄作為安裝路徑：{recorded}");
-            return false;
-        }
-
         fullPath = recorded;
         return true;
     }
