@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Authentication.Tests
 {
-    /// <summary>ARCHITECTURE.md jobs 1 to 8: Authentication.exe started with a link against the service stand-in.</summary>
+    /// <summary>The launch-link jobs: Authentication.exe started with a link against the service stand-in.</summary>
     public class JobTests : IDisposable
     {
         private readonly AuthRun _run = new AuthRun();

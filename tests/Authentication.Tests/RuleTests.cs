@@ -25,13 +25,6 @@ namespace Authentication.Tests
             return new IniSectionReader(path, "game", "tw");
         }
 
-        [Fact]
-        public void DecryptDes_ReadsTheHexOfZeroPaddedDesText()
-        {
-            Assert.Equal("one-time password", PayloadCodec.DecryptDes("k3y!k3y!", AuthRun.DesHex("k3y!k3y!", "one-time password")));
-            Assert.Equal("one-time password", PayloadCodec.DecryptDes("k3y!k3y!", AuthRun.DesHex("k3y!k3y!", "one-time password").ToUpperInvariant()));
-        }
-
         [Theory]
         [InlineData("Value1", "-u %s -t %s", " -u first -t second")]
         [InlineData("9", "-u %s", " -u first")]

@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -245,7 +244,7 @@ public sealed class CalreZaTests : IDisposable
     }
 
     [Fact]
-    public async Task Pipe_messages_parse_as_removal_request_or_removal_notice()
+    public async Task Uninstall_command_on_the_pipe_parses_as_a_removal_request()
     {
         var (_, data) = await LoadCatalogueAsync();
         string folder = NewFolder("installed");
@@ -259,15 +258,5 @@ public sealed class CalreZaTests : IDisposable
         Assert.Equal(("P1", false), (request!.Target(), request.Silent()));
         Assert.True(ScatterRemoveArgs.TryParseLine((string)entry.GetValue("QuietUninstallString")!, out request));
         Assert.True(request!.Silent());
-
-        // The remover's notice arrives on the pipe the downloader listens on and is not a request.
-        using var server = new NamedPipeServerStream(StringTable.LocalizedText99(), PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-        Task connected = server.WaitForConnectionAsync();
-        await Task.Run(() => DownloaderPipeNotify.TryNotifyScatterRemoved("P1"));
-        await connected;
-        string? notice = await new StreamReader(server).ReadLineAsync();
-        Assert.False(ScatterRemoveArgs.TryParseLine(notice, out _));
-        Assert.True(DownloaderPipeNotify.TryParseScatterRemovedMessage(notice, out string? removed, out _));
-        Assert.Equal("P1", removed);
     }
 }

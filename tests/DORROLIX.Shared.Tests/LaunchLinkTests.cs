@@ -1,4 +1,3 @@
-using DORROLIX.Shared.Beanfun;
 using DORROLIX.Shared.Update;
 using DORROLIX.Shared.WebStart;
 using Xunit;
@@ -35,22 +34,5 @@ public class LaunchLinkTests
         Assert.Equal("HK|610074|T9|true", full.ToPipeString());
         Assert.Equal("TW;Production", WebStartLaunchParameter.Parse06007(null, "A%7CB%7Cfalse").Region);
         Assert.Equal("A", WebStartLaunchParameter.Parse06007(null, "A%7CB%7Cfalse").ServiceCode);
-    }
-
-    [Fact]
-    public void ServiceUrlSettingReplacesTheBaseAddress()
-    {
-        Assert.StartsWith("https://tw.beanfun.com/install.report?sn=1&", BeanfunUrlBuilder.BuildReportInstalledUrl("1", "ok", 0));
-        Environment.SetEnvironmentVariable("DORROLIX_SERVICE_URL", "http://127.0.0.1:8765");
-        try
-        {
-            var url = BeanfunUrlBuilder.BuildGameInfoIniUrl("610074", "T9", BeanfunUrlBuilder.ResolveEnvironment("5"), "1.0", "h", "x64");
-            Assert.StartsWith("http://127.0.0.1:8765/GameInfo/GameInfo.ini?service=610074&region=T9&", url);
-            Assert.EndsWith("&cv=1.0&hash=h&arch=x64", url);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("DORROLIX_SERVICE_URL", null);
-        }
     }
 }

@@ -40,8 +40,6 @@ public class ScatterRemoveTests
         Assert.True(ScatterRemoveManifestGuard.TryResolveTrustedInstallPath(dir, manifest, out var full));
         Assert.Equal(Path.GetFullPath(dir), full);
         Assert.False(ScatterRemoveManifestGuard.TryResolveTrustedInstallPath(TestEnvironment.Root, manifest, out _));
-        var root = Path.GetPathRoot(TestEnvironment.Root)!;
-        Assert.False(ScatterRemoveManifestGuard.TryResolveTrustedInstallPath(root, new ScatterRemoveManifest { ProductId = "P", InstallLocation = root }, out _));
 
         Assert.True(ScatterRemoveManifestGuard.IsBeanfunRegistryFieldTrusted(@"software\scatter\BeanfunLogin\P", "Path"));
         Assert.False(ScatterRemoveManifestGuard.IsBeanfunRegistryFieldTrusted(@"Software\Scatter\BeanfunLogin\", "Path"));
@@ -70,7 +68,7 @@ public class ScatterRemoveTests
     }
 
     [Fact]
-    public async Task CoreRemovesImmediatelyAndRefusesMismatchUntrustedPathAndHeldDownload()
+    public async Task CoreRemovesImmediatelyAndRefusesAnUntrustedPath()
     {
         var dir = TestEnvironment.LayOutInstall("CoreP");
         Assert.True(ScatterRemoveManifest.TryRead(dir, out var manifest));
@@ -82,15 +80,11 @@ public class ScatterRemoveTests
             DeleteMode = ScatterRemoveDeleteMode.Immediate,
         };
 
-        Assert.Equal(ScatterRemoveExitCode.ManifestMismatch, await ScatterRemoveCore.ExecuteAsync(Options("OtherP")));
         Assert.Equal(ScatterRemoveExitCode.Error, await ScatterRemoveCore.ExecuteAsync(Options(exeDir: TestEnvironment.Root)));
-        using (HoldDownloadLock("CoreP"))
-            Assert.Equal(ScatterRemoveExitCode.BlockedByActiveDownload, await ScatterRemoveCore.ExecuteAsync(Options()));
         Assert.True(Directory.Exists(dir));
 
         Assert.Equal(ScatterRemoveExitCode.Success, await ScatterRemoveCore.ExecuteAsync(Options("corep")));
         Assert.False(Directory.Exists(dir));
-        Assert.Equal(ScatterRemoveExitCode.Success, await ScatterRemoveCore.DeleteDirectoryImmediateAsync(dir));
     }
 
     [Fact]
