@@ -1,4 +1,4 @@
-// Stand-in for the BencodeNET package (not served by the NuGet mirror): only the members CalreZa
+// Stand-in for the BencodeNET package (the package is not available to this build): only the members CalreZa
 // calls. It parses real bencoded torrent files and computes the info hash (SHA-1 of the info
 // dictionary exactly as it stands in the file, upper-case hex).
 using System.IO;

@@ -1,6 +1,6 @@
 // Stand-in for the hidden-string class of DORROLIX.Shared (part 002). The maker's texts are not
 // part of this project: every accessor returns its own name, except where the code's own use
-// admits nothing else (see shared/hidden-strings.md); those carry a comment.
+// admits nothing else; those carry a comment naming that use.
 namespace DORROLIX.Shared;
 
 internal static class ResourceStrings

@@ -1,6 +1,6 @@
 // Stand-in for the hidden-string class of Authentication (part 004). The maker's texts are not part
 // of this project: every accessor returns its own name, except where the code's own use admits
-// nothing else (see shared/hidden-strings.md); those carry a comment.
+// nothing else; those carry a comment naming that use.
 using System;
 
 namespace Localization;
