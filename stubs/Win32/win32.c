@@ -14,8 +14,6 @@
 #include <strings.h>
 #include <stdint.h>
 
-typedef struct { char *text; int utf16; } ini_text;
-
 static void put_utf8(char **o, uint32_t c)
 {
     char *p = *o;
@@ -27,9 +25,9 @@ static void put_utf8(char **o, uint32_t c)
 }
 
 /* Reads the whole file as UTF-8 text; a missing file reads as empty. */
-static ini_text load(const char *path)
+static char *load(const char *path)
 {
-    ini_text t = { NULL, 0 };
+    char *text;
     FILE *f = fopen(path, "rb");
     long n = 0;
     unsigned char *raw = NULL;
@@ -42,8 +40,7 @@ static ini_text load(const char *path)
         fclose(f);
     }
     if (n >= 2 && raw[0] == 0xFF && raw[1] == 0xFE) {
-        char *o = t.text = malloc((size_t)n * 2 + 1);
-        t.utf16 = 1;
+        char *o = text = malloc((size_t)n * 2 + 1);
         for (long i = 2; i + 1 < n; i += 2) {
             uint32_t c = raw[i] | raw[i + 1] << 8;
             if (c >= 0xD800 && c < 0xDC00 && i + 3 < n) {
@@ -55,12 +52,12 @@ static ini_text load(const char *path)
         *o = 0;
     } else {
         long skip = (n >= 3 && raw[0] == 0xEF && raw[1] == 0xBB && raw[2] == 0xBF) ? 3 : 0;
-        t.text = malloc(n - skip + 1);
-        if (n > skip) memcpy(t.text, raw + skip, n - skip);
-        t.text[n - skip] = 0;
+        text = malloc(n - skip + 1);
+        if (n > skip) memcpy(text, raw + skip, n - skip);
+        text[n - skip] = 0;
     }
     free(raw);
-    return t;
+    return text;
 }
 
 /* Trims blanks (and a CR) from both ends of [*b, *e). */
@@ -78,7 +75,6 @@ static int same(const char *b, const char *e, const char *name)
 
 /* Walks the lines; for each one tells its section header or key. */
 typedef struct {
-    const char *line, *end, *next;  /* the line without its newline, and the start of the next */
     const char *name, *name_end;    /* section name for a header, key for a key line */
     const char *value, *value_end;
     int header;
@@ -86,14 +82,11 @@ typedef struct {
 
 static int next_line(const char **p, ini_line *l)
 {
-    const char *b, *e;
+    const char *b = *p, *e;
     if (!**p) return 0;
-    l->line = *p;
-    l->end = strchr(*p, '\n');
-    if (!l->end) l->end = *p + strlen(*p);
-    l->next = *l->end ? l->end + 1 : l->end;
-    *p = l->next;
-    b = l->line; e = l->end;
+    e = strchr(*p, '\n');
+    if (!e) e = *p + strlen(*p);
+    *p = *e ? e + 1 : e;
     trim(&b, &e);
     l->header = 0;
     l->name = l->name_end = l->value = l->value_end = NULL;
@@ -118,13 +111,13 @@ static int next_line(const char **p, ini_line *l)
 int GetPrivateProfileString(const char *section, const char *key, const char *def, char *ret, int size, const char *path)
 {
     const char *v = def ? def : "", *ve = v + strlen(v);
-    ini_text t;
+    char *text;
     const char *p;
     ini_line l;
     int in = 0, n;
     if (!ret || size <= 0) return 0;
-    t = load(path);
-    p = t.text;
+    text = load(path);
+    p = text;
     while (section && key && next_line(&p, &l)) {
         if (l.header) in = same(l.name, l.name_end, section);
         else if (in && l.name && same(l.name, l.name_end, key)) {
@@ -141,7 +134,7 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     }
     memcpy(ret, v, n);
     ret[n] = 0;
-    free(t.text);
+    free(text);
     return n;
 }
 
