@@ -71,7 +71,7 @@ internal static class ModeService
                 setting!.ClearManifestSha256Trust();
                 if (force)
                     setting.ClearScatterDownloadTrust();
-                Save();
+                WebStartLauncher.TryStopService();
                 return new DownloadSettings { IsEnabled = true, VerifyHash = true, AllowResume = !force };
             }
 
@@ -100,7 +100,7 @@ internal static class ModeService
             if (damaged || missing)
             {
                 setting.ClearManifestSha256Trust();
-                Save();
+                WebStartLauncher.TryStopService();
             }
 
             return new DownloadSettings { IsEnabled = true, RetryCount = hashed, UseCache = !force, VerifyHash = hashed > 0, AllowResume = missing };
@@ -156,18 +156,5 @@ internal static class ModeService
         bool sizeAndTimeMatch = entry.MtimeMs > 0 && entry.SizeInBytes > 0 && info.Length == entry.SizeInBytes
             && Math.Abs((info.LastWriteTimeUtc - DateTimeOffset.FromUnixTimeMilliseconds(entry.MtimeMs).UtcDateTime).TotalSeconds) < 2;
         return sizeAndTimeMatch ? ScanState.Ready : ScanState.Active;
-    }
-
-    /// <summary>A failed save is only logged, as elsewhere.</summary>
-    private static void Save()
-    {
-        try
-        {
-            WebStartLauncher.StopService();
-        }
-        catch (Exception ex)
-        {
-            Logger.Log(ex.Message, false);
-        }
     }
 }

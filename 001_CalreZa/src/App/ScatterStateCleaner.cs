@@ -31,7 +31,7 @@ internal static class ScatterStateCleaner
         }
 
         if (cleared)
-            Save();
+            WebStartLauncher.TryStopService();
     }
 
     /// <summary>The remover reported this product removed.</summary>
@@ -43,7 +43,7 @@ internal static class ScatterStateCleaner
             return;
 
         Clear(setting);
-        Save();
+        WebStartLauncher.TryStopService();
     }
 
     private static bool IsStale(ProductSetting setting)
@@ -60,18 +60,5 @@ internal static class ScatterStateCleaner
         setting.ClearScatterClientState();
         setting.ClearManifestSha256Trust();
         Logger.Log(StringTable.LocalizedText27() + setting.ProductID + StringTable.LocalizedText28(), false);
-    }
-
-    /// <summary>A failed save is only logged; the cleared state stays in memory.</summary>
-    private static void Save()
-    {
-        try
-        {
-            WebStartLauncher.StopService();
-        }
-        catch (Exception ex)
-        {
-            Logger.Log(ex.Message, false);
-        }
     }
 }

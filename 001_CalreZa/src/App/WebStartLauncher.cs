@@ -24,6 +24,18 @@ namespace App
         {
             ConfigProvider.GetInstance().Stop();
         }
+        /// <summary>StopService whose failure is only logged; the settings stay in memory.</summary>
+        internal static void TryStopService()
+        {
+            try
+            {
+                StopService();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.Message, false);
+            }
+        }
         internal static void StopServiceFor(string path)
         {
             ConfigProvider.GetInstance().Notify(path);
