@@ -37,6 +37,10 @@ namespace Authentication.Tests
         internal AuthRun()
         {
             RegistryKey = @"Software\DORROLIX\" + Path.GetFileName(Root);
+            // Mono's file dialog reopens a missing last folder with the last file name typed in, so it starts blank.
+            var dialogState = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono", "mwf_config");
+            if (File.Exists(dialogState))
+                File.Delete(dialogState);
             Directory.CreateDirectory(Data);
             Directory.CreateDirectory(App);
             // What the build puts there (not what an earlier run left).
@@ -84,19 +88,26 @@ namespace Authentication.Tests
             listener.Stop();
             using (var service = Start("dotnet", $"\"{Path.Combine(RepoRoot, "stubs", "ServiceStub", "bin", Configuration, "net10.0", "ServiceStub.dll")}\" {port} \"{Data}\"", true))
             {
-                Assert.StartsWith("listening", service.StandardOutput.ReadLine());
-                var info = new ProcessStartInfo("mono", $"\"{Path.Combine(App, "Authentication.exe")}\"" + (link == null ? "" : $" \"{link}\"")) { UseShellExecute = false };
-                info.EnvironmentVariables["DORROLIX_SERVICE_URL"] = $"http://127.0.0.1:{port}/";
-                using (var program = Process.Start(info))
+                try
                 {
-                    for (var i = 0; !program.WaitForExit(1000); i++)
+                    Assert.StartsWith("listening", service.StandardOutput.ReadLine());
+                    var info = new ProcessStartInfo("mono", $"\"{Path.Combine(App, "Authentication.exe")}\"" + (link == null ? "" : $" \"{link}\"")) { UseShellExecute = false };
+                    info.EnvironmentVariables["DORROLIX_SERVICE_URL"] = $"http://127.0.0.1:{port}/";
+                    using (var program = Process.Start(info))
                     {
-                        Assert.True(i < 60, "Authentication did not exit");
-                        CloseWindows();
-                    }
+                        for (var i = 0; !program.WaitForExit(1000); i++)
+                        {
+                            Assert.True(i < 60, "Authentication did not exit");
+                            CloseWindows();
+                        }
 
-                    service.Kill();
-                    return program.ExitCode;
+                        return program.ExitCode;
+                    }
+                }
+                finally
+                {
+                    if (!service.HasExited)
+                        service.Kill();
                 }
             }
         }
