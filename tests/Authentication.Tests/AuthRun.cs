@@ -75,7 +75,7 @@ namespace Authentication.Tests
         internal string[] Args(string program)
         {
             var file = (Path.IsPathRooted(program) ? program : Path.Combine(App, program)) + ".args";
-            for (var i = 0; i < 20 && !File.Exists(file); i++)
+            for (var i = 0; i < 100 && !File.Exists(file); i++)
                 System.Threading.Thread.Sleep(100);
             return File.Exists(file) ? File.ReadAllLines(file) : null;
         }
