@@ -36,8 +36,9 @@ public static class DownloaderPipeNotify
 
     /// <summary>
     /// Returns false, with productId null or blank, when the first field does not match the message
-    /// tag (case-insensitive) or the second field is blank. Quiet is set if any later field
-    /// contains the quiet marker, so field order after the id does not matter.
+    /// tag (case-insensitive) or the second field is blank. Quiet is set if any later field is
+    /// "1", as TryNotifyScatterRemoved sends it, or contains the quiet marker, so field order after
+    /// the id does not matter.
     /// </summary>
     public static bool TryParseScatterRemovedMessage(string message, out string? productId, out bool quiet)
     {
@@ -57,7 +58,7 @@ public static class DownloaderPipeNotify
             return false;
         for (var i = 2; i < parts.Length; i++)
         {
-            if (parts[i].Contains(StringPool.GetString27(), StringComparison.OrdinalIgnoreCase))
+            if (parts[i] == "1" || parts[i].Contains(StringPool.GetString27(), StringComparison.OrdinalIgnoreCase))
                 quiet = true;
         }
 

@@ -112,7 +112,7 @@ namespace DORROLIX.Shared.ScatterRemove
                 uninstallKey.SetValue("UninstallString", uninstallCommand);
                 uninstallKey.SetValue("QuietUninstallString", quietUninstallCommand);
                 uninstallKey.SetValue("InstallLocation", rootTrim);
-                uninstallKey.SetValue("DisplayIcon", displayIcon);
+                uninstallKey.SetValue("DisplayIcon", displayIcon ?? string.Empty);
                 // The raw, unsanitized product ID is stored here; the enumeration and lookup
                 // helpers find entries by this value, not by the subkey name.
                 uninstallKey.SetValue(ValueDorrolixProductId, productId);

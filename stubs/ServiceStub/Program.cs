@@ -11,7 +11,7 @@
 // data folder: "METHOD path?query", then the body, if any, on the next line after two spaces.
 //
 // What the programs ask for, by file name:
-//   index               messages INI (BeanfunUrlBuilder.BuildMessagesIniUrl: "/?service.asmx/...")
+//   GetMessagesEx_T9    messages INI (BeanfunUrlBuilder.BuildMessagesIniUrl)
 //   GameInfo.ini        game info INI (BuildGameInfoIniUrl)
 //   install.report      install report (BuildReportInstalledUrl)
 //   login_otp.php       OTP reply, "<marker>;{des:KEY:OTP}" (BuildOtpUrl)

@@ -47,7 +47,7 @@ namespace Authentication.Tests
             foreach (var file in Directory.GetFiles(Path.Combine(RepoRoot, "004_Authentication", "bin", Configuration, "net48")))
                 if (new[] { ".exe", ".dll", ".config", ".so" }.Contains(Path.GetExtension(file)) || new[] { "Bq", "Z" }.Contains(Path.GetFileName(file)))
                     File.Copy(file, Path.Combine(App, Path.GetFileName(file)));
-            Serve("index", "[TW]\r\nBX=message BX\r\nBt=message Bt\r\n");
+            Serve("GetMessagesEx_T9", "[TW]\r\nBX=message BX\r\nBt=message Bt\r\n");
             Serve("GameInfo.ini", "[gameptw]\r\naq=game_aX_ -u %s -t %s\r\nar=" + RegistryKey + "\r\naU=Path\r\nBc=Value1\r\n");
             Serve("install.report", "");
         }

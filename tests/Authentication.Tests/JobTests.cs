@@ -41,6 +41,7 @@ namespace Authentication.Tests
             _run.Serve("login_otp.php", "ae;{des:k3y!k3y!:otp-1}");
             _run.Run(AuthRun.StartLink);
             Assert.Equal(new[] { "-u", "acct", "-t", "otp-1" }, _run.Args(_run.Game));
+            Assert.Contains("GET /service.asmx/GetMessagesEx_T9?r=", _run.Requests);
             Assert.Contains("GET /install.report?sn=sn1&rtn_str=ae&", _run.Requests);
             Assert.Contains("GET /login/login_otp.php?sn=sn1&a=w&m=s&pppp=p&service=game&region=tw&sa=acct&ct=ct&", _run.Requests);
         }

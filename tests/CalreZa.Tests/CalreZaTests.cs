@@ -253,8 +253,10 @@ public sealed class CalreZaTests : IDisposable
         Assert.True(ArpRegistryGateway.Register("P1", data, setting, "610000", "T9", Path.Combine(folder, "game.exe")));
         using RegistryKey entry = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + ScatterArpRegistry.SanitizeProductIdForRegistryKey("P1"))!;
 
-        // A second instance started with the uninstall command hands it on as the request.
-        Assert.True(ScatterRemoveArgs.TryParseLine("CalreZa.exe " + entry.GetValue("UninstallString"), out ScatterRemoveArgs? request));
+        // The uninstall command starts the downloader; that second instance hands its command line on as the request.
+        string command = (string)entry.GetValue("UninstallString")!;
+        Assert.StartsWith($"\"{Environment.ProcessPath}\" --remove-scatter ", command);
+        Assert.True(ScatterRemoveArgs.TryParseLine(command, out ScatterRemoveArgs? request));
         Assert.Equal(("P1", false), (request!.Target(), request.Silent()));
         Assert.True(ScatterRemoveArgs.TryParseLine((string)entry.GetValue("QuietUninstallString")!, out request));
         Assert.True(request!.Silent());

@@ -17,11 +17,12 @@ public class LaunchLinkTests
     }
 
     [Fact]
-    public void SchemeIsMatchedIgnoringCaseAndOnlyQuestionMarksSeparatePairs()
+    public void SchemeIsMatchedIgnoringCaseAndQuestionMarksOrAmpersandsSeparatePairs()
     {
         Assert.True(WebStartSchemeParser.TryParseOuterArgs("BRIVOLIOGAMES://launch?region=TW&data=X?cmd=a=b", out var args));
-        Assert.Equal("TW&data=X", args!["region"]);
-        Assert.Equal("a=b", args["cmd"]);
+        Assert.Equal(("TW", "X", "a=b"), (args!["region"], args["data"], args["cmd"]));
+        Assert.True(WebStartSchemeParser.TryParseOuterArgs(UpdateService.BuildCmd06007Uri("HK", "610074", "T9", true, "7"), out args));
+        Assert.Equal(("HK", "7", "610074|T9|true"), (args!["region"], args["sn"], args["data"]));
         Assert.False(WebStartSchemeParser.TryParseOuterArgs("brivoliogames://launch", out _));
     }
 

@@ -10,6 +10,7 @@ public class LoggingTests
     {
         var masked = SchemeLogSanitizer.Sanitize("run brivolio://start?x=1&AccessToken=abc&&email=a@b&region=TW");
         Assert.Equal("run brivolio://start?x=1&AccessToken=***&email=***&region=TW", masked);
+        Assert.Equal("brivolio://start?accesstoken=***&x=1", SchemeLogSanitizer.SanitizeSchemeUri("brivolio://start?accesstoken=abc&x=1"));
         Assert.Equal("other://start?accesstoken=abc", SchemeLogSanitizer.SanitizeSchemeUri("other://start?accesstoken=abc"));
     }
 

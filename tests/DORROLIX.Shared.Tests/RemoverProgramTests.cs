@@ -50,8 +50,8 @@ public class RemoverProgramTests
         }
 
         Assert.True(notice.Wait(5000));
-        Assert.True(DownloaderPipeNotify.TryParseScatterRemovedMessage(notice.Result, out var productId, out _));
-        Assert.Equal("RemoveP", productId);
+        Assert.True(DownloaderPipeNotify.TryParseScatterRemovedMessage(notice.Result, out var productId, out var quiet));
+        Assert.Equal(("RemoveP", true), (productId, quiet));
         Assert.True(TestEnvironment.WaitUntilGone(dir));
     }
 
@@ -88,7 +88,7 @@ public class RemoverProgramTests
         var own = TestEnvironment.LayOutInstall("AutoOwnP");
         var bare = TestEnvironment.LayOutInstall("AutoBareP");
         Assert.True(ScatterArpRegistry.TryRegister("AutoOwnP", null, null, null, own, "own.ico", null, null));
-        Assert.True(ScatterArpRegistry.TryRegister("AutoBareP", null, null, null, bare, "bare.ico", null, null));
+        Assert.True(ScatterArpRegistry.TryRegister("AutoBareP", null, null, null, bare, null, null, null));
         // Without a remover of its own, the product is removed in process.
         File.Delete(ScatterRemoveManifest.GetEmbeddedExePath(bare));
 

@@ -58,7 +58,7 @@ public class ScatterRemoveTests
         Assert.True(ScatterArpRegistry.TryRegister("Arp/P", "Game", "1.0", null, dir, "game.ico", "610074", "T9"));
         Assert.True(ScatterArpRegistry.Exists("Arp/P"));
         using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Arp_P")!)
-            Assert.Equal($"--remove-scatter \"{Path.Combine(dir, ScatterRemoveConstants.ExecutableFileName)}\" --quiet", key.GetValue("QuietUninstallString"));
+            Assert.Equal($"\"{Environment.ProcessPath}\" --remove-scatter \"{Path.Combine(dir, ScatterRemoveConstants.ExecutableFileName)}\" --quiet", key.GetValue("QuietUninstallString"));
         Assert.Equal("Arp/P", ScatterArpRegistry.TryGetProductIdForInstallLocation(dir));
         Assert.Equal(("610074", "T9"), ScatterArpRegistry.TryGetDorrolixServiceInfo("Arp/P"));
 

@@ -54,7 +54,8 @@ internal static class GameUriScrubber
         }
 
         // Empty segments such as "&&" are dropped, so the output can be shorter than the input.
-        // Everything after the prefix, including any "?", belongs to the first segment's key.
+        // Everything after the prefix, including any "?", belongs to the first segment's key; the
+        // "?" is left out of the key only for the sensitive-key lookup.
         var parts = uri["brivolio://start".Length..].Split(new[] { "&" }, StringSplitOptions.RemoveEmptyEntries);
         var sb = new StringBuilder("brivolio://start");
         for (var i = 0; i < parts.Length; i++)
@@ -80,7 +81,7 @@ internal static class GameUriScrubber
             // masked. The value is fully replaced, whatever its length.
             sb.Append(key).Append('=');
             // 只 mask 敏感 key，其餘欄位原樣輸出。
-            sb.Append(SensitiveSchemeKeys.Contains(key) ? "***" : value);
+            sb.Append(SensitiveSchemeKeys.Contains(key.TrimStart('?')) ? "***" : value);
         }
 
         return sb.ToString();

@@ -22,7 +22,7 @@ public static class BeanfunUrlBuilder
     {
         // Environment.TickCount is appended as "r" so each request URL differs. It can be negative
         // after about 24.9 days of uptime.
-        return $"{ResolveBaseUrl(environment)}?service.asmx/GetMessagesEx_T9?r={Environment.TickCount}";
+        return $"{ResolveBaseUrl(environment)}service.asmx/GetMessagesEx_T9?r={Environment.TickCount}";
     }
 
     /// <summary>

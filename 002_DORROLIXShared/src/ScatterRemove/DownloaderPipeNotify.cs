@@ -64,11 +64,11 @@ public static class DownloaderPipeNotify
         if (string.IsNullOrWhiteSpace(productId))
             return false;
 
-        // quiet is set only by a later field containing "quiet"; the "1"/"0" written by
-        // TryNotifyScatterRemoved does not set it.
+        // quiet is set by a later field that is "1", as TryNotifyScatterRemoved writes it, or
+        // that contains "quiet".
         for (var i = 2; i < parts.Length; i++)
         {
-            if (parts[i].Contains("quiet", StringComparison.OrdinalIgnoreCase))
+            if (parts[i] == "1" || parts[i].Contains("quiet", StringComparison.OrdinalIgnoreCase))
             {
                 quiet = true;
             }

@@ -76,10 +76,11 @@ public static class ScatterArpRegistry
                 return false;
             }
 
-            // A full path keeps the uninstall command valid whatever the working directory is.
+            // A full path keeps the uninstall command valid whatever the working directory is. The
+            // command starts this downloader, which takes the --remove-scatter switch.
             exePath = Path.GetFullPath(exePath);
-            var args = $"--remove-scatter \"{exePath}\"";
-            var quietArgs = $"--remove-scatter \"{exePath}\" --quiet";
+            var args = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\"";
+            var quietArgs = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\" --quiet";
             var safePublisher = string.IsNullOrWhiteSpace(publisher) ? "Brivolio Digital Entertainment" : publisher.Trim();
 
             using var key = Registry.CurrentUser.CreateSubKey(UninstallPath + safeId);
@@ -97,7 +98,7 @@ public static class ScatterArpRegistry
             key.SetValue("UninstallString", args);
             key.SetValue("QuietUninstallString", quietArgs);
             key.SetValue("InstallLocation", fullLocation);
-            key.SetValue("DisplayIcon", displayIcon);
+            key.SetValue("DisplayIcon", displayIcon ?? string.Empty);
             // This value tags the entry as ours; enumeration and healing skip keys without it.
             key.SetValue(ValueDorrolixProductId, productId);
             key.SetValue(ValueDorrolixServiceCode, serviceCode ?? string.Empty);
@@ -277,7 +278,7 @@ public static class ScatterArpRegistry
     }
 
     /// <summary>
-    /// Rewrites outdated uninstall strings of tagged entries to point at the embedded executable with --remove-scatter.
+    /// Rewrites outdated uninstall strings of tagged entries to start this downloader with --remove-scatter and the embedded executable.
     /// </summary>
     public static void TryHealEmbeddedUninstallStrings()
     {
@@ -308,8 +309,8 @@ public static class ScatterArpRegistry
                     if (!File.Exists(exePath))
                         continue;
 
-                    var desiredArgs = $"--remove-scatter \"{exePath}\"";
-                    var desiredQuietArgs = $"--remove-scatter \"{exePath}\" --quiet";
+                    var desiredArgs = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\"";
+                    var desiredQuietArgs = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\" --quiet";
                     var current = key.GetValue("UninstallString") as string ?? string.Empty;
                     // Only UninstallString is compared; QuietUninstallString is rewritten only
                     // together with it.

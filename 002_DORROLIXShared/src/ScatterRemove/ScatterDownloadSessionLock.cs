@@ -19,8 +19,18 @@ public static class ScatterDownloadSessionLock
             // The Global\ prefix makes the mutex visible across sessions.
             using var mutex = new Mutex(false, lockName);
             // If the mutex is free we briefly take and release it; failing to take it at once
-            // means a download holds it.
-            if (mutex.WaitOne(0, false))
+            // means a download holds it. A mutex left by a crashed downloader is taken too.
+            bool taken;
+            try
+            {
+                taken = mutex.WaitOne(0, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                taken = true;
+            }
+
+            if (taken)
             {
                 mutex.ReleaseMutex();
                 return false;

@@ -154,7 +154,7 @@ public static partial class ScatterRemoveCore
 
             // The child is started without waiting, so Success means only that deletion was
             // scheduled.
-            Process.Start(delayInfo);
+            Process.Start(delayInfo)?.Dispose();
             ScatterRemoveLog.Write($"[DORROLIXScatterRemove] 已排程延遲刪除：{installPath}");
             return ScatterRemoveExitCode.Success;
         }

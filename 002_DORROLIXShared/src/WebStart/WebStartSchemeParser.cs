@@ -46,13 +46,13 @@ public static class WebStartSchemeParser
             }
 
             // Turning the scheme into '?' lets one split on '?' separate the "launch" segment from
-            // the query. Only '?' separates pairs, so an "&" stays inside a value:
-            // "launch?region=TW&data=X" gives region = "TW&data=X".
+            // the query. Both '?' and '&' separate pairs: "launch?region=TW&data=X" gives
+            // region = "TW" and data = "X".
             var queryString = System.Text.RegularExpressions.Regex.Replace(startupUri, System.Text.RegularExpressions.Regex.Escape(SchemePrefix), "?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // Segments without '=' are dropped; only the first '=' splits, so values may contain
             // '='.
             cmdArgs = queryString
-                .Split(new[] { '?' }, StringSplitOptions.RemoveEmptyEntries)
+                .Split(new[] { '?', '&' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(b => b.Split(new[] { '=' }, 2))
                 .Where(b => b.Length == 2)
                 .ToDictionary(b => b[0], b => b[1]);
