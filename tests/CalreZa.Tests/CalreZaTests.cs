@@ -105,6 +105,7 @@ public sealed class CalreZaTests : IDisposable
         Assert.Equal(("P1", "Game1", 2048L, "610000", "T9"), (info.ProductId, info.ProductFolderName, info.HdSpace, info.ServiceCode, info.ServiceRegion));
         // baseUrl fills only through the case-insensitive read, and gains its trailing separator.
         Assert.Equal(baseUrl + "files/", data.BaseUrl);
+        Assert.Equal(baseUrl + "files/", System.Text.Json.JsonSerializer.Deserialize<ProductData>("{\"baseUrl\":\"" + baseUrl + "files\"}")!.BaseUrl);
         Assert.Equal("bin/game.exe", data.ExecutionFileName);
         Assert.Equal(Sha256("hello"), Assert.Single(data.Files!).Sha256);
     }
@@ -149,6 +150,39 @@ public sealed class CalreZaTests : IDisposable
     }
 
     [Fact]
+    public async Task An_interrupted_download_is_not_taken_as_complete_and_a_server_ignoring_the_range_replaces_it()
+    {
+        string path = Path.Combine(NewFolder("resume"), "a.pak");
+        System.IO.File.WriteAllText(path, "hel");
+        var data = new ProductData { Files = [new FileManifestEntry { Path = "a.pak", SizeInBytes = 5, MtimeMs = 1_000_000_000_000 }] };
+        var item = new DownloadFileInfo { FileName = "a.pak", FileSize = 5, FileUrl = baseUrl + "files/a.pak", FileSavePath = path };
+
+        FileVerifier.MarkCompletedDownloads(data, [item]);
+        Assert.False(item.Completed);
+        Answer("/files/a.pak", "hello");
+        await new DownloadService().DownloadFileAsync(item, (_, _, _, _, _) => { });
+
+        Assert.Equal(("hello", true), (System.IO.File.ReadAllText(path), item.Completed));
+    }
+
+    [Fact]
+    public void Write_errors_tell_a_full_disk_from_a_file_in_use_and_a_crashed_downloader_lock_is_taken_over()
+    {
+        var sharing = new IOException("x", unchecked((int)0x80070020));
+        var full = new IOException("x", unchecked((int)0x80070070));
+        Assert.Equal((false, true), (DownloadService.IsDiskFullException(sharing), DownloadService.IsFileInUseException(sharing)));
+        Assert.Equal((true, false), (DownloadService.IsDiskFullException(full), DownloadService.IsFileInUseException(full)));
+
+        // A handle held elsewhere keeps the lock alive while the downloader holding it ends without releasing it.
+        using var elsewhere = new Mutex(false, StringTable.LocalizedText94() + "P-crashed");
+        var crashed = new Thread(() => SingleInstance.TryAcquire("P-crashed"));
+        crashed.Start();
+        crashed.Join();
+        Assert.True(SingleInstance.TryAcquire("P-crashed"));
+        SingleInstance.Release();
+    }
+
+    [Fact]
     public void Verification_lists_foreign_missing_and_damaged_files()
     {
         string game = NewFolder("game");
@@ -186,6 +220,7 @@ public sealed class CalreZaTests : IDisposable
         Assert.Equal(("/games/save", "/games/install"), (AppState.Config.FileSavePath, AppState.Config.GameInstallPath));
         ProductSetting product = Assert.Single(AppState.Config.Products);
         Assert.Equal(("P1", false, "/games/save/Game1"), (product.ProductID, product.IfSetPath, product.FileSavePath));
+        Assert.Equal("/bin/app.exe", new ProductSetting { FileSavePath = "/", ExcuteFileName = "bin/app.exe" }.InstallExcuteFilePath);
 
         // A file that does not decrypt is replaced by an empty one and the defaults apply.
         System.IO.File.WriteAllText(AppState.ConfigFilePath, "not a settings file");

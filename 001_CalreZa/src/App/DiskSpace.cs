@@ -82,12 +82,12 @@ namespace App
             bool hasDownloadPath = !string.IsNullOrWhiteSpace(downloadPath);
             try
             {
-                foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives())
+                foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives().OrderByDescending(d => d.Name.Length))
                 {
                     try
                     {
                         // Only the first matching drive is used, since pathFree stops being
-                        // negative once set to a ready drive's value.
+                        // negative once set to a ready drive's value; the longest mount comes first.
                         if (pathFree < 0L && !string.IsNullOrWhiteSpace(path) && path.StartsWith(drive.Name, System.StringComparison.OrdinalIgnoreCase))
                         {
                             pathFree = ((!drive.IsReady) ? (-1L) : drive.TotalFreeSpace);

@@ -323,7 +323,7 @@ namespace App
                 {
                     // The HResult is checked before the message text. Message checks depend on the
                     // system language, so they act only as a fallback.
-                    if (ioException.HResult == unchecked((int)0x80070020))
+                    if (ioException.HResult == unchecked((int)0x80070070) || ioException.HResult == unchecked((int)0x80070027))
                     {
                         return true;
                     }
@@ -364,7 +364,7 @@ namespace App
                     // The value is cast to uint so it can be compared with the unsigned hex
                     // constants.
                     uint hResult = unchecked((uint)ioException.HResult);
-                    if (hResult == 0x80070070u || hResult == 0x80070027u)
+                    if (hResult == 0x80070020u)
                     {
                         return true;
                     }
@@ -540,7 +540,10 @@ namespace App
                             Directory.CreateDirectory(directory);
                         }
                         // 以 FileStream 開啟
-                        await using (FileStream writepeStream = new FileStream(oItem.FileSavePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, bufferSize: 65536, useAsync: true))
+                        // A server that ignores the Range header sends the whole file, which then
+                        // replaces the partial one instead of following it.
+                        FileMode writeMode = response.StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create;
+                        await using (FileStream writepeStream = new FileStream(oItem.FileSavePath, writeMode, FileAccess.Write, FileShare.ReadWrite, bufferSize: 65536, useAsync: true))
                         {
                             byte[] buffer = new byte[bufferSize];
                             int totalRead = 0;

@@ -676,11 +676,13 @@ internal static class FileVerifier
                 continue;
             }
 
-            // A file newer than the manifest time is marked complete without any size check.
+            // A file newer than the manifest time is marked complete when it holds at least the
+            // torrent size; its content is not hashed.
             if (info.LastWriteTimeUtc > manifestTimeUtc)
             {
-                file.Completed = true;
-                file.CompletedFileSize = file.FileSize;
+                file.Completed = info.Length >= file.FileSize;
+                if (file.Completed)
+                    file.CompletedFileSize = file.FileSize;
                 continue;
             }
 

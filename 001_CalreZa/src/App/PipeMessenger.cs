@@ -109,7 +109,7 @@ namespace App
                                 AppState.StartupArguments = message;
                                 await WebStartLauncher.RunWebStartAsync();
                             }
-                        });
+                        }).Task.Unwrap().ContinueWith(t => Logger.Log(t.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
                     }
                 }
                 catch (Exception ex)

@@ -431,6 +431,8 @@ namespace App {
             tracker.TotalBytes = torrent.TotalSize;
             List<DownloadFileInfo> downloadFiles = item.DownloadFiles;
             downloadFiles.Clear();
+            ProductInfo product = AppState.ProductCatalog?.Products?.FirstOrDefault(x => string.Equals(x.ProductId, productId, StringComparison.OrdinalIgnoreCase));
+            int installMode = string.Equals(item.ProductInfo.ProductId, productId, StringComparison.OrdinalIgnoreCase) ? item.ProductInfo.InstallMode : product?.InstallMode ?? 0;
             if (cachedFiles != null && cachedFiles.FileList.Count > 0)
             {
                 int processed = 0;
@@ -445,7 +447,11 @@ namespace App {
                         continue;
                     string fullPath = Path.GetFullPath(Path.Combine(setting.FileSavePath, relativePath));
                     FileInfo existing = cachedFiles.FileList.FirstOrDefault(x => string.Equals(Path.GetFullPath(x.FullName), fullPath, StringComparison.OrdinalIgnoreCase));
-                    if (existing != null)
+                    // Outside installMode 1 the check after the download wants the exact size, so a
+                    // larger file is deleted and downloaded again, as the install flow does.
+                    if (existing != null && installMode != 1 && existing.Length > file.FileSize)
+                        existing.Delete();
+                    else if (existing != null)
                     {
                         // A file at or above its expected size counts as completed.
                         // CompletedFileSize keeps the actual length, even when that exceeds
@@ -487,8 +493,6 @@ namespace App {
                     });
                 }
             }
-            ProductInfo product = AppState.ProductCatalog?.Products?.FirstOrDefault(x => string.Equals(x.ProductId, productId, StringComparison.OrdinalIgnoreCase));
-            int installMode = string.Equals(item.ProductInfo.ProductId, productId, StringComparison.OrdinalIgnoreCase) ? item.ProductInfo.InstallMode : product?.InstallMode ?? 0;
             if (installMode == 1 && AppState.Config.EnableTorrentManifestIntegrityCheck)
                 FileVerifier.MarkCompletedDownloads(data, downloadFiles);
             item.SetStatusTexts(StringTable.LocalizedText468(), StringTable.LocalizedText18(), StringTable.LocalizedText18(), StringTable.LocalizedText18(), StringTable.LocalizedText18());
@@ -790,10 +794,9 @@ namespace App {
                 return StringTable.LocalizedText18();
             List<string> names = items.Take(maxCount).Select(x => x.GetName()).ToList();
             StringBuilder builder = new StringBuilder(string.Join(Environment.NewLine, names));
-            // AppendLine here adds the overflow note after the last name without a newline in
-            // between, then ends with a newline.
+            // The overflow note goes on its own line after the last name, then ends with a newline.
             if (items.Count > maxCount)
-                builder.AppendLine(StringTable.LocalizedText207() + items.Count + StringTable.LocalizedText208());
+                builder.AppendLine().AppendLine(StringTable.LocalizedText207() + items.Count + StringTable.LocalizedText208());
             return builder.ToString();
         }
 
@@ -1309,12 +1312,12 @@ namespace App {
                     // real estimate after a tick.
                     int remainingSeconds = (int)((TotalBytes - DownloadedBytes) / BytesPerSecond);
                     // Integer division: remainingSeconds / 60 truncates before the float
-                    // conversion, so 119 s gives 1 minute.
+                    // conversion, so 119 s gives 1 minute and is shown in seconds.
                     float remainingMinutes = remainingSeconds / 60;
                     if (remainingMinutes > 60f)
                         RemainingText = (int)remainingMinutes / 60 + StringTable.LocalizedText424() + (remainingMinutes % 60f) + StringTable.LocalizedText425();
                     else if (remainingMinutes <= 1f)
-                        RemainingText = remainingSeconds % 60 + StringTable.LocalizedText426();
+                        RemainingText = remainingSeconds + StringTable.LocalizedText426();
                     else
                         RemainingText = remainingMinutes + StringTable.LocalizedText425();
                     // BytesSinceTick is zero only right after a rate sample was taken, so this

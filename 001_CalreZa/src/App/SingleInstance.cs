@@ -27,8 +27,18 @@ namespace App
             string mutexName = BuildMutexName(name);
             Mutex mutex = new Mutex(false, mutexName);
             // A zero timeout makes this a non-blocking probe; another process owning the mutex
-            // yields false at once.
-            if (!mutex.WaitOne(0, false))
+            // yields false at once. A mutex left by a crashed owner is taken over.
+            bool acquired;
+            try
+            {
+                acquired = mutex.WaitOne(0, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                acquired = true;
+            }
+
+            if (!acquired)
             {
                 mutex.Dispose();
                 return false;
@@ -100,7 +110,18 @@ namespace App
             try
             {
                 Mutex mutex = new Mutex(false, mutexName);
-                if (mutex.WaitOne(0, false))
+                bool acquired;
+                try
+                {
+                    acquired = mutex.WaitOne(0, false);
+                }
+                catch (AbandonedMutexException)
+                {
+                    // A mutex left by a crashed owner is free; the wait took it.
+                    acquired = true;
+                }
+
+                if (acquired)
                 {
                     mutex.ReleaseMutex();
                     mutex.Dispose();

@@ -29,11 +29,10 @@ internal sealed class IniFile
 
 	public string ReadValue(string section, string key, string encoding = "utf-32", int bufferSize = 1024)
 	{
-		// A fixed 255-character buffer is used whatever bufferSize says, so longer values are cut
-		// off.
-		StringBuilder stringBuilder = new StringBuilder(255);
+		// Values longer than bufferSize - 1 characters are cut off.
+		StringBuilder stringBuilder = new StringBuilder(bufferSize);
 		// A missing key returns the default supplied here, not an error.
-		GetPrivateProfileString(section, key, StringTable.LocalizedText18(), stringBuilder, 255, filePath);
+		GetPrivateProfileString(section, key, StringTable.LocalizedText18(), stringBuilder, bufferSize, filePath);
 		return stringBuilder.ToString();
 	}
 

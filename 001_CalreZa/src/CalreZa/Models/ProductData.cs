@@ -44,8 +44,8 @@ namespace CalreZa.Models
             return StringTable.LocalizedText18();
         }
 
-        [JsonPropertyName("baseUrl")]
         private string _BaseUrl = null!;
+        [JsonPropertyName("baseUrl")]
         public string BaseUrl
         {
             get

@@ -288,8 +288,8 @@ namespace CalreZa.Models
 					.Replace('/', Path.DirectorySeparatorChar)
 					.TrimStart(Path.DirectorySeparatorChar);
 				// A trailing separator is trimmed before combining, e.g. "C:\Games\" with
-				// "bin/app.exe" gives "C:\Games\bin\app.exe".
-				string basePath = FileSavePath.TrimEnd(Path.DirectorySeparatorChar);
+				// "bin/app.exe" gives "C:\Games\bin\app.exe"; a drive root such as "D:\" keeps it.
+				string basePath = Path.TrimEndingDirectorySeparator(FileSavePath);
 				// The result is normalized, so ".." segments in the file name can lead outside
 				// FileSavePath.
 				return Path.GetFullPath(Path.Combine(basePath, rel));

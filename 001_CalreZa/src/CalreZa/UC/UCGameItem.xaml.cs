@@ -1544,7 +1544,7 @@ namespace CalreZa.UC
         /// </summary>
         private async void CheckServiceAsync()
         {
-            ProductInfo? info = AppState.ProductCatalog.Products.FirstOrDefault(q => q.ProductId == productId);
+            ProductInfo? info = AppState.ProductCatalog?.Products?.FirstOrDefault(q => q.ProductId == productId);
             if (info == null)
             {
                 ShowMessageDialog(StringTable.LocalizedText399());

@@ -30,8 +30,9 @@ public partial class UCMainContent : UserControl
         else if (title == StringTable.LocalizedText212())
         {
             // The settings control is static and built once, so every instance shows the same one
-            // object.
+            // object; an earlier page's host lets go of it first.
             if (ucSetting == null) ucSetting = new();
+            else if (ucSetting.Parent is ContentControl earlierHost) earlierHost.Content = null;
             contentHost.Content = ucSetting;
         }
     }

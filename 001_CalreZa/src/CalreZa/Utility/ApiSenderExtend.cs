@@ -42,6 +42,8 @@ namespace CalreZa.Utility
                     break;
             }
 
+            // The response and its content stream are released when the call returns.
+            using HttpResponseMessage sentResponse = response;
             int statusCode = (int)response.StatusCode;
             // Only 200 and 202 count as success; every other code, including other 2xx codes, goes
             // down the error path below.
@@ -158,9 +160,8 @@ namespace CalreZa.Utility
         /// </summary>
         public static async Task<(T, int)> APIRestResponseAsync<T>(this APIQueryModel apiQueryModel)
         {
-            var response = new HttpResponseMessage();
             //  使用靜態方式
-            response = await APISender.HttpGetAsync(apiQueryModel.ApiUrl, StringTable.LocalizedText18());
+            using var response = await APISender.HttpGetAsync(apiQueryModel.ApiUrl, StringTable.LocalizedText18());
             T Item1 = default(T);
             int StatusCode = (int)response.StatusCode;
             // Here only 200 is success, not 202, and failure returns default(T), which is null for
