@@ -138,9 +138,13 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     return n;
 }
 
-/* Fills the OSVERSIONINFO head: Windows 10 (10.0), platform NT. Returns STATUS_SUCCESS. */
+/* Fills the OSVERSIONINFO head: Windows 10 (10.0), platform NT. Returns STATUS_SUCCESS, or, as on
+ * Windows, STATUS_INVALID_PARAMETER when the size is not that of RTL_OSVERSIONINFOW (276) or
+ * RTL_OSVERSIONINFOEXW (284). */
 int RtlGetVersion(uint32_t *info)
 {
+    if (info[0] != 276 && info[0] != 284)
+        return (int)0xC000000D;
     info[1] = 10;
     info[2] = 0;
     info[3] = 0;

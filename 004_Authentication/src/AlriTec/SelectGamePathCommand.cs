@@ -56,14 +56,14 @@ namespace AlriTec
 			string text4 = this._gameConfig.ReadValue(Localization.StringTable.aU());
 			try
 			{
-				RegistryKey registryKey_ = Registry.CurrentUser.OpenSubKey(text3, writable: true);
+				using RegistryKey registryKey_ = Registry.CurrentUser.OpenSubKey(text3, writable: true);
 				registryKey_.SetValue(text4, text2);
 			}
 			catch (Exception)
 			{
                 try
                 {
-			        RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(text3);
+			        using RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(text3);
 			        registryKey.SetValue(text4, text2);
 		        }
 		        catch (Exception)

@@ -114,9 +114,10 @@ namespace Authentication
 
         public static void UninstallFontFile(string fontPath)
         {
-            // 16 is FR_PRIVATE, so both calls act on this process's private font table only.
+            // The font leaves this process's private table (16, FR_PRIVATE) and the public one that
+            // InstallFont's AddFontResource filled (0).
             FontInstaller.RemoveFontResourceEx(fontPath, 16U, IntPtr.Zero);
-            FontInstaller.AddFontResourceEx(fontPath, 16U, IntPtr.Zero);
+            FontInstaller.RemoveFontResourceEx(fontPath, 0U, IntPtr.Zero);
             FontInstaller.SendMessage(HwndBroadcast, 29, 0, 0);
         }
 

@@ -77,6 +77,8 @@ namespace Authentication
                 {
                     return false;
                 }
+                // The key that was found is closed when the lookup returns.
+                using RegistryKey foundKey = registryKey;
                 installPath = (string)registryKey.GetValue(text4, Localization.StringTable.B());
                 stringBuilder.AppendLine($"{Localization.StringTable.aw()}{installPath}");
                 // Cuts the stored value just after the marker. The + 4 keeps four characters from

@@ -13,8 +13,8 @@ namespace AlriTec.Utils
         public static Version GetWindowsVersion()
         {
             // RtlGetVersion reads InfoSize to decide which structure layout it was given. The
-            // field must therefore hold the full marshalled size, including the 128-character
-            // CsdVersion buffer.
+            // field must therefore hold the full marshalled size, including the 128 wide
+            // characters of the CsdVersion buffer.
             OsVersionInfo osVersionInfo = new()
             {
                 // Set the size property of the structure.
@@ -132,7 +132,7 @@ namespace AlriTec.Utils
         /// 包含作業系統資訊。 RtlGetVersion 函式會使用這個結構。
         /// 呼叫端可以選擇性地將此結構強制轉型為 OSVERSIONINFOEX 或 OSVERSIONINFO 結構。 若要這樣做，呼叫端必須透過 dwOSVersionInfoSize 中的資訊，參考成員來辨別包含的結構版本
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct OsVersionInfo
         {
             /// <summary>
