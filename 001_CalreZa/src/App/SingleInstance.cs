@@ -28,17 +28,7 @@ namespace App
             Mutex mutex = new Mutex(false, mutexName);
             // A zero timeout makes this a non-blocking probe; another process owning the mutex
             // yields false at once. A mutex left by a crashed owner is taken over.
-            bool acquired;
-            try
-            {
-                acquired = mutex.WaitOne(0, false);
-            }
-            catch (AbandonedMutexException)
-            {
-                acquired = true;
-            }
-
-            if (!acquired)
+            if (!TryTake(mutex))
             {
                 mutex.Dispose();
                 return false;
@@ -110,18 +100,7 @@ namespace App
             try
             {
                 Mutex mutex = new Mutex(false, mutexName);
-                bool acquired;
-                try
-                {
-                    acquired = mutex.WaitOne(0, false);
-                }
-                catch (AbandonedMutexException)
-                {
-                    // A mutex left by a crashed owner is free; the wait took it.
-                    acquired = true;
-                }
-
-                if (acquired)
+                if (TryTake(mutex))
                 {
                     mutex.ReleaseMutex();
                     mutex.Dispose();
@@ -135,6 +114,21 @@ namespace App
             {
                 // Any failure opening the mutex is reported as not running.
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Waits without blocking; a mutex left by a crashed owner is free, and the wait took it.
+        /// </summary>
+        private static bool TryTake(Mutex mutex)
+        {
+            try
+            {
+                return mutex.WaitOne(0, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                return true;
             }
         }
 
