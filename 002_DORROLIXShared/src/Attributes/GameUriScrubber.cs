@@ -21,11 +21,11 @@ internal static class GameUriScrubber
         if (verboseEnabled)
         {
             // Verbose mode skips all masking. Only the length cap is applied.
-            return LogTextTruncator.Truncate(input, 16000);
+            return LogTextTruncator.Truncate(input);
         }
 
-        var filePrefix = "brivolio://start";
-        var prefixIndex = input.IndexOf(filePrefix, StringComparison.OrdinalIgnoreCase);
+        var startPrefix = "brivolio://start";
+        var prefixIndex = input.IndexOf(startPrefix, StringComparison.OrdinalIgnoreCase);
         if (prefixIndex < 0)
         {
             return input;
@@ -45,7 +45,7 @@ internal static class GameUriScrubber
 
         if (verboseEnabled)
         {
-            return LogTextTruncator.Truncate(uri, 16000);
+            return LogTextTruncator.Truncate(uri);
         }
 
         if (!uri.StartsWith("brivolio://start", StringComparison.OrdinalIgnoreCase))
@@ -76,12 +76,12 @@ internal static class GameUriScrubber
             }
 
             var key = part[..eq];
-        var value = part[(eq + 1)..];
+            var value = part[(eq + 1)..];
             // The key is matched ignoring case, so "AccessToken" and "accesstoken" are both
             // masked. The value is fully replaced, whatever its length.
             sb.Append(key).Append('=');
             // 只 mask 敏感 key，其餘欄位原樣輸出。
-            sb.Append(SensitiveSchemeKeys.Contains(key.TrimStart('?')) ? "***" : value);
+            sb.Append(SensitiveSchemeKeys.Contains(key.TrimStart('?')) ? MaskText : value);
         }
 
         return sb.ToString();

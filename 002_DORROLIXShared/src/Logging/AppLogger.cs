@@ -84,10 +84,10 @@ public static class AppLogger
             {
                 SkipRedaction = true
             });
-            var v = VerboseLogGate.IsEnabled
+            var argsLine = VerboseLogGate.IsEnabled
                     ? ResourceStrings.bq() + argsSnap
                     : ResourceStrings.bQ() + argsSnap;
-            Write(v, new LogOptions
+            Write(argsLine, new LogOptions
             {
                 SkipRedaction = true
             });
@@ -132,7 +132,7 @@ public static class AppLogger
     {
         var o = options ?? new LogOptions();
         EnsureConfigured();
-        var body = o.SkipRedaction ? LogTextTruncator.Truncate(message, 16000) : LogTextTruncator.SanitizeLogText(message);
+        var body = o.SkipRedaction ? LogTextTruncator.Truncate(message) : LogTextTruncator.SanitizeLogText(message);
         if (!string.IsNullOrEmpty(o.Category))
             body = ResourceStrings.BX() + o.Category + ResourceStrings.bb() + body;
 
@@ -194,8 +194,7 @@ public static class AppLogger
                 return alt;
             try
             {
-                var si = new FileInfo(alt);
-                if (si.Length < LogFileMaxBytes)
+                if (new FileInfo(alt).Length < LogFileMaxBytes)
                     return alt;
             }
             catch
@@ -263,11 +262,11 @@ public static class AppLogger
             return ResourceStrings.bX();
         try
         {
-            bool v = VerboseLogGate.IsEnabled;
+            bool verbose = VerboseLogGate.IsEnabled;
             // Each argument is sanitized before joining, then the whole snapshot is cut to 2000
             // characters.
-            var s = string.Join(ResourceStrings.bS(), args.Select(a => GameUriScrubber.SanitizeLogInput(a, v)));
-            return LogTextTruncator.Truncate(s, 2000);
+            var snapshot = string.Join(ResourceStrings.bS(), args.Select(a => GameUriScrubber.SanitizeLogInput(a, verbose)));
+            return LogTextTruncator.Truncate(snapshot, 2000);
         }
         catch
         {

@@ -28,7 +28,7 @@ public static class DownloaderPipeNotify
                 PipeDirection.Out);
             // Waits at most two seconds for the downloader; if none is listening, it times out and
             // is only logged.
-            pipe.Connect(2000);
+            pipe.Connect(ScatterRemoveConstants.PipeConnectTimeoutMs);
             using var writer = new StreamWriter(pipe, Encoding.UTF8)
             {
                 AutoFlush = true,

@@ -104,8 +104,7 @@ public static class ScatterArpRegistry
             key.SetValue(ValueDorrolixServiceCode, serviceCode ?? string.Empty);
             key.SetValue(ValueDorrolixServiceRegion, serviceRegion ?? string.Empty);
 
-            var estimatedKb = TryEstimateSizeKb(fullLocation);
-            if (estimatedKb is { } kb)
+            if (TryEstimateSizeKb(fullLocation) is { } kb)
             {
                 // The size is only written when it could be measured.
                 key.SetValue("EstimatedSize", (int)kb, RegistryValueKind.DWord);
@@ -176,11 +175,11 @@ public static class ScatterArpRegistry
 
         foreach (var row in EnumerateDorrolixProducts())
         {
-            var at = NormalizeInstallLocation(row.InstallLocation);
-            if (string.IsNullOrEmpty(at))
+            var rowLocation = NormalizeInstallLocation(row.InstallLocation);
+            if (string.IsNullOrEmpty(rowLocation))
                 continue;
 
-            if (string.Equals(at, fullLocation, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(rowLocation, fullLocation, StringComparison.OrdinalIgnoreCase))
             {
                 return row.ProductId;
             }
@@ -243,11 +242,11 @@ public static class ScatterArpRegistry
 
             // Key names can differ from the stored product id, so the tagged value is returned,
             // not the key name.
-            foreach (var productId in uninst.GetSubKeyNames())
+            foreach (var keyName in uninst.GetSubKeyNames())
             {
                 try
                 {
-                    using var key = uninst.OpenSubKey(productId);
+                    using var key = uninst.OpenSubKey(keyName);
                     if (key == null)
                         continue;
 

@@ -71,7 +71,7 @@ public static class ScatterGameExecutableGuard
         {
             try
             {
-                if (TryGetProcessImagePath(process, targetFull))
+                if (IsProcessImagePath(process, targetFull))
                     return true;
             }
             finally
@@ -186,7 +186,7 @@ public static class ScatterGameExecutableGuard
         return false;
     }
 
-    private static bool TryGetProcessImagePath(Process process, string targetFullPath)
+    private static bool IsProcessImagePath(Process process, string targetFullPath)
     {
         var imagePath = TryGetExecutablePath(process);
         if (string.IsNullOrEmpty(imagePath))
