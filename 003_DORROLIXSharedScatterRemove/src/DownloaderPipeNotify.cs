@@ -22,7 +22,7 @@ public static class DownloaderPipeNotify
             using var client = new NamedPipeClientStream(StringPool.GetString22(), StringPool.GetString23(), PipeDirection.Out);
             // Waits at most 2000 ms for the pipe server; on timeout the exception is caught and
             // logged below.
-            client.Connect(2000);
+            client.Connect(ScatterRemoveConstants.PipeConnectTimeoutMs);
             // AutoFlush pushes the line into the pipe before the writer and client are disposed.
             using var writer = new StreamWriter(client, Encoding.UTF8) { AutoFlush = true };
             writer.WriteLine(line);

@@ -67,8 +67,8 @@ namespace DORROLIX.Shared.ScatterRemove
             {
                 // The install root is made absolute first so that InstallLocation and the
                 // uninstall command agree with the paths that later lookups compare against.
-                string? rootTrim = NormalizeInstallRoot(installLocation);
-                if (rootTrim == null)
+                string? fullLocation = NormalizeInstallRoot(installLocation);
+                if (fullLocation == null)
                 {
                     ScatterRemoveLog.Write(
                         "ARP / register: InstallLocation was empty; cannot point UninstallString at DORROLIX-installed exe. ProductId=" + productId);
@@ -77,7 +77,7 @@ namespace DORROLIX.Shared.ScatterRemove
 
                 // Refusing to register without the exe keeps the entry from pointing at a missing
                 // uninstaller.
-                string embeddedExe = ScatterRemoveManifest.GetEmbeddedExePath(rootTrim);
+                string embeddedExe = ScatterRemoveManifest.GetEmbeddedExePath(fullLocation);
                 if (!File.Exists(embeddedExe))
                 {
                     ScatterRemoveLog.Write(
@@ -111,7 +111,7 @@ namespace DORROLIX.Shared.ScatterRemove
                 uninstallKey.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                 uninstallKey.SetValue("UninstallString", uninstallCommand);
                 uninstallKey.SetValue("QuietUninstallString", quietUninstallCommand);
-                uninstallKey.SetValue("InstallLocation", rootTrim);
+                uninstallKey.SetValue("InstallLocation", fullLocation);
                 uninstallKey.SetValue("DisplayIcon", displayIcon ?? string.Empty);
                 // The raw, unsanitized product ID is stored here; the enumeration and lookup
                 // helpers find entries by this value, not by the subkey name.
@@ -120,13 +120,12 @@ namespace DORROLIX.Shared.ScatterRemove
                 uninstallKey.SetValue(ValueDorrolixServiceRegion, serviceRegion ?? string.Empty);
                 // Size is optional; when the folder cannot be measured, EstimatedSize is simply
                 // left out rather than failing the registration.
-                uint? estimatedSizeKb = TryComputeInstalledFolderSizeKb(rootTrim);
-                if (estimatedSizeKb is uint kb)
+                if (TryComputeInstalledFolderSizeKb(fullLocation) is uint kb)
                     uninstallKey.SetValue("EstimatedSize", (int)kb, RegistryValueKind.DWord);
 
                 ScatterRemoveLog.Write(
                     "ARP / register: wrote Uninstall entry. ProductId=" + productId +
-                    " | InstallLocation=" + rootTrim + " | UninstallString=" + uninstallCommand);
+                    " | InstallLocation=" + fullLocation + " | UninstallString=" + uninstallCommand);
                 return true;
             }
             catch (Exception ex)
@@ -193,8 +192,8 @@ namespace DORROLIX.Shared.ScatterRemove
             // enumerated first is returned.
             foreach (ScatterArpEntry entry in EnumerateDorrolixProducts())
             {
-                string other = NormalizeInstallRoot(entry.InstallLocation) ?? string.Empty;
-                if (other.Length > 0 && string.Equals(other, root, StringComparison.OrdinalIgnoreCase))
+                string entryLocation = NormalizeInstallRoot(entry.InstallLocation) ?? string.Empty;
+                if (entryLocation.Length > 0 && string.Equals(entryLocation, root, StringComparison.OrdinalIgnoreCase))
                     return entry.ProductId;
             }
             return null;
@@ -227,9 +226,9 @@ namespace DORROLIX.Shared.ScatterRemove
                 using RegistryKey? key = Registry.CurrentUser.OpenSubKey(UninstallSubKeyPath + safeKey);
                 if (key == null)
                     return (null, null);
-                string? sc = key.GetValue(ValueDorrolixServiceCode) as string;
-                string? sr = key.GetValue(ValueDorrolixServiceRegion) as string;
-                return (sc, sr);
+                string? code = key.GetValue(ValueDorrolixServiceCode) as string;
+                string? region = key.GetValue(ValueDorrolixServiceRegion) as string;
+                return (code, region);
             }
             catch
             {
@@ -259,10 +258,9 @@ namespace DORROLIX.Shared.ScatterRemove
                         using RegistryKey? sub = parent.OpenSubKey(name);
                         if (sub == null)
                             continue;
-                        object? pidObj = sub.GetValue(ValueDorrolixProductId);
                         // Only entries carrying a non-blank DorrolixProductId are listed; other
                         // programs' uninstall keys are ignored.
-                        if (pidObj is not string pid || string.IsNullOrWhiteSpace(pid))
+                        if (sub.GetValue(ValueDorrolixProductId) is not string pid || string.IsNullOrWhiteSpace(pid))
                             continue;
                         list.Add(new ScatterArpEntry
                         {
@@ -363,8 +361,8 @@ namespace DORROLIX.Shared.ScatterRemove
                     chars[index] = '_';
             }
 
-            string s = new string(chars).Trim();
-            return s.Length > 0 ? s : string.Empty;
+            string cleaned = new string(chars).Trim();
+            return cleaned.Length > 0 ? cleaned : string.Empty;
         }
 
         /// <summary>將安裝路徑正規化為絕對路徑；空白或無效時為 null。</summary>

@@ -45,7 +45,7 @@ namespace DORROLIX.Shared.ScatterRemove
             {
                 try
                 {
-                    if (TryIsSamePath(proc, targetFull))
+                    if (IsProcessImagePath(proc, targetFull))
                         return true;
                 }
                 finally
@@ -71,18 +71,17 @@ namespace DORROLIX.Shared.ScatterRemove
         {
             if (string.IsNullOrWhiteSpace(saveRoot) || string.IsNullOrWhiteSpace(relativePathFromDownloadRoot))
                 return false;
-            string saveFull;
+            string fullRoot;
             try
             {
-                saveFull = Path.GetFullPath(saveRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                fullRoot = Path.GetFullPath(saveRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             }
             catch
             {
                 return false;
             }
 
-            string main = GetExecutableFullPath(saveFull, relativePathFromDownloadRoot);
-            return IsExecutableRunning(main);
+            return IsExecutableRunning(GetExecutableFullPath(fullRoot, relativePathFromDownloadRoot));
         }
 
         public static bool ShouldBlockForRunningGame(
@@ -105,10 +104,10 @@ namespace DORROLIX.Shared.ScatterRemove
             if (string.IsNullOrWhiteSpace(saveRoot))
                 return false;
 
-            string saveFull;
+            string fullRoot;
             try
             {
-                saveFull = Path.GetFullPath(saveRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                fullRoot = Path.GetFullPath(saveRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             }
             catch
             {
@@ -120,12 +119,12 @@ namespace DORROLIX.Shared.ScatterRemove
 
             if (!string.IsNullOrWhiteSpace(relativePathFromDownloadRoot))
             {
-                string main = GetExecutableFullPath(saveFull, relativePathFromDownloadRoot!);
-                bool mainRunning = IsExecutableRunning(main);
+                string mainExePath = GetExecutableFullPath(fullRoot, relativePathFromDownloadRoot!);
+                bool mainExeRunning = IsExecutableRunning(mainExePath);
                 ScatterRemoveLog.Write(
-                    "Match executable name: " + main + " | under install path: " + File.Exists(main) +
-                    " | is running: " + mainRunning);
-                if (mainRunning)
+                    "Match executable name: " + mainExePath + " | under install path: " + File.Exists(mainExePath) +
+                    " | is running: " + mainExeRunning);
+                if (mainExeRunning)
                 {
                     reason = RunningGameBlockReason.MainExe;
                     return true;
@@ -134,10 +133,10 @@ namespace DORROLIX.Shared.ScatterRemove
 
             // This check runs even without an exe path, so a folder in use still blocks when the
             // manifest has no exe path.
-            bool rmMayBlock = RestartManagerNative.IsDirectoryInUse(saveFull);
+            bool restartManagerBlocked = RestartManagerNative.IsDirectoryInUse(fullRoot);
             ScatterRemoveLog.Write(
-                "Scan RM, folder: " + saveFull + " | have any process have use it?: " + rmMayBlock);
-            if (rmMayBlock)
+                "Scan RM, folder: " + fullRoot + " | have any process have use it?: " + restartManagerBlocked);
+            if (restartManagerBlocked)
             {
                 reason = RunningGameBlockReason.RestartManager;
                 return true;
@@ -148,8 +147,8 @@ namespace DORROLIX.Shared.ScatterRemove
                 // This step is capped at RunningPhaseTimeoutMs; when it times out, the step
                 // reports no block.
                 bool underPathPhaseBlocked = RunExecutableGuardStepWithTimeout(
-                    () => ShouldBlockInstallRootViaUnderInstallProcessSearch(
-                        saveFull, relativePathFromDownloadRoot!),
+                    () => HasGameExeRunningUnderInstallPath(
+                        fullRoot, relativePathFromDownloadRoot!),
                     RunningPhaseTimeoutMs);
                 ScatterRemoveLog.Write(
                     "SearchUnderPath result: " + underPathPhaseBlocked);
@@ -164,7 +163,7 @@ namespace DORROLIX.Shared.ScatterRemove
             return false;
         }
 
-        private static bool TryIsSamePath(Process process, string targetFull)
+        private static bool IsProcessImagePath(Process process, string targetFull)
         {
             string? path = TryGetProcessMainModulePath(process);
             if (string.IsNullOrEmpty(path))
@@ -249,7 +248,7 @@ namespace DORROLIX.Shared.ScatterRemove
             }
         }
 
-        private static bool ShouldBlockInstallRootViaUnderInstallProcessSearch(
+        private static bool HasGameExeRunningUnderInstallPath(
             string rootFull,
             string relativePathFromDownloadRoot)
         {

@@ -17,7 +17,7 @@ internal class Runner
         if (opts.ScatterRemove)
             return (int)await RunScatterRemoveAsync(opts.Quiet).ConfigureAwait(false);
 
-        return (int)await RunWithOptionsAsync(opts).ConfigureAwait(false);
+        return await RunWithOptionsAsync(opts).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ internal class Runner
             {
                 try
                 {
-                    using var p = Process.Start(new ProcessStartInfo
+                    using var process = Process.Start(new ProcessStartInfo
                     {
                         FileName = embedded,
                         Arguments = quiet ? StringPool.GetString9() : StringPool.GetString28(),
@@ -55,12 +55,12 @@ internal class Runner
                     });
                     // Waits up to two minutes. If the process is still running after that, reading
                     // ExitCode throws and the product is counted as Error.
-                    p?.WaitForExit(120_000);
+                    process?.WaitForExit(120_000);
                     // Exit codes that are not defined in the enum are ignored rather than raising
                     // the aggregate.
-                    if (p is { ExitCode: not 0 } && Enum.IsDefined(typeof(ScatterRemoveExitCode), p.ExitCode))
+                    if (process is { ExitCode: not 0 } && Enum.IsDefined(typeof(ScatterRemoveExitCode), process.ExitCode))
                     {
-                        var code = (ScatterRemoveExitCode)p.ExitCode;
+                        var code = (ScatterRemoveExitCode)process.ExitCode;
                         if (code > aggregate)
                             aggregate = code;
                     }
@@ -80,7 +80,7 @@ internal class Runner
                 continue;
             }
 
-            var code2 = await ScatterRemoveCore
+            var exitCode = await ScatterRemoveCore
                 .ExecuteAsync(new ScatterRemoveOptions
                 {
                     Manifest = manifest,
@@ -93,12 +93,12 @@ internal class Runner
                 })
                 .ConfigureAwait(false);
 
-            if (code2 > aggregate)
-                aggregate = code2;
+            if (exitCode > aggregate)
+                aggregate = exitCode;
 
             // A warning dialog appears for each blocked product, so several blocked products give
             // several dialogs in one run.
-            MessageBoxHelper.ShowExitMessage(code2);
+            MessageBoxHelper.ShowExitMessage(exitCode);
         }
 
         return aggregate;
@@ -191,13 +191,13 @@ internal sealed class CommandLine
             if (string.IsNullOrWhiteSpace(raw))
                 continue;
 
-            var a = raw.Trim();
+            var arg = raw.Trim();
             // The last product id argument wins. Unrecognised arguments are ignored.
-            if (IsQuietArg(a))
+            if (IsQuietArg(arg))
                 quiet = true;
-            else if (a.Equals(StringPool.GetString8(), StringComparison.OrdinalIgnoreCase))
+            else if (arg.Equals(StringPool.GetString8(), StringComparison.OrdinalIgnoreCase))
                 auto = true;
-            else if (TryGetProductId(a, out var pid))
+            else if (TryGetProductId(arg, out var pid))
                 productId = pid;
         }
 
@@ -209,22 +209,22 @@ internal sealed class CommandLine
         };
     }
 
-    private static bool IsQuietArg(string a)
+    private static bool IsQuietArg(string arg)
     {
-        return string.Equals(a, StringPool.GetString9(), StringComparison.OrdinalIgnoreCase)
-               || string.Equals(a, StringPool.GetString10(), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(arg, StringPool.GetString9(), StringComparison.OrdinalIgnoreCase)
+               || string.Equals(arg, StringPool.GetString10(), StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool TryGetProductId(string a, out string? productId)
+    private static bool TryGetProductId(string arg, out string? productId)
     {
         productId = null;
         foreach (var prefix in new[] { StringPool.GetString11(), StringPool.GetString12(), StringPool.GetString13(), StringPool.GetString14() })
         {
-            if (!a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            if (!arg.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 continue;
             // Surrounding quotes are stripped, so a quoted value and an unquoted one give the same
             // id. A prefix with an empty value is rejected, and later prefixes are not tried.
-            productId = a[prefix.Length..].Trim().Trim('"');
+            productId = arg[prefix.Length..].Trim().Trim('"');
             return !string.IsNullOrWhiteSpace(productId);
         }
 

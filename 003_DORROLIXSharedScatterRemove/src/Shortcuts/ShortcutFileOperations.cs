@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Strings;
 namespace DORROLIX.Shared.ScatterRemove.Shortcuts
@@ -18,45 +17,45 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     /// Returns 0, 1 or 2, one per location written; a failure in one location is logged and does
     /// not stop the other.
     /// </summary>
-    public static int CreateLinksForEntry(string root, ShortcutEntry e, Action<string>? logInfo = null, Action<string>? logError = null)
+    public static int CreateLinksForEntry(string root, ShortcutEntry entry, Action<string>? logInfo = null, Action<string>? logError = null)
     {
-      int num = 0;
+      int created = 0;
       // A location whose system folder resolves to an empty string is skipped silently.
-      if (e.CreateOnDesktop)
+      if (entry.CreateOnDesktop)
       {
         string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (!string.IsNullOrEmpty(folderPath))
-          num += ShortcutFileOperations.EnsureLinkInBaseFolder(root, e, folderPath, e.DesktopFolder, StringPool.GetString108(), logInfo, logError);
+          created += ShortcutFileOperations.EnsureLinkInBaseFolder(root, entry, folderPath, entry.DesktopFolder, StringPool.GetString108(), logInfo, logError);
       }
-      if (e.CreateOnStartMenu)
+      if (entry.CreateOnStartMenu)
       {
         string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
         if (!string.IsNullOrEmpty(folderPath))
-          num += ShortcutFileOperations.EnsureLinkInBaseFolder(root, e, folderPath, e.StartMenuFolder, StringPool.GetString109(), logInfo, logError);
+          created += ShortcutFileOperations.EnsureLinkInBaseFolder(root, entry, folderPath, entry.StartMenuFolder, StringPool.GetString109(), logInfo, logError);
       }
-      return num;
+      return created;
     }
 
     /// <summary>
     /// Uses the same flags and folders as creation so that removal looks exactly where creation
     /// wrote.
     /// </summary>
-    public static int RemoveLinksForEntry(string root, ShortcutEntry e, Action<string>? logInfo = null, Action<string>? logError = null)
+    public static int RemoveLinksForEntry(string root, ShortcutEntry entry, Action<string>? logInfo = null, Action<string>? logError = null)
     {
-      int num = 0;
-      if (e.CreateOnDesktop)
+      int removed = 0;
+      if (entry.CreateOnDesktop)
       {
         string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (!string.IsNullOrEmpty(folderPath))
-          num += ShortcutFileOperations.RemoveLinkInBaseFolderIfManaged(root, e, folderPath, e.DesktopFolder, StringPool.GetString108(), logInfo, logError);
+          removed += ShortcutFileOperations.RemoveLinkInBaseFolderIfManaged(root, entry, folderPath, entry.DesktopFolder, StringPool.GetString108(), logInfo, logError);
       }
-      if (e.CreateOnStartMenu)
+      if (entry.CreateOnStartMenu)
       {
         string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
         if (!string.IsNullOrEmpty(folderPath))
-          num += ShortcutFileOperations.RemoveLinkInBaseFolderIfManaged(root, e, folderPath, e.StartMenuFolder, StringPool.GetString109(), logInfo, logError);
+          removed += ShortcutFileOperations.RemoveLinkInBaseFolderIfManaged(root, entry, folderPath, entry.StartMenuFolder, StringPool.GetString109(), logInfo, logError);
       }
-      return num;
+      return removed;
     }
 
     /// <summary>
@@ -65,10 +64,10 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     /// </summary>
     private static int EnsureLinkInBaseFolder(
       string gameRoot,
-      ShortcutEntry e,
+      ShortcutEntry entry,
       string baseFolder,
       string? subFolder,
-      string gameBucket,
+      string locationLabel,
       Action<string>? logInfo,
       Action<string>? logError)
     {
@@ -79,25 +78,14 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
         string? shortcutDirectory = ShortcutFileOperations.ResolveShortcutDirectory(baseFolder, subFolder, true);
         if (shortcutDirectory == null)
           return 0;
-        if (e.Kind == ShortcutKind.Web)
-          return ShortcutFileOperations.EnsureUrlShortcut(shortcutDirectory, e, gameBucket, logInfo);
-        return ShortcutFileOperations.EnsureLnkShortcut(gameRoot, shortcutDirectory, e, gameBucket, logInfo);
+        if (entry.Kind == ShortcutKind.Web)
+          return ShortcutFileOperations.EnsureUrlShortcut(shortcutDirectory, entry, locationLabel, logInfo);
+        return ShortcutFileOperations.EnsureLnkShortcut(gameRoot, shortcutDirectory, entry, locationLabel, logInfo);
       }
       catch (Exception ex)
       {
-        Action<string>? action = logError;
-        if (action != null)
-        {
-          DefaultInterpolatedStringHandler interpolatedStringHandler = new DefaultInterpolatedStringHandler(24, 3);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString110());
-          interpolatedStringHandler.AppendFormatted(e.Section);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString111());
-          interpolatedStringHandler.AppendFormatted(gameBucket);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString26());
-          interpolatedStringHandler.AppendFormatted(ex.Message);
-          string stringAndClear = interpolatedStringHandler.ToStringAndClear();
-          action(stringAndClear);
-        }
+        if (logError != null)
+          logError(StringPool.GetString110() + entry.Section + StringPool.GetString111() + locationLabel + StringPool.GetString26() + ex.Message);
         return 0;
       }
     }
@@ -105,57 +93,46 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     private static int EnsureLnkShortcut(
       string gameRoot,
       string dir,
-      ShortcutEntry e,
-      string gameBucket,
+      ShortcutEntry entry,
+      string locationLabel,
       Action<string>? logInfo)
     {
-      string linkFullPath = Path.Combine(dir, e.SanitizedLinkFileNameStem + StringPool.GetString112());
-      string? path = string.IsNullOrEmpty(e.ResolvedIconFullPath) ? e.ResolvedExeFullPath : e.ResolvedIconFullPath;
+      string linkFullPath = Path.Combine(dir, entry.SanitizedLinkFileNameStem + StringPool.GetString112());
+      string? iconPath = string.IsNullOrEmpty(entry.ResolvedIconFullPath) ? entry.ResolvedExeFullPath : entry.ResolvedIconFullPath;
       // An icon location without a comma gets an index suffix appended; one that already holds a
       // comma is taken to carry its own index.
-      string str = path!.Contains(',', StringComparison.Ordinal) ? path : path + StringPool.GetString113();
+      string iconWithIndex = iconPath!.Contains(',', StringComparison.Ordinal) ? iconPath : iconPath + StringPool.GetString113();
       // The working folder is the exe's folder, or the game root when that folder cannot be
       // derived.
-      string? directoryName = Path.GetDirectoryName(e.ResolvedExeFullPath);
-      if (string.IsNullOrEmpty(directoryName))
-        directoryName = gameRoot;
-      string str1 = e.Args ?? StringPool.GetString28();
-      ShortcutFileOperations.CreateShellLinkWithIcon(linkFullPath, e.ResolvedExeFullPath!, str1, str, directoryName);
+      string? workingDir = Path.GetDirectoryName(entry.ResolvedExeFullPath);
+      if (string.IsNullOrEmpty(workingDir))
+        workingDir = gameRoot;
+      ShortcutFileOperations.CreateShellLinkWithIcon(linkFullPath, entry.ResolvedExeFullPath!, entry.Args ?? StringPool.GetString28(), iconWithIndex, workingDir);
       if (logInfo != null)
-        logInfo(StringPool.GetString114() + gameBucket + StringPool.GetString33() + linkFullPath);
+        logInfo(StringPool.GetString114() + locationLabel + StringPool.GetString33() + linkFullPath);
       return 1;
     }
 
     private static int EnsureUrlShortcut(
       string dir,
-      ShortcutEntry e,
-      string gameBucket,
+      ShortcutEntry entry,
+      string locationLabel,
       Action<string>? logInfo)
     {
-      string path = Path.Combine(dir, e.SanitizedLinkFileNameStem + StringPool.GetString115());
+      string path = Path.Combine(dir, entry.SanitizedLinkFileNameStem + StringPool.GetString115());
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.AppendLine(StringPool.GetString116());
-      StringBuilder stringBuilder1 = stringBuilder;
-      StringBuilder stringBuilder2 = stringBuilder1;
-      StringBuilder.AppendInterpolatedStringHandler interpolatedStringHandler = new StringBuilder.AppendInterpolatedStringHandler(4, 1, stringBuilder1);
-      interpolatedStringHandler.AppendLiteral(StringPool.GetString117());
-      interpolatedStringHandler.AppendFormatted(e.Url);
-      stringBuilder2.AppendLine(ref interpolatedStringHandler);
-      if (!string.IsNullOrEmpty(e.ResolvedIconFullPath))
+      stringBuilder.AppendLine(StringPool.GetString117() + entry.Url);
+      if (!string.IsNullOrEmpty(entry.ResolvedIconFullPath))
       {
-        stringBuilder1 = stringBuilder;
-        StringBuilder stringBuilder3 = stringBuilder1;
-        interpolatedStringHandler = new StringBuilder.AppendInterpolatedStringHandler(9, 1, stringBuilder1);
-        interpolatedStringHandler.AppendLiteral(StringPool.GetString118());
-        interpolatedStringHandler.AppendFormatted(e.ResolvedIconFullPath);
-        stringBuilder3.AppendLine(ref interpolatedStringHandler);
+        stringBuilder.AppendLine(StringPool.GetString118() + entry.ResolvedIconFullPath);
         stringBuilder.AppendLine(StringPool.GetString119());
       }
       // Written as UTF-8 without a byte order mark and overwritten on every call, so creating a
       // link again replaces the file.
       File.WriteAllText(path, stringBuilder.ToString(), new UTF8Encoding(false));
       if (logInfo != null)
-        logInfo(StringPool.GetString120() + gameBucket + StringPool.GetString33() + path);
+        logInfo(StringPool.GetString120() + locationLabel + StringPool.GetString33() + path);
       return 1;
     }
 
@@ -164,10 +141,10 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     /// </summary>
     private static int RemoveLinkInBaseFolderIfManaged(
       string gameRoot,
-      ShortcutEntry e,
+      ShortcutEntry entry,
       string baseFolder,
       string? subFolder,
-      string gameBucket,
+      string locationLabel,
       Action<string>? logInfo,
       Action<string>? logError)
     {
@@ -176,25 +153,14 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
         string? shortcutDirectory = ShortcutFileOperations.ResolveShortcutDirectory(baseFolder, subFolder, false);
         if (shortcutDirectory == null)
           return 0;
-        if (e.Kind == ShortcutKind.Web)
-          return ShortcutFileOperations.RemoveUrlShortcutIfManaged(baseFolder, shortcutDirectory, e, gameBucket, logInfo);
-        return ShortcutFileOperations.RemoveLnkIfManaged(gameRoot, baseFolder, shortcutDirectory, e, gameBucket, logInfo);
+        if (entry.Kind == ShortcutKind.Web)
+          return ShortcutFileOperations.RemoveUrlShortcutIfManaged(baseFolder, shortcutDirectory, entry, locationLabel, logInfo);
+        return ShortcutFileOperations.RemoveLnkIfManaged(gameRoot, baseFolder, shortcutDirectory, entry, locationLabel, logInfo);
       }
       catch (Exception ex)
       {
-        Action<string>? action = logError;
-        if (action != null)
-        {
-          DefaultInterpolatedStringHandler interpolatedStringHandler = new DefaultInterpolatedStringHandler(24, 3);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString121());
-          interpolatedStringHandler.AppendFormatted(e.Section);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString111());
-          interpolatedStringHandler.AppendFormatted(gameBucket);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString26());
-          interpolatedStringHandler.AppendFormatted(ex.Message);
-          string stringAndClear = interpolatedStringHandler.ToStringAndClear();
-          action(stringAndClear);
-        }
+        if (logError != null)
+          logError(StringPool.GetString121() + entry.Section + StringPool.GetString111() + locationLabel + StringPool.GetString26() + ex.Message);
         return 0;
       }
     }
@@ -203,21 +169,21 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
       string gameRoot,
       string baseFolder,
       string dir,
-      ShortcutEntry e,
-      string gameBucket,
+      ShortcutEntry entry,
+      string locationLabel,
       Action<string>? logInfo)
     {
-      string path = Path.Combine(dir, e.SanitizedLinkFileNameStem + StringPool.GetString112());
+      string path = Path.Combine(dir, entry.SanitizedLinkFileNameStem + StringPool.GetString112());
       if (!File.Exists(path))
         return 0;
-      string? stringAssignment = ShortcutFileOperations.GetShellLinkStringAssignment(path);
+      string? targetPath = ShortcutFileOperations.GetShellLinkTargetPath(path);
       // A link whose target cannot be read, or whose target lies outside the game root, is treated
       // as belonging to someone else and kept.
-      if (string.IsNullOrWhiteSpace(stringAssignment) || !ShortcutFileOperations.IsPathUnderGameRoot(gameRoot, stringAssignment))
+      if (string.IsNullOrWhiteSpace(targetPath) || !ShortcutFileOperations.IsPathUnderGameRoot(gameRoot, targetPath))
         return 0;
       File.Delete(path);
       if (logInfo != null)
-        logInfo(StringPool.GetString122() + gameBucket + StringPool.GetString33() + path);
+        logInfo(StringPool.GetString122() + locationLabel + StringPool.GetString33() + path);
       // The file is deleted first so that the subfolder can then be found empty and removed.
       ShortcutFileOperations.TryRemoveEmptyDirectory(dir, baseFolder);
       return 1;
@@ -226,34 +192,25 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     private static int RemoveUrlShortcutIfManaged(
       string baseFolder,
       string dir,
-      ShortcutEntry e,
-      string gameBucket,
+      ShortcutEntry entry,
+      string locationLabel,
       Action<string>? logInfo)
     {
-      string path = Path.Combine(dir, e.SanitizedLinkFileNameStem + StringPool.GetString115());
+      string path = Path.Combine(dir, entry.SanitizedLinkFileNameStem + StringPool.GetString115());
       if (!File.Exists(path))
         return 0;
-      string str = ShortcutFileOperations.NormalizeUrl(ShortcutFileOperations.ReadUrlFromUrlFile(path));
-      string strB = ShortcutFileOperations.NormalizeUrl(e.Url);
+      string existingUrl = ShortcutFileOperations.NormalizeUrl(ShortcutFileOperations.ReadUrlFromUrlFile(path));
+      string expectedUrl = ShortcutFileOperations.NormalizeUrl(entry.Url);
       // A file with the same name but a different address is left in place and only logged.
-      if (!str.Equals(strB, StringComparison.OrdinalIgnoreCase))
+      if (!existingUrl.Equals(expectedUrl, StringComparison.OrdinalIgnoreCase))
       {
-        Action<string>? action = logInfo;
-        if (action != null)
-        {
-          DefaultInterpolatedStringHandler interpolatedStringHandler = new DefaultInterpolatedStringHandler(31, 2);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString123());
-          interpolatedStringHandler.AppendFormatted(e.Section);
-          interpolatedStringHandler.AppendLiteral(StringPool.GetString124());
-          interpolatedStringHandler.AppendFormatted(path);
-          string stringAndClear = interpolatedStringHandler.ToStringAndClear();
-          action(stringAndClear);
-        }
+        if (logInfo != null)
+          logInfo(StringPool.GetString123() + entry.Section + StringPool.GetString124() + path);
         return 0;
       }
       File.Delete(path);
       if (logInfo != null)
-        logInfo(StringPool.GetString125() + gameBucket + StringPool.GetString33() + path);
+        logInfo(StringPool.GetString125() + locationLabel + StringPool.GetString33() + path);
       ShortcutFileOperations.TryRemoveEmptyDirectory(dir, baseFolder);
       return 1;
     }
@@ -266,12 +223,12 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     {
       if (string.IsNullOrWhiteSpace(baseFolder))
         return null;
-      string path2 = string.IsNullOrWhiteSpace(subFolder) ? baseFolder : Path.Combine(baseFolder, subFolder.Trim());
-      if (!createIfMissing && !Directory.Exists(path2))
+      string directory = string.IsNullOrWhiteSpace(subFolder) ? baseFolder : Path.Combine(baseFolder, subFolder.Trim());
+      if (!createIfMissing && !Directory.Exists(directory))
         return null;
-      if (createIfMissing && !Directory.Exists(path2))
-        Directory.CreateDirectory(path2);
-      return path2;
+      if (createIfMissing && !Directory.Exists(directory))
+        Directory.CreateDirectory(directory);
+      return directory;
     }
 
     /// <summary>
@@ -284,11 +241,11 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
       {
         // Trailing separators are trimmed first so that the root compares the same with or without
         // them.
-        string fullPath1 = Path.GetFullPath(downloadRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        string fullPath2 = Path.GetFullPath(candidatePath);
-        if (fullPath2.Equals(fullPath1, StringComparison.OrdinalIgnoreCase) || fullPath2.StartsWith(fullPath1 + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        string rootFull = Path.GetFullPath(downloadRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        string candidateFull = Path.GetFullPath(candidatePath);
+        if (candidateFull.Equals(rootFull, StringComparison.OrdinalIgnoreCase) || candidateFull.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
           return true;
-        return fullPath2.StartsWith(fullPath1 + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        return candidateFull.StartsWith(rootFull + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
       }
       catch
       {
@@ -304,8 +261,8 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
     {
       try
       {
-        string fullPath1 = Path.GetFullPath(baseFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        if (Path.GetFullPath(dir).Equals(fullPath1, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(dir))
+        string baseFull = Path.GetFullPath(baseFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        if (Path.GetFullPath(dir).Equals(baseFull, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(dir))
           return;
         if (Directory.EnumerateFileSystemEntries(dir).Any())
           return;
@@ -328,51 +285,51 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
       string iconWithIndex,
       string workingDir)
     {
-      Type? typeFromProgId = Type.GetTypeFromProgID(StringPool.GetString126());
+      Type? shellType = Type.GetTypeFromProgID(StringPool.GetString126());
       // Throws when the COM class is not registered; the caller catches this and logs it.
-      if (typeFromProgId == null)
+      if (shellType == null)
         throw new InvalidOperationException(StringPool.GetString127());
-      object? instance = Activator.CreateInstance(typeFromProgId);
-      object obj = typeFromProgId.InvokeMember(StringPool.GetString128(), BindingFlags.InvokeMethod, null, instance, new object[1]
+      object? shell = Activator.CreateInstance(shellType);
+      object link = shellType.InvokeMember(StringPool.GetString128(), BindingFlags.InvokeMethod, null, shell, new object[1]
       {
         linkFullPath
       })!;
-      obj.GetType().InvokeMember(StringPool.GetString129(), BindingFlags.SetProperty, null, obj, new object[1]
+      link.GetType().InvokeMember(StringPool.GetString129(), BindingFlags.SetProperty, null, link, new object[1]
       {
         targetPath
       });
-      obj.GetType().InvokeMember(StringPool.GetString130(), BindingFlags.SetProperty, null, obj, new object[1]
+      link.GetType().InvokeMember(StringPool.GetString130(), BindingFlags.SetProperty, null, link, new object[1]
       {
         args
       });
-      obj.GetType().InvokeMember(StringPool.GetString131(), BindingFlags.SetProperty, null, obj, new object[1]
+      link.GetType().InvokeMember(StringPool.GetString131(), BindingFlags.SetProperty, null, link, new object[1]
       {
         workingDir
       });
-      obj.GetType().InvokeMember(StringPool.GetString132(), BindingFlags.SetProperty, null, obj, new object[1]
+      link.GetType().InvokeMember(StringPool.GetString132(), BindingFlags.SetProperty, null, link, new object[1]
       {
         iconWithIndex
       });
-      obj.GetType().InvokeMember(StringPool.GetString133(), BindingFlags.InvokeMethod, null, obj, new object[0]);
+      link.GetType().InvokeMember(StringPool.GetString133(), BindingFlags.InvokeMethod, null, link, new object[0]);
     }
 
     /// <summary>
     /// Returns the stored link target, or null when the link cannot be read or COM is not
     /// available.
     /// </summary>
-    private static string? GetShellLinkStringAssignment(string path)
+    private static string? GetShellLinkTargetPath(string path)
     {
       try
       {
-        Type? typeFromProgId = Type.GetTypeFromProgID(StringPool.GetString126());
-        if (typeFromProgId == null)
+        Type? shellType = Type.GetTypeFromProgID(StringPool.GetString126());
+        if (shellType == null)
           return null;
-        object? instance = Activator.CreateInstance(typeFromProgId);
-        object obj = typeFromProgId.InvokeMember(StringPool.GetString128(), BindingFlags.InvokeMethod, null, instance, new object[1]
+        object? shell = Activator.CreateInstance(shellType);
+        object link = shellType.InvokeMember(StringPool.GetString128(), BindingFlags.InvokeMethod, null, shell, new object[1]
         {
           path
         })!;
-        return obj.GetType().InvokeMember(StringPool.GetString129(), BindingFlags.GetProperty, null, obj, null) as string;
+        return link.GetType().InvokeMember(StringPool.GetString129(), BindingFlags.GetProperty, null, link, null) as string;
       }
       catch
       {
@@ -386,9 +343,9 @@ namespace DORROLIX.Shared.ScatterRemove.Shortcuts
       {
         foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
         {
-          string str = line.Trim();
-          if (str.StartsWith(StringPool.GetString117(), StringComparison.OrdinalIgnoreCase))
-            return str.Substring(4).Trim();
+          string trimmed = line.Trim();
+          if (trimmed.StartsWith(StringPool.GetString117(), StringComparison.OrdinalIgnoreCase))
+            return trimmed.Substring(4).Trim();
         }
       }
       catch
