@@ -161,18 +161,18 @@ internal static class StringTable
     // type name for Type.GetType (Command.Create), mapped from the direct-launch value F; the code does not
     // say which of K and k is 06007 and which 06009: K is taken as the downloader, k as the 06009 start
     internal static string K() => "AlriTec.LaunchDownloaderCommand06007";
-    // alphabet of PayloadCodec (one of the four that num % 4 reaches): sixteen distinct characters,
+    // alphabet of PayloadCodec (one of the four that keyOffset % 4 reaches): sixteen distinct characters,
     // one per hex digit
     internal static string l() => "0123456789abcdef";
     internal static string L() => "L";
-    // alphabet of PayloadCodec (one of the four that num % 4 reaches): sixteen distinct characters,
+    // alphabet of PayloadCodec (one of the four that keyOffset % 4 reaches): sixteen distinct characters,
     // one per hex digit
     internal static string m() => "0123456789abcdef";
-    // alphabet of PayloadCodec (one of the four that num % 4 reaches): sixteen distinct characters,
+    // alphabet of PayloadCodec (one of the four that keyOffset % 4 reaches): sixteen distinct characters,
     // one per hex digit
     internal static string M() => "0123456789abcdef";
     internal static string n() => "n";
-    // alphabet of PayloadCodec (one of the four that num % 4 reaches): sixteen distinct characters,
+    // alphabet of PayloadCodec (one of the four that keyOffset % 4 reaches): sixteen distinct characters,
     // one per hex digit
     internal static string N() => "0123456789abcdef";
     internal static string o() => "o";

@@ -43,19 +43,18 @@ namespace AlriTec
 		public static Command Create(string cmdLine)
 		{
 			AppLogger.Write(Localization.StringTable.A() + SchemeLogSanitizer.Sanitize(cmdLine));
-			if (!Command.TryParseCommandLine(cmdLine, out var dictionary))
+			if (!Command.TryParseCommandLine(cmdLine, out var cmdArgs))
 			{
 				throw new Exception(Localization.StringTable.a());
 			}
-			string text = Localization.StringTable.B();
-			string text2 = Localization.StringTable.C();
-			dictionary.Add(Localization.StringTable.b(), cmdLine.Replace(text2, Localization.StringTable.B()));
-			if (Command._commandTypes.TryGetValue(dictionary[Localization.StringTable.c()], out text))
+			string typeName;
+			cmdArgs.Add(Localization.StringTable.b(), cmdLine.Replace(Localization.StringTable.C(), Localization.StringTable.B()));
+			if (Command._commandTypes.TryGetValue(cmdArgs[Localization.StringTable.c()], out typeName))
 			{
-				return Activator.CreateInstance(Type.GetType(text), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[]
+				return Activator.CreateInstance(Type.GetType(typeName), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[]
 				{
-					dictionary
-				}, null) as Command ?? throw new InvalidOperationException(Localization.StringTable.D() + text);
+					cmdArgs
+				}, null) as Command ?? throw new InvalidOperationException(Localization.StringTable.D() + typeName);
 			}
 			AppLogger.Write(Localization.StringTable.d());
 			return Activator.CreateInstance(Type.GetType(Localization.StringTable.E()), true) as Command ?? throw new InvalidOperationException(Localization.StringTable.e());
@@ -63,38 +62,38 @@ namespace AlriTec
 
 		protected void DecryptParam()
 		{
-			if (_cmdArgs.TryGetValue(Localization.StringTable.c(), out var value) && (value == Localization.StringTable.F() || value == Localization.StringTable.f()))
+			if (_cmdArgs.TryGetValue(Localization.StringTable.c(), out var commandName) && (commandName == Localization.StringTable.F() || commandName == Localization.StringTable.f()))
 				return;
 
-			if (!_cmdArgs.TryGetValue(Localization.StringTable.G(), out var value2) || string.IsNullOrEmpty(value2))
+			if (!_cmdArgs.TryGetValue(Localization.StringTable.G(), out var encryptedParam) || string.IsNullOrEmpty(encryptedParam))
 				return;
 
-			int num = Convert.ToInt32(value2.Substring(0, 1), 16);
-			int k = num % 4;
-			string text = value2.Substring(1, value2.Length - 1);
-			text = PayloadCodec.EncodeText(k, text);
-			string text2 = text.Substring(num + 1, 8);
-			text = text.Remove(num + 1, 8);
-			text = PayloadCodec.DecryptDes(text2, text);
-			string[] array = text.Split(new char[]
+			int keyOffset = Convert.ToInt32(encryptedParam.Substring(0, 1), 16);
+			int alphabetIndex = keyOffset % 4;
+			string payload = encryptedParam.Substring(1, encryptedParam.Length - 1);
+			payload = PayloadCodec.EncodeText(alphabetIndex, payload);
+			string desKey = payload.Substring(keyOffset + 1, 8);
+			payload = payload.Remove(keyOffset + 1, 8);
+			payload = PayloadCodec.DecryptDes(desKey, payload);
+			string[] sections = payload.Split(new char[]
 			{
 				';'
 			}, StringSplitOptions.None);
-			if (array.Length < 2)
+			if (sections.Length < 2)
 			{
 				throw new Exception(Localization.StringTable.g());
 			}
-			List<string[]> list = (from e in array[0].Split(new char[]
+			List<string[]> pairs = (from pair in sections[0].Split(new char[]
 			{
-				'&', '&', '&', '&'
+				'&'
 			}, StringSplitOptions.RemoveEmptyEntries)
-				select e.Split(new char[]
+				select pair.Split(new char[]
 				{
 					'='
 				}, StringSplitOptions.None)).ToList<string[]>();
-			list.ForEach(delegate (string[] e)
+			pairs.ForEach(delegate (string[] pair)
 			{
-				_cmdArgs.Add(e[0], e[1]);
+				_cmdArgs.Add(pair[0], pair[1]);
 			});
 		}
 

@@ -18,8 +18,7 @@ namespace AlriTec
 
         public override void Execute()
         {
-            string envCode;
-            envCode = _cmdArgs.TryGetValue(Localization.StringTable.ad(), out var code) && !string.IsNullOrWhiteSpace(code)
+            string envCode = _cmdArgs.TryGetValue(Localization.StringTable.ad(), out var code) && !string.IsNullOrWhiteSpace(code)
                 ? code
                 : Localization.StringTable.BP();
 
@@ -36,12 +35,12 @@ namespace AlriTec
 
             var launchParam = WebStartLaunchParameter.Parse06007(envCode, param);
 
-            string scriptPath = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
+            string downloaderPath = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
             string args = launchParam.ToPipeString();
 
-            ProcessHelper.Start(scriptPath, args);
+            ProcessHelper.Start(downloaderPath, args);
 
-            AppLogger.Write(Localization.StringTable.BR() + scriptPath + Localization.StringTable.Br() + args);
+            AppLogger.Write(Localization.StringTable.BR() + downloaderPath + Localization.StringTable.Br() + args);
         }
     }
 }

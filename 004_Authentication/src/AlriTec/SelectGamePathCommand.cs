@@ -20,51 +20,51 @@ namespace AlriTec
 
 		private SelectGamePathCommand(System.Collections.Generic.IDictionary<string, string> cmdArgs) : base(cmdArgs)
         {
-            int num = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
-            this._notifier = ServerConfig.LoadMessages(this._cmdArgs[Localization.StringTable.ad()], num);
-            this._gameConfig = ServerConfig.LoadGameInfo(this._cmdArgs[Localization.StringTable.BS()], this._cmdArgs[Localization.StringTable.Bs()], num);
+            int serverType = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
+            this._notifier = ServerConfig.LoadMessages(this._cmdArgs[Localization.StringTable.ad()], serverType);
+            this._gameConfig = ServerConfig.LoadGameInfo(this._cmdArgs[Localization.StringTable.BS()], this._cmdArgs[Localization.StringTable.Bs()], serverType);
         }
 
 		private bool SelectGamePath(string gameKey)
 		{
-			string text = this._gameConfig.ReadValue(Localization.StringTable.aq());
-			if (text.Contains(Localization.StringTable.aR()))
+			string gameFileName = this._gameConfig.ReadValue(Localization.StringTable.aq());
+			if (gameFileName.Contains(Localization.StringTable.aR()))
 			{
 				this._notifier.ShowError(Localization.StringTable.BT());
 				return false;
 			}
-			int num = text.IndexOf(Localization.StringTable.aX()) + 4;
-			text = text.Remove(num, text.Length - num);
-			string text2 = Localization.StringTable.B();
+			int nameEnd = gameFileName.IndexOf(Localization.StringTable.aX()) + 4;
+			gameFileName = gameFileName.Remove(nameEnd, gameFileName.Length - nameEnd);
+			string selectedPath = Localization.StringTable.B();
 			using (OpenFileDialog openFileDialog = new OpenFileDialog())
 			{
 				openFileDialog.Title = this._notifier.ReadValue(Localization.StringTable.Bt());
 				openFileDialog.CheckFileExists = true;
 				openFileDialog.FilterIndex = 1;
-				openFileDialog.Filter = text + Localization.StringTable.BU() + text;
+				openFileDialog.Filter = gameFileName + Localization.StringTable.BU() + gameFileName;
 				openFileDialog.DefaultExt = Localization.StringTable.aq();
 				if (openFileDialog.ShowDialog() == DialogResult.OK)
 				{
-					text2 = openFileDialog.FileName;
+					selectedPath = openFileDialog.FileName;
 				}
 			}
-			if (string.IsNullOrEmpty(text2))
+			if (string.IsNullOrEmpty(selectedPath))
 			{
 				return false;
 			}
-			string text3 = this._gameConfig.ReadValue(Localization.StringTable.ar()).Replace(Localization.StringTable.aS(), Localization.StringTable.B()).Replace(Localization.StringTable.@as(), Localization.StringTable.B());
-			string text4 = this._gameConfig.ReadValue(Localization.StringTable.aU());
+			string registryKeyPath = this._gameConfig.ReadValue(Localization.StringTable.ar()).Replace(Localization.StringTable.aS(), Localization.StringTable.B()).Replace(Localization.StringTable.@as(), Localization.StringTable.B());
+			string valueName = this._gameConfig.ReadValue(Localization.StringTable.aU());
 			try
 			{
-				using RegistryKey registryKey_ = Registry.CurrentUser.OpenSubKey(text3, writable: true);
-				registryKey_.SetValue(text4, text2);
+				using RegistryKey existingKey = Registry.CurrentUser.OpenSubKey(registryKeyPath, writable: true);
+				existingKey.SetValue(valueName, selectedPath);
 			}
 			catch (Exception)
 			{
                 try
                 {
-			        using RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(text3);
-			        registryKey.SetValue(text4, text2);
+			        using RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(registryKeyPath);
+			        registryKey.SetValue(valueName, selectedPath);
 		        }
 		        catch (Exception)
 		        {
@@ -78,15 +78,15 @@ namespace AlriTec
 		{
 			if (this._cmdArgs[Localization.StringTable.c()] == Localization.StringTable.I())
 			{
-				string text = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
+				string downloaderPath = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
 				try
 				{
-					Process.Start(text, this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
+					Process.Start(downloaderPath, this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
 				}
 				catch (Exception ex)
 				{
 					MessageBox.Show(Localization.StringTable.Bu(), Localization.StringTable.BV());
-					AppLogger.Write(Localization.StringTable.Bv() + text + Localization.StringTable.z() + this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
+					AppLogger.Write(Localization.StringTable.Bv() + downloaderPath + Localization.StringTable.z() + this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
 					AppLogger.Write(Localization.StringTable.BW() + ex.Message);
 				}
 				return;

@@ -2,7 +2,6 @@ using Authentication;
 using DORROLIX.Shared.Logging;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows.Forms;
 
@@ -18,9 +17,9 @@ namespace AlriTec
 
 		private StartGameCommand(IDictionary<string, string> cmdArgs) : base(cmdArgs)
 		{
-			int num = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
-			this._notifier = ServerConfig.LoadMessages(this._cmdArgs[Localization.StringTable.ad()], num);
-			this._gameConfig = ServerConfig.LoadGameInfo(this._cmdArgs[Localization.StringTable.BS()], this._cmdArgs[Localization.StringTable.Bs()], num);
+			int serverType = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
+			this._notifier = ServerConfig.LoadMessages(this._cmdArgs[Localization.StringTable.ad()], serverType);
+			this._gameConfig = ServerConfig.LoadGameInfo(this._cmdArgs[Localization.StringTable.BS()], this._cmdArgs[Localization.StringTable.Bs()], serverType);
 		}
 
 		private bool TryLocateInstall(out string installPath)
@@ -30,17 +29,16 @@ namespace AlriTec
 
 		private bool IsInstalled()
 		{
-			string text;
-			return this.TryLocateInstall(out text);
+			return this.TryLocateInstall(out _);
 		}
 
 		private bool TryGetOtp(out string result)
 		{
-			int num = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
+			int serverType = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
 			string launchTicket;
 			string argValue;
-			string text;
-			string text2;
+			string response;
+			string otpResponse;
 			if (this._cmdArgs.TryGetValue(Localization.StringTable.BZ(), out launchTicket) && !string.IsNullOrEmpty(launchTicket))
 			{
 				if (!this._cmdArgs.TryGetValue(Localization.StringTable.aD(), out argValue) || string.IsNullOrEmpty(argValue))
@@ -50,8 +48,8 @@ namespace AlriTec
 					return false;
 				}
 				AppInfo.EnsureInitialized();
-				string text3 = ServerConfig.BuildOtpUrlFromLaunchTicket(argValue, launchTicket, num);
-				Dictionary<string, string> value = new Dictionary<string, string>
+				string otpUrl = ServerConfig.BuildOtpUrlFromLaunchTicket(argValue, launchTicket, serverType);
+				Dictionary<string, string> requestFields = new Dictionary<string, string>
 				{
 					{Localization.StringTable.aD(), argValue},
 					{Localization.StringTable.BZ(), launchTicket},
@@ -59,34 +57,30 @@ namespace AlriTec
 					{Localization.StringTable.ba(), AppInfo.GetHash()},
 					{Localization.StringTable.bB(), AppInfo.GetPlatform()}
 				};
-				string text4 = JsonSerializer.Serialize(value);
-				DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(23, 1);
-				handler.AppendLiteral(Localization.StringTable.bb());
-				handler.AppendFormatted(text4.Length);
-				AppLogger.Write(handler.ToStringAndClear());
-				text = HttpHelper.PostString(text3, text4);
-				if (string.IsNullOrEmpty(text))
+				string requestJson = JsonSerializer.Serialize(requestFields);
+				AppLogger.Write($"{Localization.StringTable.bb()}{requestJson.Length}");
+				response = HttpHelper.PostString(otpUrl, requestJson);
+				if (string.IsNullOrEmpty(response))
 				{
 					result = Localization.StringTable.Bx();
 					return false;
 				}
 				try
 				{
-					using (JsonDocument jsonDocument = JsonDocument.Parse(text, default(System.Text.Json.JsonDocumentOptions)))
+					using (JsonDocument jsonDocument = JsonDocument.Parse(response))
 					{
 						JsonElement rootElement = jsonDocument.RootElement;
-						int num2 = (rootElement.TryGetProperty(Localization.StringTable.bC(), out JsonElement value2) && value2.TryGetInt32(out int value3)) ? value3 : 0;
-						string text5 = rootElement.TryGetProperty(Localization.StringTable.bc(), out JsonElement value4) ? value4.GetString() : null;
-						string text6 = rootElement.TryGetProperty(Localization.StringTable.bD(), out JsonElement value5) ? value5.GetString() : null;
-						if (num2 != 1 || string.IsNullOrEmpty(text5) || text5.Length < 9)
+						int resultCode = (rootElement.TryGetProperty(Localization.StringTable.bC(), out JsonElement codeElement) && codeElement.TryGetInt32(out int code)) ? code : 0;
+						string encryptedOtp = rootElement.TryGetProperty(Localization.StringTable.bc(), out JsonElement otpElement) ? otpElement.GetString() : null;
+						string message = rootElement.TryGetProperty(Localization.StringTable.bD(), out JsonElement messageElement) ? messageElement.GetString() : null;
+						if (resultCode != 1 || string.IsNullOrEmpty(encryptedOtp) || encryptedOtp.Length < 9)
 						{
-							result = (string.IsNullOrEmpty(text6) ? Localization.StringTable.Bx() : text6);
+							result = (string.IsNullOrEmpty(message) ? Localization.StringTable.Bx() : message);
 							return false;
 						}
-						string text7 = text5.Substring(0, 8);
-						string text8 = text5.Substring(8);
-						text2 = PayloadCodec.DecryptDes(text7, text8);
-						result = text2;
+						string desKey = encryptedOtp.Substring(0, 8);
+						string cipherHex = encryptedOtp.Substring(8);
+						result = PayloadCodec.DecryptDes(desKey, cipherHex);
 						return true;
 					}
 				}
@@ -97,7 +91,7 @@ namespace AlriTec
 					return false;
 				}
 			}
-			string[] array = new string[]
+			string[] requiredKeys = new string[]
 			{
 				Localization.StringTable.aD(),
 				Localization.StringTable.bE(),
@@ -108,71 +102,70 @@ namespace AlriTec
 				Localization.StringTable.bf(),
 				Localization.StringTable.bG()
 			};
-			List<string> list = new System.Collections.Generic.List<string>();
-			Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.Ordinal);
-			string[] array2 = array;
-			foreach (string text9 in array2)
+			List<string> missingKeys = new System.Collections.Generic.List<string>();
+			Dictionary<string, string> otpArgs = new Dictionary<string, string>(StringComparer.Ordinal);
+			foreach (string argName in requiredKeys)
 			{
-				if (!this._cmdArgs.TryGetValue(text9, out argValue) || string.IsNullOrEmpty(argValue))
+				if (!this._cmdArgs.TryGetValue(argName, out argValue) || string.IsNullOrEmpty(argValue))
 				{
-					list.Add(text9);
+					missingKeys.Add(argName);
 				}
 				else
 				{
-					dictionary[text9] = argValue;
+					otpArgs[argName] = argValue;
 				}
 			}
-			if (list.Count > 0)
+			if (missingKeys.Count > 0)
 			{
-				AppLogger.Write(Localization.StringTable.bg() + string.Join(Localization.StringTable.bH(), list));
+				AppLogger.Write(Localization.StringTable.bg() + string.Join(Localization.StringTable.bH(), missingKeys));
 				result = Localization.StringTable.Bx();
 				return false;
 			}
-			text2 = HttpHelper.DownloadString(ServerConfig.BuildOtpUrl(dictionary[Localization.StringTable.aD()], dictionary[Localization.StringTable.bE()], dictionary[Localization.StringTable.be()], dictionary[Localization.StringTable.bF()], dictionary[Localization.StringTable.BS()], dictionary[Localization.StringTable.Bs()], dictionary[Localization.StringTable.bf()], dictionary[Localization.StringTable.bG()], num));
-			string[] array3 = text2.Split(new char[]
+			otpResponse = HttpHelper.DownloadString(ServerConfig.BuildOtpUrl(otpArgs[Localization.StringTable.aD()], otpArgs[Localization.StringTable.bE()], otpArgs[Localization.StringTable.be()], otpArgs[Localization.StringTable.bF()], otpArgs[Localization.StringTable.BS()], otpArgs[Localization.StringTable.Bs()], otpArgs[Localization.StringTable.bf()], otpArgs[Localization.StringTable.bG()], serverType));
+			string[] responseParts = otpResponse.Split(new char[]
 			{
 				';'
 			}, StringSplitOptions.None);
-			if (array3.Length < 2)
+			if (responseParts.Length < 2)
 			{
 				result = Localization.StringTable.Bx();
 				return false;
 			}
-			string text10 = array3[1];
-			if (Localization.StringTable.ae() != array3[0])
+			string otpPayload = responseParts[1];
+			if (Localization.StringTable.ae() != responseParts[0])
 			{
-				result = ((text10.Length > 8) ? text10.Remove(0, 8) : text10);
+				result = ((otpPayload.Length > 8) ? otpPayload.Remove(0, 8) : otpPayload);
 				return false;
 			}
-			string key = text10.Substring(0, 8);
-			text10 = text10.Remove(0, 8);
-			result = PayloadCodec.DecryptDes(key, text10);
+			string key = otpPayload.Substring(0, 8);
+			otpPayload = otpPayload.Remove(0, 8);
+			result = PayloadCodec.DecryptDes(key, otpPayload);
 			return true;
 		}
 
 		public override void Execute()
 		{
-			bool flag = this.IsInstalled();
-			string text = flag ? Localization.StringTable.ae() : Localization.StringTable.bh();
-			if (!flag && AlriTec.Utils.Utils.IsOlderThanWindows10())
+			bool isInstalled = this.IsInstalled();
+			string installResult = isInstalled ? Localization.StringTable.ae() : Localization.StringTable.bh();
+			if (!isInstalled && AlriTec.Utils.Utils.IsOlderThanWindows10())
 			{
-				text = Localization.StringTable.bI();
+				installResult = Localization.StringTable.bI();
 			}
-			int num = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
-			HttpHelper.DownloadString(ServerConfig.ReportInstalledUrl(this._cmdArgs[Localization.StringTable.aD()], text, num));
+			int serverType = (this._cmdArgs[Localization.StringTable.ad()].ToUpper() == Localization.StringTable.aE()) ? 0 : 1;
+			HttpHelper.DownloadString(ServerConfig.ReportInstalledUrl(this._cmdArgs[Localization.StringTable.aD()], installResult, serverType));
 
-			if (!flag && this._cmdArgs[Localization.StringTable.c()] == Localization.StringTable.j() && !AlriTec.Utils.Utils.IsOlderThanWindows10())
+			if (!isInstalled && this._cmdArgs[Localization.StringTable.c()] == Localization.StringTable.j() && !AlriTec.Utils.Utils.IsOlderThanWindows10())
 			{
-				string path = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
+				string downloaderPath = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
 				try
 				{
-					System.Diagnostics.Process.Start(path, this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
+					System.Diagnostics.Process.Start(downloaderPath, this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
 					return;
 				}
 				catch (System.Exception ex)
 				{
 					System.Windows.Forms.MessageBox.Show(Localization.StringTable.Bu(), Localization.StringTable.BV());
-					AppLogger.Write(Localization.StringTable.Bv() + path + Localization.StringTable.z() + this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
+					AppLogger.Write(Localization.StringTable.Bv() + downloaderPath + Localization.StringTable.z() + this._cmdArgs[Localization.StringTable.ad()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.BS()] + Localization.StringTable.BU() + this._cmdArgs[Localization.StringTable.Bs()]);
 					AppLogger.Write(Localization.StringTable.BW() + ex.Message);
 				}
 			}
@@ -194,21 +187,21 @@ namespace AlriTec
 
 		private static bool LaunchInstalled(Command command)
 		{
-			string text;
-			return ((StartGameCommand)command).TryLocateInstall(out text) && ProcessLauncher.TryStartProcess(text);
+			string installPath;
+			return ((StartGameCommand)command).TryLocateInstall(out installPath) && ProcessLauncher.TryStartProcess(installPath);
 		}
 
 		private static bool LaunchWithOtp(Command command)
 		{
 			StartGameCommand startGameCommand = (StartGameCommand)command;
-			string text = Localization.StringTable.B();
-			if (!startGameCommand.TryGetOtp(out text))
+			string otpResult;
+			if (!startGameCommand.TryGetOtp(out otpResult))
 			{
-				startGameCommand._notifier.ShowMessage(Localization.StringTable.BX(), text);
+				startGameCommand._notifier.ShowMessage(Localization.StringTable.BX(), otpResult);
 				return false;
 			}
-			string text2 = Localization.StringTable.B();
-			if (!startGameCommand.TryLocateInstall(out text2))
+			string installPath;
+			if (!startGameCommand.TryLocateInstall(out installPath))
 			{
 				return false;
 			}
@@ -219,8 +212,8 @@ namespace AlriTec
 				startGameCommand._notifier.ShowMessage(Localization.StringTable.BX(), Localization.StringTable.Bx());
 				return false;
 			}
-			string args = ResultParser.FormatTemplate(startGameCommand._gameConfig, mode, startGameCommand._cmdArgs[Localization.StringTable.bf()], text);
-			return ProcessLauncher.TryStartProcessWithArgs(text2, args);
+			string args = ResultParser.FormatTemplate(startGameCommand._gameConfig, mode, startGameCommand._cmdArgs[Localization.StringTable.bf()], otpResult);
+			return ProcessLauncher.TryStartProcessWithArgs(installPath, args);
 		}
 
 		private static readonly IDictionary<Mode, CommandHandler> _launchHandlers = new System.Collections.Generic.Dictionary<Mode, CommandHandler>

@@ -32,16 +32,16 @@ namespace AlriTec
 				? code
 				: Localization.StringTable.BP();
 			int env = UpdateService.ResolveEnvironment(_envCode);
-			_cmdArgs.TryGetValue(Localization.StringTable.G(), out var p);
-			var paramObj = WebStartLaunchParameter.Parse06007(_envCode, p);
-			if (!paramObj.HasGameTarget)
+			_cmdArgs.TryGetValue(Localization.StringTable.G(), out var param);
+			var launchParam = WebStartLaunchParameter.Parse06007(_envCode, param);
+			if (!launchParam.HasGameTarget)
 			{
-				AppLogger.Write(Localization.StringTable.bK() + _envCode + Localization.StringTable.bk() + p);
+				AppLogger.Write(Localization.StringTable.bK() + _envCode + Localization.StringTable.bk() + param);
 				System.Windows.Forms.MessageBox.Show(Localization.StringTable.bL(), Localization.StringTable.S());
 				return;
 			}
-			_serviceCode = paramObj.ServiceCode;
-			_serviceRegion = paramObj.ServiceRegion;
+			_serviceCode = launchParam.ServiceCode;
+			_serviceRegion = launchParam.ServiceRegion;
 			if (!_cmdArgs.TryGetValue(Localization.StringTable.bE(), out var loginArg) || string.IsNullOrWhiteSpace(loginArg))
 			{
 				_notifier = ServerConfig.LoadMessages(_envCode, env);
@@ -57,20 +57,20 @@ namespace AlriTec
 			}
 			_notifier = ServerConfig.LoadMessages(_envCode, env);
 			_gameConfig = ServerConfig.LoadGameInfo(_serviceCode, _serviceRegion, env);
-			bool flag = InstallLocator.TryLocateInstall(_gameConfig, _serviceCode);
-			string text = flag ? Localization.StringTable.ae() : Localization.StringTable.bh();
-			if (!flag && AlriTec.Utils.Utils.IsOlderThanWindows10())
+			bool isInstalled = InstallLocator.TryLocateInstall(_gameConfig, _serviceCode);
+			string installResult = isInstalled ? Localization.StringTable.ae() : Localization.StringTable.bh();
+			if (!isInstalled && AlriTec.Utils.Utils.IsOlderThanWindows10())
 			{
-				text = Localization.StringTable.bI();
+				installResult = Localization.StringTable.bI();
 			}
 			if (_cmdArgs.TryGetValue(Localization.StringTable.aD(), out var launcherToken) && !string.IsNullOrWhiteSpace(launcherToken))
 			{
-				HttpHelper.DownloadString(ServerConfig.ReportInstalledUrl(launcherToken, text, env));
+				HttpHelper.DownloadString(ServerConfig.ReportInstalledUrl(launcherToken, installResult, env));
 				
 				string tokenDisplay = VerboseLogGate.IsEnabled ? launcherToken : Localization.StringTable.aF();
-				AppLogger.Write(Localization.StringTable.bl() + tokenDisplay + Localization.StringTable.bM() + text + Localization.StringTable.BQ() + env);
+				AppLogger.Write(Localization.StringTable.bl() + tokenDisplay + Localization.StringTable.bM() + installResult + Localization.StringTable.BQ() + env);
 			}
-			if (!flag && !AlriTec.Utils.Utils.IsOlderThanWindows10())
+			if (!isInstalled && !AlriTec.Utils.Utils.IsOlderThanWindows10())
 			{
 				LaunchHostAndClient();
 				return;
@@ -96,17 +96,17 @@ namespace AlriTec
 
 		private void LaunchHostAndClient()
 		{
-			string text = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
-			string text2 = _envCode + Localization.StringTable.BU() + _serviceCode + Localization.StringTable.BU() + _serviceRegion;
+			string downloaderPath = System.AppContext.BaseDirectory + Localization.StringTable.Bq();
+			string downloaderArgs = _envCode + Localization.StringTable.BU() + _serviceCode + Localization.StringTable.BU() + _serviceRegion;
 			try
 			{
-				System.Diagnostics.Process.Start(text, text2);
-				AppLogger.Write(Localization.StringTable.bN() + text + Localization.StringTable.Br() + text2);
+				System.Diagnostics.Process.Start(downloaderPath, downloaderArgs);
+				AppLogger.Write(Localization.StringTable.bN() + downloaderPath + Localization.StringTable.Br() + downloaderArgs);
 			}
 			catch (Exception ex)
 			{
 				MessageBox.Show(Localization.StringTable.Bu(), Localization.StringTable.BV());
-				AppLogger.Write(Localization.StringTable.bn() + text + Localization.StringTable.Br() + text2 + Localization.StringTable.bO() + ex.Message);
+				AppLogger.Write(Localization.StringTable.bn() + downloaderPath + Localization.StringTable.Br() + downloaderArgs + Localization.StringTable.bO() + ex.Message);
 			}
 		}
 
@@ -123,7 +123,7 @@ namespace AlriTec
 
 		private static bool LaunchWithLogin(StartGameCommand06009 command, string userId, string loginToken)
 		{
-			if (!command.TryLocateInstall(out var text))
+			if (!command.TryLocateInstall(out var installPath))
 			{
 				return false;
 			}
@@ -134,7 +134,7 @@ namespace AlriTec
 				return false;
 			}
 			string args = ResultParser.FormatTemplate(command._gameConfig, mode, userId, loginToken);
-			return ProcessLauncher.TryStartProcessWithArgs(text, args);
+			return ProcessLauncher.TryStartProcessWithArgs(installPath, args);
 		}
 
 		private static readonly IDictionary<Mode, ServerLaunchHandler> _launchHandlers = new System.Collections.Generic.Dictionary<Mode, ServerLaunchHandler>

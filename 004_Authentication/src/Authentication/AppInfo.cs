@@ -85,19 +85,19 @@ namespace Authentication
 
                 try
                 {
-                    string text = Path.Combine(AppContext.BaseDirectory, Localization.StringTable.ai());
-                    if (!File.Exists(text))
+                    string hashedFilePath = Path.Combine(AppContext.BaseDirectory, Localization.StringTable.ai());
+                    if (!File.Exists(hashedFilePath))
                     {
                         AppInfo.SetHash(Localization.StringTable.B());
-                        DORROLIX.Shared.Logging.AppLogger.Write(Localization.StringTable.aJ() + text, null);
+                        DORROLIX.Shared.Logging.AppLogger.Write(Localization.StringTable.aJ() + hashedFilePath, null);
                     }
                     else
                     {
                         // The hash is the SHA-256 of the file, written two characters per byte, so
                         // 32 bytes give 64 characters.
-                        byte[] array = SHA256.HashData(File.ReadAllBytes(text));
-                        StringBuilder stringBuilder = new StringBuilder(array.Length * 2);
-                        foreach (byte b in array)
+                        byte[] hashBytes = SHA256.HashData(File.ReadAllBytes(hashedFilePath));
+                        StringBuilder stringBuilder = new StringBuilder(hashBytes.Length * 2);
+                        foreach (byte b in hashBytes)
                         {
                             stringBuilder.Append(b.ToString(Localization.StringTable.aj()));
                         }

@@ -45,7 +45,7 @@ namespace Authentication
 
         private const int WmFontChange = 29;
 
-        private static readonly nint HwndBroadcast = (nint)65535;
+        private static readonly nint HwndBroadcast = 65535;
 
         private const uint FrPrivate = 16U;
 
@@ -59,10 +59,10 @@ namespace Authentication
         {
             try
             {
-                string text = Localization.StringTable.am();
-                string text2 = Path.Combine(Path.GetTempPath(), text);
-                FontInstaller.PrepareFontFile(text2);
-                FontInstaller.InstallFont(text2);
+                string fontFileName = Localization.StringTable.am();
+                string fontPath = Path.Combine(Path.GetTempPath(), fontFileName);
+                FontInstaller.PrepareFontFile(fontPath);
+                FontInstaller.InstallFont(fontPath);
             }
             catch (Exception ex)
             {
@@ -92,33 +92,32 @@ namespace Authentication
                 global::System.Windows.Forms.MessageBox.Show(Localization.StringTable.aO());
                 return;
             }
-            string text = Path.Combine(FontInstaller.GetFontsFolder(), fileName);
+            string installedFontPath = Path.Combine(FontInstaller.GetFontsFolder(), fileName);
             // Deleting first lets File.Copy run without overwrite; if the target file is missing,
             // File.Delete does nothing.
-            File.Delete(text);
-            File.Copy(fontPath, text);
-            FontInstaller.AddFontResource(text);
+            File.Delete(installedFontPath);
+            File.Copy(fontPath, installedFontPath);
+            FontInstaller.AddFontResource(installedFontPath);
             // 29 is WM_FONTCHANGE, sent to every top-level window through the broadcast handle.
-            FontInstaller.SendMessage(HwndBroadcast, 29, 0, 0);
-            string text2 = Localization.StringTable.ao();
-            string text3 = fileNameWithoutExtension + Localization.StringTable.aP();
-            FontInstaller.WriteProfileString(text2, text3, fileName);
+            FontInstaller.SendMessage(HwndBroadcast, WmFontChange, 0, 0);
+            string profileSection = Localization.StringTable.ao();
+            string profileKey = fileNameWithoutExtension + Localization.StringTable.aP();
+            FontInstaller.WriteProfileString(profileSection, profileKey, fileName);
             // Building a new collection makes this process reread the installed font families.
             using (Graphics.FromHwnd(IntPtr.Zero))
             {
                 using InstalledFontCollection installedFontCollection = new InstalledFontCollection();
                 _ = installedFontCollection.Families;
             }
-            return;
         }
 
         public static void UninstallFontFile(string fontPath)
         {
             // The font leaves this process's private table (16, FR_PRIVATE) and the public one that
             // InstallFont's AddFontResource filled (0).
-            FontInstaller.RemoveFontResourceEx(fontPath, 16U, IntPtr.Zero);
+            FontInstaller.RemoveFontResourceEx(fontPath, FrPrivate, IntPtr.Zero);
             FontInstaller.RemoveFontResourceEx(fontPath, 0U, IntPtr.Zero);
-            FontInstaller.SendMessage(HwndBroadcast, 29, 0, 0);
+            FontInstaller.SendMessage(HwndBroadcast, WmFontChange, 0, 0);
         }
 
         private static string GetFontsFolder()
@@ -128,7 +127,7 @@ namespace Authentication
 
         private static bool IsFontInstalled(string fontName)
         {
-            return new InstalledFontCollection().Families.Any((FontFamily p) => p.Name == fontName);
+            return new InstalledFontCollection().Families.Any((FontFamily family) => family.Name == fontName);
         }
 
         private static bool IsAdministrator()

@@ -79,11 +79,11 @@ namespace Authentication
             try
             {
                 using StringContent stringContent = new StringContent(content, Encoding.UTF8, Localization.StringTable.BG());
-                Task<HttpResponseMessage> task = httpClient.PostAsync(url, stringContent);
-                task.GetAwaiter().GetResult();
-                Task<string> task2 = task.Result.Content.ReadAsStringAsync();
-                task2.GetAwaiter().GetResult();
-                return task2.Result;
+                Task<HttpResponseMessage> postTask = httpClient.PostAsync(url, stringContent);
+                postTask.GetAwaiter().GetResult();
+                Task<string> readTask = postTask.Result.Content.ReadAsStringAsync();
+                readTask.GetAwaiter().GetResult();
+                return readTask.Result;
             }
             catch (HttpRequestException)
             {

@@ -31,46 +31,46 @@ namespace Authentication
             installPath = Localization.StringTable.B();
             try
             {
-                string text = gameInfo.ReadValue(Localization.StringTable.aq());
+                string launchValue = gameInfo.ReadValue(Localization.StringTable.aq());
                 // A launch value matching this marker needs no local install, so success is
                 // returned with an empty path.
-                if (text.Contains(Localization.StringTable.aR()))
+                if (launchValue.Contains(Localization.StringTable.aR()))
                 {
                     installPath = Localization.StringTable.B();
                     return true;
                 }
 
-                string text2 = gameInfo.ReadValue(Localization.StringTable.ar()).Replace(Localization.StringTable.aS(), Localization.StringTable.B()).Replace(Localization.StringTable.@as(), Localization.StringTable.B());
-                string text3 = text2.Replace(Localization.StringTable.aT(), Localization.StringTable.at());
-                string text4 = gameInfo.ReadValue(Localization.StringTable.aU());
-                RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(text2);
+                string registryKeyPath = gameInfo.ReadValue(Localization.StringTable.ar()).Replace(Localization.StringTable.aS(), Localization.StringTable.B()).Replace(Localization.StringTable.@as(), Localization.StringTable.B());
+                string variantKeyPath = registryKeyPath.Replace(Localization.StringTable.aT(), Localization.StringTable.at());
+                string valueName = gameInfo.ReadValue(Localization.StringTable.aU());
+                RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(registryKeyPath);
                 if (registryKey == null)
                 {
-                    registryKey = Registry.CurrentUser.OpenSubKey(text3);
+                    registryKey = Registry.CurrentUser.OpenSubKey(variantKeyPath);
                     if (registryKey == null)
                     {
-                        registryKey = Registry.LocalMachine.OpenSubKey(text2);
+                        registryKey = Registry.LocalMachine.OpenSubKey(registryKeyPath);
                         if (registryKey == null)
                         {
-                            registryKey = Registry.LocalMachine.OpenSubKey(text3);
+                            registryKey = Registry.LocalMachine.OpenSubKey(variantKeyPath);
                             if (registryKey != null)
                             {
-                                stringBuilder.AppendLine($"{Localization.StringTable.au()}{text3}{Localization.StringTable.z()}{(string)registryKey.GetValue(text4, Localization.StringTable.B())}");
+                                stringBuilder.AppendLine($"{Localization.StringTable.au()}{variantKeyPath}{Localization.StringTable.z()}{(string)registryKey.GetValue(valueName, Localization.StringTable.B())}");
                             }
                         }
                         else
                         {
-                            stringBuilder.AppendLine($"{Localization.StringTable.aV()}{text2}{Localization.StringTable.z()}{(string)registryKey.GetValue(text4, Localization.StringTable.B())}");
+                            stringBuilder.AppendLine($"{Localization.StringTable.aV()}{registryKeyPath}{Localization.StringTable.z()}{(string)registryKey.GetValue(valueName, Localization.StringTable.B())}");
                         }
                     }
                     else
                     {
-                        stringBuilder.AppendLine($"{Localization.StringTable.av()}{text3}{Localization.StringTable.z()}{(string)registryKey.GetValue(text4, Localization.StringTable.B())}");
+                        stringBuilder.AppendLine($"{Localization.StringTable.av()}{variantKeyPath}{Localization.StringTable.z()}{(string)registryKey.GetValue(valueName, Localization.StringTable.B())}");
                     }
                 }
                 else
                 {
-                    stringBuilder.AppendLine($"{Localization.StringTable.aW()}{text2}{Localization.StringTable.z()}{(string)registryKey.GetValue(text4, Localization.StringTable.B())}");
+                    stringBuilder.AppendLine($"{Localization.StringTable.aW()}{registryKeyPath}{Localization.StringTable.z()}{(string)registryKey.GetValue(valueName, Localization.StringTable.B())}");
                 }
 
                 if (registryKey == null)
@@ -79,18 +79,18 @@ namespace Authentication
                 }
                 // The key that was found is closed when the lookup returns.
                 using RegistryKey foundKey = registryKey;
-                installPath = (string)registryKey.GetValue(text4, Localization.StringTable.B());
+                installPath = (string)registryKey.GetValue(valueName, Localization.StringTable.B());
                 stringBuilder.AppendLine($"{Localization.StringTable.aw()}{installPath}");
                 // Cuts the stored value just after the marker. The + 4 keeps four characters from
                 // where the marker starts, so the cut fits a four-character marker such as an
                 // extension: "C:\g\a.exe -x" gives "C:\g\a.exe".
-                int num = installPath.IndexOf(Localization.StringTable.aX());
-                if (0 <= num)
+                int markerIndex = installPath.IndexOf(Localization.StringTable.aX());
+                if (0 <= markerIndex)
                 {
-                    installPath = installPath.Substring(0, num + 4);
+                    installPath = installPath.Substring(0, markerIndex + 4);
                 }
 
-                stringBuilder.AppendLine($"{Localization.StringTable.ax()}{num}");
+                stringBuilder.AppendLine($"{Localization.StringTable.ax()}{markerIndex}");
                 if (File.Exists(installPath))
                 {
                     return true;
@@ -107,10 +107,10 @@ namespace Authentication
                         installPath = Path.GetDirectoryName(installPath);
                     }
 
-                    int num2 = text.IndexOf(Localization.StringTable.aX());
-                    if (0 <= num2)
+                    int defaultKeyMarkerIndex = launchValue.IndexOf(Localization.StringTable.aX());
+                    if (0 <= defaultKeyMarkerIndex)
                     {
-                        installPath = installPath + Localization.StringTable.ay() + text.Substring(0, num2 + 4);
+                        installPath = installPath + Localization.StringTable.ay() + launchValue.Substring(0, defaultKeyMarkerIndex + 4);
                     }
 
                     if (File.Exists(installPath))
@@ -119,9 +119,9 @@ namespace Authentication
                     }
                 }
 
-                // With no marker found (num < 0), or one at position 0, the value is taken as a
+                // With no marker found (markerIndex < 0), or one at position 0, the value is taken as a
                 // folder, so a separator is added before the parent folder is taken.
-                if (!installPath.EndsWith(Localization.StringTable.ay()) && num <= 0)
+                if (!installPath.EndsWith(Localization.StringTable.ay()) && markerIndex <= 0)
                 {
                     installPath += Localization.StringTable.ay();
                 }
@@ -134,11 +134,11 @@ namespace Authentication
                 }
 
                 stringBuilder.AppendLine($"{Localization.StringTable.az()}{installPath}");
-                int num3 = text.IndexOf(Localization.StringTable.aX());
-                if (0 <= num3)
+                int launchMarkerIndex = launchValue.IndexOf(Localization.StringTable.aX());
+                if (0 <= launchMarkerIndex)
                 {
-                    stringBuilder.AppendLine($"{Localization.StringTable.BA()}{text}{Localization.StringTable.Ba()}{text.Substring(0, num3 + 4)}");
-                    installPath += text.Substring(0, num3 + 4);
+                    stringBuilder.AppendLine($"{Localization.StringTable.BA()}{launchValue}{Localization.StringTable.Ba()}{launchValue.Substring(0, launchMarkerIndex + 4)}");
+                    installPath += launchValue.Substring(0, launchMarkerIndex + 4);
                     stringBuilder.AppendLine($"{Localization.StringTable.BB()}{installPath}");
                     if (File.Exists(installPath))
                     {
@@ -166,8 +166,7 @@ namespace Authentication
 
         internal static bool TryLocateInstall(IniSectionReader gameInfo, string serviceCode)
         {
-            string text;
-            return InstallLocator.TryLocateInstall(gameInfo, serviceCode, out text);
+            return InstallLocator.TryLocateInstall(gameInfo, serviceCode, out _);
         }
     }
 }

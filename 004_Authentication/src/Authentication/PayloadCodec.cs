@@ -26,19 +26,19 @@ namespace Authentication
 
 		public static string EncodeChars(int alphabetIndex, char[] chars)
 		{
-			string text = Localization.StringTable.B();
+			string hex = Localization.StringTable.B();
 			for (int i = 0; i < chars.Length; i++)
 			{
 				for (int j = 0; j < _alphabets[alphabetIndex].Length; j++)
 				{
 					if (chars[i] == _alphabets[alphabetIndex][j])
 					{
-						text += Convert.ToString(j, 16);
+						hex += Convert.ToString(j, 16);
 						break;
 					}
 				}
 			}
-			return text;
+			return hex;
 		}
 
 		public static string DecryptDes(string key, string hex)
@@ -50,34 +50,34 @@ namespace Authentication
 				Padding = PaddingMode.None
 			}.CreateDecryptor();
 			byte[] bytes = AlriTec.Utils.Utils.StringToByteArray(hex);
-			return Encoding.UTF8.GetString(cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length)).TrimEnd(new char[1]);
+			return Encoding.UTF8.GetString(cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length)).TrimEnd('\0');
 		}
 
 		public static string ScrambleText(string text)
 		{
-			char[] array = Localization.StringTable.L().ToCharArray();
-			char[] array2 = text.ToArray<char>();
-			int num = array2.Length;
-			for (int i = 0; i < num; i += 2)
+			char[] key = Localization.StringTable.L().ToCharArray();
+			char[] chars = text.ToArray<char>();
+			int length = chars.Length;
+			for (int i = 0; i < length; i += 2)
 			{
-				if (i + 1 >= num)
+				if (i + 1 >= length)
 				{
 					break;
 				}
-				char c = array2[i];
-				array2[i] = array2[i + 1];
-				array2[i + 1] = c;
+				char first = chars[i];
+				chars[i] = chars[i + 1];
+				chars[i + 1] = first;
 			}
-			int num2 = 0;
-			for (int j = 0; j < num; j++)
+			int keyIndex = 0;
+			for (int j = 0; j < length; j++)
 			{
-				array2[j] = (char)(array2[j] ^ array[num2++]);
-				if (num2 >= array.Length)
+				chars[j] = (char)(chars[j] ^ key[keyIndex++]);
+				if (keyIndex >= key.Length)
 				{
-					num2 = 0;
+					keyIndex = 0;
 				}
 			}
-			return new string(array2);
+			return new string(chars);
 		}
 	}
 }

@@ -137,14 +137,14 @@ namespace Authentication
         /// </summary>
         private static bool TryRunDirectLaunch(string uri)
         {
-            IDictionary<string, string> dictionary;
-            if (!Command.TryParseCommandLine(uri, out dictionary))
+            IDictionary<string, string> cmdArgs;
+            if (!Command.TryParseCommandLine(uri, out cmdArgs))
             {
                 return false;
             }
 
-            string text;
-            if (!dictionary.TryGetValue(Localization.StringTable.c(), out text) || text != Localization.StringTable.F())
+            string commandName;
+            if (!cmdArgs.TryGetValue(Localization.StringTable.c(), out commandName) || commandName != Localization.StringTable.F())
             {
                 return false;
             }
@@ -162,17 +162,17 @@ namespace Authentication
         {
             try
             {
-                IDictionary<string, string> dictionary;
-                string text;
-                if (Command.TryParseCommandLine(uri, out dictionary) && dictionary.TryGetValue(Localization.StringTable.aD(), out text) && !string.IsNullOrEmpty(text))
+                IDictionary<string, string> cmdArgs;
+                string serviceCode;
+                if (Command.TryParseCommandLine(uri, out cmdArgs) && cmdArgs.TryGetValue(Localization.StringTable.aD(), out serviceCode) && !string.IsNullOrEmpty(serviceCode))
                 {
                     // The server type is 0 when the region value matches the expected value after
                     // upper-casing, and 1 otherwise, including when the key is absent.
-                    var text2 = dictionary.TryGetValue(Localization.StringTable.ad(), out var text3) && text3.ToUpper() == Localization.StringTable.aE() ? 0 : 1;
-                    HttpHelper.DownloadString(ServerConfig.ReportInstalledUrl(text, Localization.StringTable.ae(), text2));
+                    var serverType = cmdArgs.TryGetValue(Localization.StringTable.ad(), out var region) && region.ToUpper() == Localization.StringTable.aE() ? 0 : 1;
+                    HttpHelper.DownloadString(ServerConfig.ReportInstalledUrl(serviceCode, Localization.StringTable.ae(), serverType));
                     // The service code is only written to the log when verbose logging is on.
-                    var text4 = DORROLIX.Shared.Logging.VerboseLogGate.IsEnabled ? text : Localization.StringTable.aF();
-                    DORROLIX.Shared.Logging.AppLogger.Write($"{Localization.StringTable.af()}{text4}{Localization.StringTable.aG()}{text2}");
+                    var serviceCodeDisplay = DORROLIX.Shared.Logging.VerboseLogGate.IsEnabled ? serviceCode : Localization.StringTable.aF();
+                    DORROLIX.Shared.Logging.AppLogger.Write($"{Localization.StringTable.af()}{serviceCodeDisplay}{Localization.StringTable.aG()}{serverType}");
                 }
             }
             catch (Exception ex)

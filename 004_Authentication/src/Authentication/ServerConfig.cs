@@ -48,14 +48,14 @@ namespace Authentication
         /// swallowed by HttpHelper, so the reader then opens whatever file is already on disk, or
         /// none.
         /// </summary>
-        public static UserNotifier LoadMessages(string section, int serverType)
+        public static UserNotifier LoadMessages(string envCode, int serverType)
         {
             if (ServerConfig.messages == null)
             {
-                var text = DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildMessagesIniUrl(serverType);
-                string text2 = ServerConfig.baseDirectory + ServerConfig.messagesFileName;
-                HttpHelper.DownloadToFile(text, text2);
-                ServerConfig.messages = new UserNotifier(text2, section);
+                var url = DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildMessagesIniUrl(serverType);
+                string messagesPath = ServerConfig.baseDirectory + ServerConfig.messagesFileName;
+                HttpHelper.DownloadToFile(url, messagesPath);
+                ServerConfig.messages = new UserNotifier(messagesPath, envCode);
             }
             return ServerConfig.messages;
         }
@@ -69,35 +69,35 @@ namespace Authentication
             if (ServerConfig.gameInfo == null)
             {
                 AppInfo.EnsureInitialized();
-                var text = DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildGameInfoIniUrl(serviceCode, serviceRegion, serverType, AppInfo.GetVersion(), AppInfo.GetHash(), AppInfo.GetPlatform());
-                string text2 = ServerConfig.baseDirectory + ServerConfig.gameInfoFileName;
-                HttpHelper.DownloadToFile(text, text2);
+                var url = DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildGameInfoIniUrl(serviceCode, serviceRegion, serverType, AppInfo.GetVersion(), AppInfo.GetHash(), AppInfo.GetPlatform());
+                string gameInfoPath = ServerConfig.baseDirectory + ServerConfig.gameInfoFileName;
+                HttpHelper.DownloadToFile(url, gameInfoPath);
                 // Only the first call's code and region are used for this reader; later callers
                 // share it.
-                ServerConfig.gameInfo = new IniSectionReader(ServerConfig.baseDirectory + ServerConfig.gameInfoFileName, serviceCode, serviceRegion);
+                ServerConfig.gameInfo = new IniSectionReader(gameInfoPath, serviceCode, serviceRegion);
             }
             return ServerConfig.gameInfo;
         }
 
-        public static string ReportInstalledUrl(string serviceCode, string serviceRegion, int serverType)
+        public static string ReportInstalledUrl(string serviceCode, string installResult, int serverType)
         {
-            return DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildReportInstalledUrl(serviceCode, serviceRegion, serverType);
+            return DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildReportInstalledUrl(serviceCode, installResult, serverType);
         }
 
         /// <summary>
         /// The eight values and the server type pass straight through; AppInfo is initialized first
         /// so the version, hash and platform in the URL are never the defaults.
         /// </summary>
-        public static string BuildOtpUrl(string value1, string value2, string value3, string value4, string value5, string value6, string value7, string value8, int serverType)
+        public static string BuildOtpUrl(string sn, string webToken, string secretCode, string ppppp, string serviceCode, string serviceRegion, string serviceAccount, string createTime, int serverType)
         {
             AppInfo.EnsureInitialized();
-            return DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildOtpUrl(value1, value2, value3, value4, value5, value6, value7, value8, serverType, AppInfo.GetVersion(), AppInfo.GetHash(), AppInfo.GetPlatform());
+            return DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildOtpUrl(sn, webToken, secretCode, ppppp, serviceCode, serviceRegion, serviceAccount, createTime, serverType, AppInfo.GetVersion(), AppInfo.GetHash(), AppInfo.GetPlatform());
         }
 
-        public static string BuildOtpUrlFromLaunchTicket(string value1, string value2, int serverType)
+        public static string BuildOtpUrlFromLaunchTicket(string sn, string launchTicket, int serverType)
         {
             AppInfo.EnsureInitialized();
-            return DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildOtpUrlFromLaunchTicket(value1, value2, serverType, AppInfo.GetVersion(), AppInfo.GetHash(), AppInfo.GetPlatform());
+            return DORROLIX.Shared.Beanfun.BeanfunUrlBuilder.BuildOtpUrlFromLaunchTicket(sn, launchTicket, serverType, AppInfo.GetVersion(), AppInfo.GetHash(), AppInfo.GetPlatform());
         }
     }
 }

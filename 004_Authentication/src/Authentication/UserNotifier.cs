@@ -16,11 +16,11 @@ namespace Authentication
 		public UserNotifier(string iniPath, string envCode)
 		{
 			this._iniFile = new AlriTec.Utils.IniFile(iniPath);
-			string[] array = envCode.Split(new char[]
+			string[] envParts = envCode.Split(new char[]
 			{
 				';'
 			}, StringSplitOptions.None);
-			this._section = array[0];
+			this._section = envParts[0];
 			if (Localization.StringTable.R() == this._section)
 			{
 				this._section = Localization.StringTable.r();

@@ -8,7 +8,7 @@ namespace AlriTec.Utils
     public class Utils
     {
         [DllImport("ntdll.dll", SetLastError = true)]
-        private static extern int RtlGetVersion(ref OsVersionInfo p);
+        private static extern int RtlGetVersion(ref OsVersionInfo versionInfo);
 
         public static Version GetWindowsVersion()
         {
@@ -36,10 +36,10 @@ namespace AlriTec.Utils
 
         public static bool IsWindows7OrOlder()
         {
-            var v = GetWindowsVersion();
+            var version = GetWindowsVersion();
             // Treats 6.1 and every lower version as Windows 7 or older. For example, 6.1 returns
             // true and 6.2 returns false.
-            return v.Major < 6 || (v.Major == 6 && v.Minor <= 1);
+            return version.Major < 6 || (version.Major == 6 && version.Minor <= 1);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace AlriTec.Utils
     {
         public IniFile(string filePath)
         {
-            filePath2 = filePath;
+            _filePath = filePath;
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace AlriTec.Utils
         /// </summary>
         public void Write(string section, string key, string val, string encodingName = "utf-32")
         {
-            IniFile.WritePrivateProfileString(section, key, val, filePath2);
+            IniFile.WritePrivateProfileString(section, key, val, _filePath);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace AlriTec.Utils
         public string Read(string section, string key, string encodingName = "utf-32", int size = 1024)
         {
             StringBuilder stringBuilder = new StringBuilder(255);
-            IniFile.GetPrivateProfileString(section, key, Localization.StringTable.B(), stringBuilder, 255, filePath2);
+            IniFile.GetPrivateProfileString(section, key, Localization.StringTable.B(), stringBuilder, 255, _filePath);
             return stringBuilder.ToString();
         }
 
@@ -59,6 +59,6 @@ namespace AlriTec.Utils
         [DllImport("kernel32", CharSet = CharSet.None, ExactSpelling = false)]
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
 
-        private string filePath2;
+        private string _filePath;
     }
 }
