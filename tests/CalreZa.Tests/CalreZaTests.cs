@@ -123,7 +123,7 @@ public sealed class CalreZaTests : IDisposable
         };
         Answer(data.TorrentUrl, "d4:info" + Bencode(info) + "e");
 
-        var torrent = await new DownloadService().DownloadTorrentAsync(data.TorrentUrl, data.TorrentFilName);
+        var torrent = await new DownloadService().DownloadTorrentAsync(data.TorrentUrl, data.TorrentFileName);
 
         Assert.Equal(8, torrent.TotalSize);
         Assert.Equal(Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Bencode(info)))), torrent.OriginalInfoHash);
@@ -197,7 +197,7 @@ public sealed class CalreZaTests : IDisposable
         };
         var inTorrent = new HashSet<string>(["Data/good.pak", "Data/bad.pak", "Data/missing.pak"], StringComparer.OrdinalIgnoreCase);
 
-        var found = FileVerifier.FindDamagedFiles(game, data, inTorrent).ToDictionary(i => i.GetName(), i => i.GetTarget());
+        var found = FileVerifier.FindDamagedFiles(game, data, inTorrent).ToDictionary(i => i.GetName(), i => i.GetPriority());
 
         Assert.Equal(3, found.Count);
         Assert.Equal(ItemPriority.High, found["Data/bad.pak"]);
@@ -266,7 +266,7 @@ public sealed class CalreZaTests : IDisposable
         AppState.StartupArguments = "TW|610000|T9|false";
         WebStartParaModel para = WebStartLauncher.CreateWebStartParams();
         await WebStartLauncher.ResolveProductAsync(para, new WebStartDataModel { ServiceCode = para.ServiceCode, ServiceRegion = para.ServiceRegion }, true);
-        Assert.Equal(("P1", false), (AppState.StatusMessage, para.CheckUpdate));
+        Assert.Equal(("P1", false), (AppState.WebStartProductId, para.CheckUpdate));
         string folder = NewFolder("install");
 
         ScatterRemoveManifest manifest = ManifestFactory.BuildManifest("P1", data, new ProductSetting { ProductID = "P1", FileSavePath = folder }, info.ServiceCode, info.ServiceRegion);

@@ -288,14 +288,14 @@ namespace App
     internal sealed class ProbeOptions
     {
         public bool IsEnabled { get; set; }
-        public string? Note { get; init; }
+        public string? Reason { get; init; }
         public IReadOnlyList<string> Tags { get; set; } = Array.Empty<string>();
     }
 
     internal sealed class DownloadSettings
     {
         public bool IsEnabled { get; set; }
-        public string? Label { get; init; }
+        public string? Reason { get; init; }
         public int RetryCount { get; set; }
         public IReadOnlyList<string> MirrorUrls { get; set; } = Array.Empty<string>();
         public bool UseCache { get; set; }

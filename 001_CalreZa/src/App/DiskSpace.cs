@@ -16,7 +16,7 @@ namespace App
         /// Returns -1 for both values when the timeout expires; the worker task keeps running in
         /// the background and its result is dropped.
         /// </summary>
-        internal static (long totalBytes, long downloadDriveFreeBytes) GetFreeSpaceWithTimeout(string path, string downloadPath, int timeoutMs, out bool timedOut)
+        internal static (long pathFreeBytes, long downloadDriveFreeBytes) GetFreeSpaceWithTimeout(string path, string downloadPath, int timeoutMs, out bool timedOut)
         {
             timedOut = false;
             System.Threading.Tasks.Task<System.ValueTuple<long, long>> query = System.Threading.Tasks.Task.Run<System.ValueTuple<long, long>>(delegate
@@ -26,7 +26,7 @@ namespace App
             if (!query.Wait(timeoutMs))
             {
                 timedOut = true;
-                return (totalBytes: -1L, downloadDriveFreeBytes: -1L);
+                return (pathFreeBytes: -1L, downloadDriveFreeBytes: -1L);
             }
 
             // Result rethrows any query exception wrapped in an AggregateException, unlike the
@@ -34,7 +34,7 @@ namespace App
             return query.Result;
         }
 
-        internal static async System.Threading.Tasks.Task<(long totalBytes, long downloadDriveFreeBytes, bool timedOut)> GetFreeSpaceAsync(string path, string downloadPath, int timeoutMs)
+        internal static async System.Threading.Tasks.Task<(long pathFreeBytes, long downloadDriveFreeBytes, bool timedOut)> GetFreeSpaceAsync(string path, string downloadPath, int timeoutMs)
         {
             System.Threading.Tasks.Task<System.ValueTuple<long, long>> query = System.Threading.Tasks.Task.Run<System.ValueTuple<long, long>>(delegate
             {
@@ -44,38 +44,38 @@ namespace App
             // cancelled.
             if (await System.Threading.Tasks.Task.WhenAny(query, System.Threading.Tasks.Task.Delay(timeoutMs)).ConfigureAwait(false) != query)
             {
-                return (totalBytes: -1L, downloadDriveFreeBytes: -1L, timedOut: true);
+                return (pathFreeBytes: -1L, downloadDriveFreeBytes: -1L, timedOut: true);
             }
 
             try
             {
-                var (totalBytes, downloadDriveFreeBytes) = await query.ConfigureAwait(false);
-                return (totalBytes, downloadDriveFreeBytes, timedOut: false);
+                var (pathFreeBytes, downloadDriveFreeBytes) = await query.ConfigureAwait(false);
+                return (pathFreeBytes, downloadDriveFreeBytes, timedOut: false);
             }
             catch
             {
                 // A faulted query reports -1 values with timedOut false, so callers can tell
                 // failure from timeout.
-                return (totalBytes: -1L, downloadDriveFreeBytes: -1L, timedOut: false);
+                return (pathFreeBytes: -1L, downloadDriveFreeBytes: -1L, timedOut: false);
             }
         }
 
         internal static long GetFreeSpace(string path, int timeoutMs, out bool timedOut)
         {
-            return GetFreeSpaceWithTimeout(path, null, timeoutMs, out timedOut).totalBytes;
+            return GetFreeSpaceWithTimeout(path, null, timeoutMs, out timedOut).pathFreeBytes;
         }
 
-        internal static async System.Threading.Tasks.Task<(long totalBytes, bool timedOut)> GetFreeSpaceTimedAsync(string path, int timeoutMs)
+        internal static async System.Threading.Tasks.Task<(long pathFreeBytes, bool timedOut)> GetFreeSpaceTimedAsync(string path, int timeoutMs)
         {
-            var (totalBytes, _, timedOut) = await GetFreeSpaceAsync(path, null, timeoutMs).ConfigureAwait(false);
-            return (totalBytes, timedOut);
+            var (pathFreeBytes, _, timedOut) = await GetFreeSpaceAsync(path, null, timeoutMs).ConfigureAwait(false);
+            return (pathFreeBytes, timedOut);
         }
 
         /// <summary>
         /// Matches each path to a drive by root prefix; -1 means no matching drive, drive not
         /// ready, or an error.
         /// </summary>
-        private static (long totalBytes, long downloadDriveFreeBytes) QueryFreeSpace(string path, string downloadPath)
+        private static (long pathFreeBytes, long downloadDriveFreeBytes) QueryFreeSpace(string path, string downloadPath)
         {
             long pathFree = -1L;
             long downloadFree = -1L;
@@ -112,10 +112,10 @@ namespace App
             }
             catch
             {
-                return (totalBytes: -1L, downloadDriveFreeBytes: -1L);
+                return (pathFreeBytes: -1L, downloadDriveFreeBytes: -1L);
             }
 
-            return (totalBytes: pathFree, downloadDriveFreeBytes: downloadFree);
+            return (pathFreeBytes: pathFree, downloadDriveFreeBytes: downloadFree);
         }
     }
 }

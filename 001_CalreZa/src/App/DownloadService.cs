@@ -49,14 +49,13 @@ namespace App
             }
         }
 
-        public void EnableFlushing()
+        public void PauseDownloads()
         {
-            // Despite the name, this sets the shared pause switch. The field is static, so it
-            // stops every running download in every instance.
+            // The field is static, so it stops every running download in every instance.
             _downloadPause = true;
         }
 
-        public void DisableFlushing()
+        public void ResumeDownloads()
         {
             _downloadPause = false;
         }
@@ -102,14 +101,12 @@ namespace App
             try
             {
                 // 嘗試訪問 API，並獲取遊戲信息
-                ProductData oData = (await ApiSenderExtend.APIRestResponseAsync<ProductData>(new APIQueryModel()
+                return (await ApiSenderExtend.APIRestResponseAsync<ProductData>(new APIQueryModel()
                 {
                     ApiUrl = productInfo.InfoData,
                     FormMethod = HttpMethodEnum.Get,
                     DataType = ContentTypeEnum.Json,
                 }, false, null)).Item1;
-
-                return oData;
             }
             catch (Exception ex)
             {
@@ -137,7 +134,7 @@ namespace App
                 Torrent? torrent = null;
                 await using (Stream stream = await result.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 {
-                    // 2. 將流讀到 MemoryStream
+                    // 將流讀到 MemoryStream
                     using (MemoryStream ms = new MemoryStream())
                     {
                         await stream.CopyToAsync(ms).ConfigureAwait(false);
@@ -145,9 +142,9 @@ namespace App
                         // first byte.
                         ms.Position = 0;
 
-                        // 3. 解析 BENC torrent 檔
-                        BencodeParser BP = new BencodeParser();
-                        torrent = BP.Parse<Torrent>(ms);
+                        // 解析 Bencode torrent 檔
+                        BencodeParser parser = new BencodeParser();
+                        torrent = parser.Parse<Torrent>(ms);
                     }
                 }
                 return torrent!;
@@ -172,7 +169,7 @@ namespace App
         {
             if (Utilities.CheckedFolder(checkedFolder, folderCreate))
             {
-                // 1) 掃描檔案
+                // 掃描檔案
                 TempFileInfo oTempFileInfo = new();
                 DirectoryInfo tmpFolderInfo = new(checkedFolder);
                 FileInfo[] tmpFiles = tmpFolderInfo.GetFiles(StringTable.LocalizedText82(), SearchOption.AllDirectories);
@@ -217,7 +214,7 @@ namespace App
                 // scan below throws if the folder is missing.
                 ListFiles(fileName, checkedFolder, folderCreate);
                 TempFileInfo? oTempFileInfo = null;
-                // 1) 掃描檔案
+                // 掃描檔案
                 var tmpFolderInfo = new DirectoryInfo(checkedFolder);
                 var tmpFiles = tmpFolderInfo.GetFiles(StringTable.LocalizedText82(), SearchOption.AllDirectories);
                 if (tmpFiles.Length > 0)
@@ -239,13 +236,13 @@ namespace App
                         }
                         else
                         {
-                            // 分支1: 暫存檔清除
+                            // 暫存檔清除
                             tmpFolderInfo.Delete(recursive: true);
                         }
                     }
                     else
                     {
-                        // 分支1: 暫存檔清除
+                        // 暫存檔清除
                         tmpFolderInfo.Delete(recursive: true);
                     }
 
@@ -531,7 +528,7 @@ namespace App
                         totalLength = 1L;
                     }
 
-                    await using (Stream fileStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                    await using (Stream responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     {
                         // 確保目錄存在
                         var directory = Path.GetDirectoryName(oItem.FileSavePath);
@@ -543,7 +540,7 @@ namespace App
                         // A server that ignores the Range header sends the whole file, which then
                         // replaces the partial one instead of following it.
                         FileMode writeMode = response.StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create;
-                        await using (FileStream writepeStream = new FileStream(oItem.FileSavePath, writeMode, FileAccess.Write, FileShare.ReadWrite, bufferSize: 65536, useAsync: true))
+                        await using (FileStream writeStream = new FileStream(oItem.FileSavePath, writeMode, FileAccess.Write, FileShare.ReadWrite, bufferSize: bufferSize, useAsync: true))
                         {
                             byte[] buffer = new byte[bufferSize];
                             int totalRead = 0;
@@ -555,10 +552,10 @@ namespace App
                             long lastProgressTime = 0;     //上次回報進度的時間
                             int bytesRead;
                             //開始下載
-                            while ((bytesRead = await fileStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+                            while ((bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
                             {
                                 // 寫入磁碟
-                                await writepeStream.WriteAsync(buffer.AsMemory(0, bytesRead)).ConfigureAwait(false);
+                                await writeStream.WriteAsync(buffer.AsMemory(0, bytesRead)).ConfigureAwait(false);
                                 //判斷檔案完成的百分比數值
                                 totalRead += bytesRead;
 
@@ -580,7 +577,7 @@ namespace App
                                 // next call can resume from the file length.
                                 if (_downloadPause)
                                 {
-                                    await writepeStream.FlushAsync().ConfigureAwait(false);
+                                    await writeStream.FlushAsync().ConfigureAwait(false);
                                     // The second flag marks this report as final for this call.
                                     // The third flag stays false because the file is not finished.
                                     onProgressUpdate(totalRead, true, false, false, StringTable.LocalizedText18());
@@ -591,7 +588,7 @@ namespace App
                                     return DownloadResult.Downloaded;
                                 }
                             }
-                            await writepeStream.FlushAsync().ConfigureAwait(false);
+                            await writeStream.FlushAsync().ConfigureAwait(false);
                             //總表進度出現更新
                             onProgressUpdate(totalRead, true, true, false, StringTable.LocalizedText18());
                             // Progress is read again from disk, so Completed is set by the real

@@ -24,7 +24,7 @@ namespace App
         /// Lets the user pick the game executable, starting in path when it is a folder; returns
         /// its full path, or an empty string when cancelled.
         /// </summary>
-        public static string SelectFolder(Window? owner, string path, string title)
+        public static string SelectExecutable(Window? owner, string path, string title)
         {
             var dialog = new OpenFileDialog
             {

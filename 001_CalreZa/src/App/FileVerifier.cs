@@ -165,7 +165,7 @@ internal static class FileVerifier
     /// 比對種子檔案清單與本機檔案，統計已完成的檔案數與已下載位元組，並列出大小超出的檔案。
     /// </summary>
     public static (int validFileCountBeforeRedownload, long initialDownloadedBytes, bool allMatch, List<FileInfo> oversizedFiles) ScanTorrentFiles(
-        MultiFileInfoList fileList, TempFileInfo tempFileInfo, string gamePath, ProductData p, int mode)
+        MultiFileInfoList fileList, TempFileInfo tempFileInfo, string gamePath, ProductData data, int mode)
     {
         List<FileInfo> oversized = [];
         int validFileCountBeforeRedownload = 0;
@@ -175,13 +175,13 @@ internal static class FileVerifier
         // manifest entries. Otherwise every file is judged by size alone.
         bool experimentalManifestCheck = mode == 1
             && AppState.Config.EnableTorrentManifestIntegrityCheck
-            && p.Files is { Count: > 0 };
+            && data.Files is { Count: > 0 };
 
-        foreach (MultiFileInfo tempFile in fileList)
+        foreach (MultiFileInfo torrentFile in fileList)
         {
             // Both sides are passed through GetFullPath and compared case-insensitively, so
             // relative segments and casing differences still match.
-            string targetPath = Path.GetFullPath(Path.Combine(gamePath, TorrentPathHelper.GetFullPath(tempFile)));
+            string targetPath = Path.GetFullPath(Path.Combine(gamePath, TorrentPathHelper.GetFullPath(torrentFile)));
             FileInfo? fi = tempFileInfo.FileList.FirstOrDefault(f =>
                 string.Equals(Path.GetFullPath(f.FullName), targetPath, StringComparison.OrdinalIgnoreCase));
             // A torrent file with no local counterpart means the set is incomplete, but it adds no
@@ -194,16 +194,16 @@ internal static class FileVerifier
 
             if (experimentalManifestCheck)
             {
-                FileManifestEntry? manifest = FindManifestEntry(p.Files!, TorrentPathHelper.GetFullPath(tempFile));
+                FileManifestEntry? manifest = FindManifestEntry(data.Files!, TorrentPathHelper.GetFullPath(torrentFile));
                 // If the manifest cannot decide (no entry, file gone, or no usable time), control
                 // falls through to the size checks below.
                 if (manifest is not null
                     && File.Exists(targetPath)
-                    && IsFileMatchingManifest(fi, tempFile.FileSize, manifest, out bool isMatch, out long effective))
+                    && IsFileMatchingManifest(fi, torrentFile.FileSize, manifest, out bool isMatch, out long effective))
                 {
                     // Bytes are capped at the torrent size, so an oversized file never counts more
                     // than its share of the total.
-                    initialDownloadedBytes += Math.Min(effective, tempFile.FileSize);
+                    initialDownloadedBytes += Math.Min(effective, torrentFile.FileSize);
                     if (isMatch)
                     {
                         validFileCountBeforeRedownload++;
@@ -220,19 +220,19 @@ internal static class FileVerifier
             // In mode 1 an oversized file counts as complete at its torrent size. In other modes
             // it is returned in the oversized list for the caller to handle, and it adds neither
             // bytes nor a count. allMatch stays true in both cases.
-            if (fi.Length > tempFile.FileSize)
+            if (fi.Length > torrentFile.FileSize)
             {
                 if (mode == 1)
                 {
                     validFileCountBeforeRedownload++;
-                    initialDownloadedBytes += tempFile.FileSize;
+                    initialDownloadedBytes += torrentFile.FileSize;
                 }
                 else
                 {
                     oversized.Add(fi);
                 }
             }
-            else if (fi.Length == tempFile.FileSize)
+            else if (fi.Length == torrentFile.FileSize)
             {
                 initialDownloadedBytes += fi.Length;
                 validFileCountBeforeRedownload++;
@@ -335,20 +335,20 @@ internal static class FileVerifier
     }
 
     /// <summary>manifest 中是否帶有任一筆 SHA256。</summary>
-    public static bool HasManifestFiles(ProductData p)
+    public static bool HasManifestFiles(ProductData data)
     {
-        List<FileManifestEntry>? files = p.Files;
+        List<FileManifestEntry>? files = data.Files;
         // True only if at least one entry has a non-blank hash. Entries with only a path do not
         // count.
         return files is not null && files.Any(static f => !string.IsNullOrWhiteSpace(f.Sha256));
     }
 
     /// <summary>Manifest 中可驗證項目（路徑與 SHA256 皆非空）數量。</summary>
-    public static int CountValidEntries(ProductData p)
+    public static int CountValidEntries(ProductData data)
     {
         // Uses the same filter as the list built in FindDamagedFiles, so this count is the
         // progress total there.
-        List<FileManifestEntry>? files = p.Files;
+        List<FileManifestEntry>? files = data.Files;
         if (files is null || files.Count == 0)
         {
             return 0;
@@ -385,20 +385,20 @@ internal static class FileVerifier
     /// </summary>
     public static IReadOnlyList<NamedItem> FindDamagedFiles(
         string gamePath,
-        ProductData p,
+        ProductData data,
         IReadOnlySet<string> expectedRelativePaths,
         Action<int, int>? onProgress = null,
         CancellationToken cancellationToken = default)
     {
-        List<FileManifestEntry>? files = p.Files;
+        List<FileManifestEntry>? files = data.Files;
         // The HasManifestFiles check avoids spinning up the parallel loop when no entry could be
         // verified.
-        if (files is null || files.Count == 0 || !HasManifestFiles(p))
+        if (files is null || files.Count == 0 || !HasManifestFiles(data))
         {
             return Array.Empty<NamedItem>();
         }
 
-        int total = CountValidEntries(p);
+        int total = CountValidEntries(data);
         List<FileManifestEntry> list = files
             .Where(static f => !string.IsNullOrWhiteSpace(f.Path) && !string.IsNullOrWhiteSpace(f.Sha256))
             .ToList();
@@ -416,12 +416,12 @@ internal static class FileVerifier
             StringTable.LocalizedText107() + total + StringTable.LocalizedText108() + maxDeg + StringTable.LocalizedText109() + diskDetail + StringTable.LocalizedText110() + diskRoot,
             false);
 
-        ConcurrentBag<NamedItem> dRows = [];
+        ConcurrentBag<NamedItem> damagedFiles = [];
         int cacheHitCount = 0;
         int timestampMatchCount = 0;
         int processedCount = 0;
         int rehashCount = 0;
-        long swManifestMs = Environment.TickCount64;
+        long scanStartMs = Environment.TickCount64;
         Parallel.ForEach(
             list,
             new ParallelOptions { MaxDegreeOfParallelism = maxDeg, CancellationToken = cancellationToken },
@@ -433,14 +433,14 @@ internal static class FileVerifier
                 string rel = NormalizeManifestRelativePath(entry.Path);
                 if (!expectedRelativePaths.Contains(rel))
                 {
-                    dRows.Add(new NamedItem(rel, ItemPriority.Low));
+                    damagedFiles.Add(new NamedItem(rel, ItemPriority.Low));
                 }
                 else
                 {
                     string full = Path.GetFullPath(Path.Combine(gamePath, rel.Replace('/', Path.DirectorySeparatorChar)));
                     if (!File.Exists(full))
                     {
-                        dRows.Add(new NamedItem(rel, ItemPriority.Normal));
+                        damagedFiles.Add(new NamedItem(rel, ItemPriority.Normal));
                     }
                     else
                     {
@@ -453,7 +453,7 @@ internal static class FileVerifier
                             Interlocked.Increment(ref cacheHitCount);
                             if (!cachedOk)
                             {
-                                dRows.Add(new NamedItem(rel, ItemPriority.High));
+                                damagedFiles.Add(new NamedItem(rel, ItemPriority.High));
                             }
 
                             mustShaHash = false;
@@ -487,7 +487,7 @@ internal static class FileVerifier
                                 cancellationToken.ThrowIfCancellationRequested();
                                 if (!actual.Equals(entry.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                                 {
-                                    dRows.Add(new NamedItem(rel, ItemPriority.High));
+                                    damagedFiles.Add(new NamedItem(rel, ItemPriority.High));
                                 }
                                 else if (entry.MtimeMs > 0)
                                 {
@@ -511,7 +511,7 @@ internal static class FileVerifier
                             catch (Exception ex)
                             {
                                 Logger.Log(StringTable.LocalizedText392() + rel + StringTable.LocalizedText53() + ex.Message, false);
-                                dRows.Add(new NamedItem(rel, ItemPriority.High));
+                                damagedFiles.Add(new NamedItem(rel, ItemPriority.High));
                             }
                         }
                     }
@@ -526,22 +526,22 @@ internal static class FileVerifier
                 }
             });
 
-        long swManifestTotalMs = Environment.TickCount64 - swManifestMs;
+        long scanElapsedMs = Environment.TickCount64 - scanStartMs;
         Logger.Log(
-            StringTable.LocalizedText111() + swManifestTotalMs + StringTable.LocalizedText112() + cacheHitCount + StringTable.LocalizedText113() + timestampMatchCount + StringTable.LocalizedText114() + rehashCount + StringTable.LocalizedText115() + dRows.Count,
+            StringTable.LocalizedText111() + scanElapsedMs + StringTable.LocalizedText112() + cacheHitCount + StringTable.LocalizedText113() + timestampMatchCount + StringTable.LocalizedText114() + rehashCount + StringTable.LocalizedText115() + damagedFiles.Count,
             false);
 
         // ConcurrentBag gives no ordering, so callers must not rely on the order of the result.
-        return dRows.ToList();
+        return damagedFiles.ToList();
     }
 
     /// <summary>
     /// 檢查時間與大小皆與 manifest 相符的已安裝檔案，雜湊不符時回傳 false 並帶出訊息。
     /// </summary>
-    public static bool ValidateInstalledFiles(string gamePath, ProductData p, out string error)
+    public static bool ValidateInstalledFiles(string gamePath, ProductData data, out string error)
     {
         error = StringTable.LocalizedText18();
-        List<FileManifestEntry>? files = p.Files;
+        List<FileManifestEntry>? files = data.Files;
         if (files is null || files.Count == 0)
         {
             return true;
@@ -591,31 +591,31 @@ internal static class FileVerifier
     /// <summary>
     /// 統計 manifest 中可驗證檔案的狀態：總數、快取命中、時間與大小相符、需雜湊、缺檔、時間或大小不符。
     /// </summary>
-    internal static Rectangle CollectFileStats(string gamePath, ProductData p)
+    internal static Rectangle CollectFileStats(string gamePath, ProductData data)
     {
         // Counters, one per field: Left is verifiable entries, Height is missing files, Top is
         // stored-result hits, Right is size and time matches, Width is size or time mismatches,
         // and Bottom is entries without time or size, which need hashing.
-        Rectangle d = new();
-        List<FileManifestEntry>? files = p.Files;
+        Rectangle stats = new();
+        List<FileManifestEntry>? files = data.Files;
         if (files is null || files.Count == 0)
         {
-            return d;
+            return stats;
         }
 
-        foreach (FileManifestEntry m in files)
+        foreach (FileManifestEntry entry in files)
         {
-            if (string.IsNullOrWhiteSpace(m.Path) || string.IsNullOrWhiteSpace(m.Sha256))
+            if (string.IsNullOrWhiteSpace(entry.Path) || string.IsNullOrWhiteSpace(entry.Sha256))
             {
                 continue;
             }
 
-            d.Left++;
-            string rel = NormalizeManifestRelativePath(m.Path);
+            stats.Left++;
+            string rel = NormalizeManifestRelativePath(entry.Path);
             string full = Path.GetFullPath(Path.Combine(gamePath, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!File.Exists(full))
             {
-                d.Height++;
+                stats.Height++;
                 continue;
             }
 
@@ -623,30 +623,30 @@ internal static class FileVerifier
             // when a result is stored for it.
             if (FlagStore.TryGetFlag(rel, out _))
             {
-                d.Top++;
+                stats.Top++;
                 continue;
             }
 
-            if (m.MtimeMs > 0 && m.SizeInBytes > 0)
+            if (entry.MtimeMs > 0 && entry.SizeInBytes > 0)
             {
                 FileInfo info = new(full);
-                DateTime manifestUtc = DateTimeOffset.FromUnixTimeMilliseconds(m.MtimeMs).UtcDateTime;
-                if (info.Length == m.SizeInBytes && ManifestTimeRoughlyEqual(info.LastWriteTimeUtc, manifestUtc))
+                DateTime manifestUtc = DateTimeOffset.FromUnixTimeMilliseconds(entry.MtimeMs).UtcDateTime;
+                if (info.Length == entry.SizeInBytes && ManifestTimeRoughlyEqual(info.LastWriteTimeUtc, manifestUtc))
                 {
-                    d.Right++;
+                    stats.Right++;
                 }
                 else
                 {
-                    d.Width++;
+                    stats.Width++;
                 }
 
                 continue;
             }
 
-            d.Bottom++;
+            stats.Bottom++;
         }
 
-        return d;
+        return stats;
     }
 
     /// <summary>
@@ -654,15 +654,15 @@ internal static class FileVerifier
     /// path. Files with no entry, no file on disk or no usable time keep their current Completed
     /// value.
     /// </summary>
-    public static void MarkCompletedDownloads(ProductData p, List<DownloadFileInfo> nList)
+    public static void MarkCompletedDownloads(ProductData data, List<DownloadFileInfo> downloadFiles)
     {
-        List<FileManifestEntry>? files = p.Files;
+        List<FileManifestEntry>? files = data.Files;
         if (files is null || files.Count == 0)
         {
             return;
         }
 
-        foreach (DownloadFileInfo file in nList)
+        foreach (DownloadFileInfo file in downloadFiles)
         {
             FileManifestEntry? entry = FindManifestEntry(files, file.FileName);
             if (entry is null || !File.Exists(file.FileSavePath))

@@ -73,7 +73,6 @@ namespace App
 
         internal static void Log(string message, bool categorized = false)
         {
-            string text = message;
             LogOptions options;
             // Categorized messages get a shared category; others pass null options for default
             // handling.
@@ -83,10 +82,9 @@ namespace App
             }
             else
             {
-                LogOptions logOptions = new LogOptions { Category = StringTable.LocalizedText98() };
-                options = logOptions;
+                options = new LogOptions { Category = StringTable.LocalizedText98() };
             }
-            AppLogger.Write(text, options);
+            AppLogger.Write(message, options);
         }
     }
 }

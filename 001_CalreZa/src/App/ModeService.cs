@@ -44,7 +44,7 @@ internal static class ModeService
         return Task.Run(() =>
         {
             if (!TryGetTarget(productId, out ProductData? data, out ProductSetting? setting, out string? reason))
-                return new ProbeOptions { IsEnabled = false, Note = reason };
+                return new ProbeOptions { IsEnabled = false, Reason = reason };
 
             var probe = new ProbeOptions { IsEnabled = true };
             if (filter != ScanState.Stopped)
@@ -63,7 +63,7 @@ internal static class ModeService
         return Task.Run(() =>
         {
             if (!TryGetTarget(productId, out ProductData? data, out ProductSetting? setting, out string? reason))
-                return new DownloadSettings { IsEnabled = false, Label = reason };
+                return new DownloadSettings { IsEnabled = false, Reason = reason };
 
             if (filter == ScanState.Stopped)
             {

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace App
 {
     /// <summary>
-    /// Immutable name and priority pair; GetTarget returns the priority.
+    /// Immutable name and priority pair; GetPriority returns the priority.
     /// </summary>
     internal sealed class NamedItem
     {
@@ -21,6 +21,6 @@ namespace App
         public string GetName() => name;
 
         [SpecialName]
-        public ItemPriority GetTarget() => priority;
+        public ItemPriority GetPriority() => priority;
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading.Tasks;
-using System.Windows.Threading;
 using Core;
 using CalreZa.Models;
 using DORROLIX.Shared.Logging;
@@ -75,7 +74,7 @@ namespace App
                         {
                             continue;
                         }
-                        ((DispatcherObject)shell.HostWindow).Dispatcher.InvokeAsync<Task>(async () =>
+                        shell.HostWindow.Dispatcher.InvokeAsync<Task>(async () =>
                         {
                             shell.ActivateWindow();
                             // Message forms are tried in order: remove request, removal notice,
@@ -93,7 +92,7 @@ namespace App
                                 request.SetConfirmRemoval(!removeArgs.Silent());
                                 request.SetOwnerWindow(shell.HostWindow);
                                 // Success is shown only when the flow ends Idle.
-                                if (await ScatterUninstallFlow.RunLaunchAsync(request).ConfigureAwait(true) == DownloadState.Idle)
+                                if (await ScatterUninstallFlow.RunRemovalAsync(request).ConfigureAwait(true) == DownloadState.Idle)
                                 {
                                     ScatterSuccessNotifier.NotifySuccess(removeArgs.Target());
                                 }

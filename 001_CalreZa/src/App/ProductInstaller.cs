@@ -308,7 +308,7 @@ namespace App {
                 count = completedCount + StringTable.LocalizedText54() + files.Count;
                 // If totalSize is 0, this float division is not finite and the int cast does not
                 // give a usable percent.
-                percent = (int)((float)completedBytes / (float)totalSize * 100f);
+                percent = (int)((float)completedBytes / totalSize * 100f);
                 completedText = ((float)Utilities.ConvertToGB(completedBytes)).ToString(StringTable.LocalizedText160()) + StringTable.LocalizedText141();
                 // The | operator evaluates both sides. Because && binds tighter than |,
                 // manifestVersionChanged alone triggers this block even when installMode is not 1.
@@ -837,7 +837,7 @@ namespace App {
             }
             finally
             {
-                await item.Dispatcher.InvokeAsync(new Action(item.ResetAfterStop));
+                await item.Dispatcher.InvokeAsync(item.ResetAfterStop);
             }
         }
 
@@ -866,7 +866,7 @@ namespace App {
             string countText = count + StringTable.LocalizedText54() + count;
             try
             {
-                IReadOnlyList<NamedItem> damagedFiles = await Task.Run(() => FileVerifier.FindDamagedFiles(savePath, data, torrentPaths, (checkedCount, totalCount) => item.StartInstallAsync(session, cancelVersion, checkedCount, totalCount, countText, sizeText), token)).ConfigureAwait(false);
+                IReadOnlyList<NamedItem> damagedFiles = await Task.Run(() => FileVerifier.FindDamagedFiles(savePath, data, torrentPaths, (checkedCount, totalCount) => item.ReportVerifyProgress(session, cancelVersion, checkedCount, totalCount, countText, sizeText), token)).ConfigureAwait(false);
                 // A result from a superseded session is discarded instead of changing trust state.
                 if (!item.IsCurrentSession(session))
                     return new InstallPlanResult { Kind = ViewState.Pending };
@@ -881,7 +881,7 @@ namespace App {
                 setting.ClearManifestSha256Trust();
                 StopServiceSafely(productId);
                 foreach (NamedItem entry in damagedFiles)
-                    Logger.Log(StringTable.LocalizedText172() + productId + StringTable.LocalizedText6() + entry.GetTarget() + StringTable.LocalizedText6() + entry.GetName(), false);
+                    Logger.Log(StringTable.LocalizedText172() + productId + StringTable.LocalizedText6() + entry.GetPriority() + StringTable.LocalizedText6() + entry.GetName(), false);
                 return new InstallPlanResult { Kind = ViewState.Done, Items = damagedFiles };
             }
             catch (OperationCanceledException)
@@ -945,7 +945,7 @@ namespace App {
                     }
                 }
             }
-            int percent = totalSize > 0L ? (int)((float)completedBytes / (float)totalSize * 100f) : 0;
+            int percent = totalSize > 0L ? (int)((float)completedBytes / totalSize * 100f) : 0;
             string completedText = ((float)Utilities.ConvertToGB(completedBytes)).ToString(StringTable.LocalizedText160()) + StringTable.LocalizedText141();
             return (completedCount, completedBytes, percent, completedCount + StringTable.LocalizedText54() + torrent.Files.Count, completedText + StringTable.LocalizedText54() + totalText);
         }
@@ -1031,8 +1031,8 @@ namespace App {
             IReadOnlyList<NamedItem> items = plan.Items;
             // Low-priority damage blocks the install outright. Other entries are offered for
             // repair, and the user must confirm.
-            List<NamedItem> blockingItems = items.Where(x => x.GetTarget() == ItemPriority.Low).ToList();
-            List<NamedItem> repairItems = items.Where(x => x.GetTarget() != ItemPriority.Low).ToList();
+            List<NamedItem> blockingItems = items.Where(x => x.GetPriority() == ItemPriority.Low).ToList();
+            List<NamedItem> repairItems = items.Where(x => x.GetPriority() != ItemPriority.Low).ToList();
             if (blockingItems.Count > 0)
             {
                 string message = StringTable.LocalizedText451() + Environment.NewLine + FormatItemList(blockingItems, 12);
@@ -1052,7 +1052,7 @@ namespace App {
                 // Only High entries are deleted before re-download. Manifest names use '/' and are
                 // converted to the platform separator, and anything outside the save folder is
                 // skipped.
-                if (entry.GetTarget() == ItemPriority.High)
+                if (entry.GetPriority() == ItemPriority.High)
                 {
                     string relativeName = entry.GetName().Replace('/', Path.DirectorySeparatorChar);
                     if (!IsPathInside(savePath, relativeName))
@@ -1141,7 +1141,7 @@ namespace App {
             if (product == null)
             {
                 Logger.Log(StringTable.LocalizedText486() + productId, false);
-                await item.Dispatcher.InvokeAsync(new Action(ShowRemoveFailed));
+                await item.Dispatcher.InvokeAsync(ShowRemoveFailed);
                 return false;
             }
             try
@@ -1157,7 +1157,7 @@ namespace App {
             catch (Exception ex)
             {
                 Logger.Log(StringTable.LocalizedText484() + productId + StringTable.LocalizedText489() + ex.Message, false);
-                await item.Dispatcher.InvokeAsync(new Action(ShowRemoveFailed));
+                await item.Dispatcher.InvokeAsync(ShowRemoveFailed);
                 return false;
             }
             DiagnosticLog.Log(StringTable.LocalizedText490(), productId + StringTable.LocalizedText491() + setting.ExcuteFileName);
@@ -1165,7 +1165,7 @@ namespace App {
             if (string.IsNullOrWhiteSpace(installExecutable) || !File.Exists(installExecutable))
             {
                 Logger.Log(StringTable.LocalizedText484() + productId + StringTable.LocalizedText492() + installExecutable, false);
-                await item.Dispatcher.InvokeAsync(new Action(ShowRemoveFailed));
+                await item.Dispatcher.InvokeAsync(ShowRemoveFailed);
                 return false;
             }
             DiagnosticLog.Log(StringTable.LocalizedText493(), productId);
@@ -1175,7 +1175,7 @@ namespace App {
             if (!WebStartLauncher.WriteRegistryPath(installExecutable))
             {
                 Logger.Log(StringTable.LocalizedText484() + productId + StringTable.LocalizedText494() + installExecutable, false);
-                await item.Dispatcher.InvokeAsync(new Action(ShowRemoveFailed));
+                await item.Dispatcher.InvokeAsync(ShowRemoveFailed);
                 return false;
             }
             ScatterRemoveLog.Write = message => Logger.Log(message, false);
@@ -1184,7 +1184,7 @@ namespace App {
             if (string.IsNullOrWhiteSpace(removeExecutable) || !ScatterInstallBundleWriter.TryWrite(setting.FileSavePath, manifest, removeExecutable))
             {
                 Logger.Log(StringTable.LocalizedText484() + productId + StringTable.LocalizedText495(), false);
-                await item.Dispatcher.InvokeAsync(new Action(ShowRemoveFailed));
+                await item.Dispatcher.InvokeAsync(ShowRemoveFailed);
                 return false;
             }
             ArpRegistryGateway.Register(productId, data, setting, product.ServiceCode, product.ServiceRegion, installExecutable);
@@ -1267,7 +1267,7 @@ namespace App {
 
             /// <summary>
             /// The first reason wins. Later failures from other parallel files are ignored so the
-            /// UI reports the original cause. Flushing is enabled outside the lock so the lock is
+            /// UI reports the original cause. Downloads are paused outside the lock so the lock is
             /// held only for the flag change.
             /// </summary>
             internal void MarkDownloadFinished(int reason)
@@ -1279,10 +1279,10 @@ namespace App {
                     Stopped = true;
                     StopReason = reason;
                 }
-                Service.EnableFlushing();
+                Service.PauseDownloads();
             }
 
-            internal void UpdateDownloadProgress(int bytes, bool forceA, bool fileCompleted, bool forceB, string fileName)
+            internal void UpdateDownloadProgress(int bytes, bool isFinalReport, bool fileCompleted, bool forceB, string fileName)
             {
                 if (!IsCurrent())
                     return;
@@ -1291,7 +1291,7 @@ namespace App {
                     // All progress fields are updated under ProgressLock because the callback is
                     // invoked concurrently from every parallel file download.
                     DownloadedBytes += bytes;
-                    float downloadedMb = (float)Utilities.ConvertToMB(DownloadedBytes);
+                    float downloadedMb = Utilities.ConvertToMB(DownloadedBytes);
                     DownloadedText = downloadedMb > 1024f
                         ? ((float)Utilities.ConvertToGB(DownloadedBytes)).ToString(StringTable.LocalizedText160()) + StringTable.LocalizedText141()
                         : downloadedMb.ToString(StringTable.LocalizedText160()) + StringTable.LocalizedText140();
@@ -1306,7 +1306,7 @@ namespace App {
                     }
                     // If TotalBytes is 0, float division yields NaN or infinity, and the int cast
                     // of that is not meaningful.
-                    Percent = (int)((float)DownloadedBytes / (float)TotalBytes * 100f);
+                    Percent = (int)((float)DownloadedBytes / TotalBytes * 100f);
                     // BytesPerSecond starts at 1 (set before the download), so before the first
                     // one-second sample this gives remaining bytes as seconds. It only becomes a
                     // real estimate after a tick.
@@ -1326,7 +1326,7 @@ namespace App {
                         LastTickSeconds = (float)Stopwatch.Elapsed.TotalSeconds;
                     if (fileCompleted)
                         CompletedCount++;
-                    bool force = forceA | fileCompleted | forceB;
+                    bool force = isFinalReport | fileCompleted | forceB;
                     long now = Environment.TickCount64;
                     // UI updates are throttled to one per 150 ms. Updates that are forced, or that
                     // mark a completed file, always go through so counts are not left stale.

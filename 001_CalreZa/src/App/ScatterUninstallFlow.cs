@@ -17,7 +17,7 @@ namespace App;
 /// </summary>
 internal static class ScatterUninstallFlow
 {
-    public static async Task<DownloadState> RunLaunchAsync(LaunchRequest request)
+    public static async Task<DownloadState> RunRemovalAsync(LaunchRequest request)
     {
         // Route scatter removal logging into the app log before any step can write to it.
         ScatterRemoveLog.Write = message => Logger.Log(message, false);
@@ -251,7 +251,7 @@ internal static class ScatterUninstallFlow
 
     private static DownloadState ToDownloadState(ScatterRemoveExitCode exitCode)
     {
-        return (DownloadState)(int)exitCode;
+        return (DownloadState)exitCode;
     }
 
     private static bool IsScatterInstalled(ProductInfo? productInfo, ProductSetting? setting, bool registered)

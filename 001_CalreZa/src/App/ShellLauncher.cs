@@ -6,7 +6,7 @@ namespace App
 {
     internal static class ShellLauncher
     {
-        public static void Launch(string targetPath, string selectPath)
+        public static void Launch(string targetPath, string workingDirectory)
         {
             // An empty target path opens nothing at all.
             if (string.IsNullOrWhiteSpace(targetPath))
@@ -20,7 +20,7 @@ namespace App
                 {
                     FileName = StringTable.LocalizedText24(),
                     Arguments = StringTable.LocalizedText25() + targetPath,
-                    WorkingDirectory = selectPath,
+                    WorkingDirectory = workingDirectory,
                     UseShellExecute = true,
                     CreateNoWindow = false
                 }))

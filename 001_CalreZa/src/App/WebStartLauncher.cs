@@ -36,9 +36,9 @@ namespace App
                 Logger.Log(ex.Message, false);
             }
         }
-        internal static void StopServiceFor(string path)
+        internal static void StopServiceFor(string productId)
         {
-            ConfigProvider.GetInstance().Notify(path);
+            ConfigProvider.GetInstance().Notify(productId);
         }
         internal static void RestartService()
         {
@@ -104,11 +104,11 @@ namespace App
         }
         internal static async Task ResolveProductAsync(WebStartParaModel para, WebStartDataModel model, bool isInstallMode)
         {
-            // A product is found only when both service code and region match; when none does, the
-            // status message below becomes null in install mode.
+            // A product is found only when both service code and region match; when none does,
+            // WebStartProductId below becomes null in install mode.
             var product = AppState.ProductCatalog.Products.FirstOrDefault(p => p.ServiceCode == model.ServiceCode && p.ServiceRegion == model.ServiceRegion);
             if (isInstallMode)
-                AppState.StatusMessage = product?.ProductId;
+                AppState.WebStartProductId = product?.ProductId;
 
             // The info file is loaded whether or not a product matched, so IniConfig is replaced
             // on every call.
@@ -211,36 +211,36 @@ namespace App
             if (!AppState.StartupArguments.Contains('|'))
                 return;
 
-            var parapeb = CreateWebStartParams();
-            await ResolveProductAsync(parapeb,
+            var para = CreateWebStartParams();
+            await ResolveProductAsync(para,
                 new WebStartDataModel()
                 {
-                    ServiceCode = parapeb.ServiceCode,
-                    ServiceRegion = parapeb.ServiceRegion
+                    ServiceCode = para.ServiceCode,
+                    ServiceRegion = para.ServiceRegion
                 }, true);
 
             Logger.Log(StringTable.LocalizedText381(), false);
-            // The status message holds the product ID set by ResolveProductAsync; an empty value
+            // WebStartProductId holds the product ID set by ResolveProductAsync; an empty value
             // means no catalog match.
-            if (string.IsNullOrWhiteSpace(AppState.StatusMessage))
+            if (string.IsNullOrWhiteSpace(AppState.WebStartProductId))
                 return;
 
-            var product = AppState.ProductEntries.FirstOrDefault(p => p.ProductId == AppState.StatusMessage);
+            var product = AppState.ProductEntries.FirstOrDefault(p => p.ProductId == AppState.WebStartProductId);
             if (product == null)
                 return;
 
-            var selectRetult = ActionSelectWindow.Show(product.ProductId, Application.Current.MainWindow);
+            var selectResult = ActionSelectWindow.Show(product.ProductId, Application.Current.MainWindow);
 
             // OK starts the download, Abort opens the install folder choice, and any other result
             // does nothing.
-            switch (selectRetult)
+            switch (selectResult)
             {
                 case AppDialogResult.OK:
-                    Logger.Log(StringTable.LocalizedText382() + AppState.StatusMessage, false);
+                    Logger.Log(StringTable.LocalizedText382() + AppState.WebStartProductId, false);
                     SharedState.Current()?.PreStartDownload();
                     break;
                 case AppDialogResult.Abort:
-                    Logger.Log(StringTable.LocalizedText383() + AppState.StatusMessage, false);
+                    Logger.Log(StringTable.LocalizedText383() + AppState.WebStartProductId, false);
                     SharedState.Current()?.PreSelectGamePath();
                     break;
 

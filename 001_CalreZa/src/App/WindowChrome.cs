@@ -50,8 +50,8 @@ namespace App
 
                 // Value 2 is WindowCornerPreference.Round, sent as attribute 33 with a 4-byte
                 // size.
-                uint preference = 2u;
-                DwmSetWindowAttribute(helper.Handle, 33u, ref preference, 4u);
+                uint preference = (uint)WindowCornerPreference.Round;
+                DwmSetWindowAttribute(helper.Handle, CornerPreferenceAttribute, ref preference, 4u);
             }
             catch
             {

@@ -20,8 +20,8 @@ namespace Bootstrap
         {
             // Stop writes the whole of Config, so the encryption inputs here must stay in step
             // with Start.
-            var jsonData = EncryptAES256(ConvertUtilities.JsonSerialize(Core.AppState.Config), Core.AppState.ApiBaseUrl, Core.AppState.ApiVersionPath, true, CipherMode.CBC);
-            File.WriteAllText(Core.AppState.ConfigFilePath, jsonData, Encoding.UTF8);
+            var encryptedText = EncryptAES256(ConvertUtilities.JsonSerialize(Core.AppState.Config), Core.AppState.ApiBaseUrl, Core.AppState.ApiVersionPath, true, CipherMode.CBC);
+            File.WriteAllText(Core.AppState.ConfigFilePath, encryptedText, Encoding.UTF8);
         }
 
         /// <summary>
@@ -49,14 +49,14 @@ namespace Bootstrap
             Utilities.CheckedFolder(AppContext.BaseDirectory + Localization.StringTable.LocalizedText591(), true);
             if (File.Exists(Core.AppState.ConfigFilePath))
             {
-                var jsonData = File.ReadAllText(Core.AppState.ConfigFilePath, Encoding.UTF8);
-                if (!string.IsNullOrWhiteSpace(jsonData))
+                var encryptedText = File.ReadAllText(Core.AppState.ConfigFilePath, Encoding.UTF8);
+                if (!string.IsNullOrWhiteSpace(encryptedText))
                 {
                     try
                     {
                         // Decryption must use the same two AppState values and CBC mode that Stop
                         // encrypts with, or every saved file will fail here and be reset.
-                        Core.AppState.Config = ConvertUtilities.JsonDeserialize<AppConfig>(Utilities.DecryptAES256(jsonData, Core.AppState.ApiBaseUrl, Core.AppState.ApiVersionPath, true, CipherMode.CBC), true);
+                        Core.AppState.Config = ConvertUtilities.JsonDeserialize<AppConfig>(Utilities.DecryptAES256(encryptedText, Core.AppState.ApiBaseUrl, Core.AppState.ApiVersionPath, true, CipherMode.CBC), true);
                         // A stored file may lack the product list, and Notify searches it without
                         // a null check.
                         Core.AppState.Config.Products ??= new List<ProductSetting>();

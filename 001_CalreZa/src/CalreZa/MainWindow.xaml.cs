@@ -61,11 +61,11 @@ namespace CalreZa
 
                 // Background thread so the pipe listener never keeps the process alive after
                 // shutdown. The window is passed as the thread's start argument.
-                var applicationRunner = new Thread(PipeMessenger.ListenForMessages)
+                var pipeListenerThread = new Thread(PipeMessenger.ListenForMessages)
                 {
                     IsBackground = true
                 };
-                applicationRunner.Start(this);
+                pipeListenerThread.Start(this);
             }
             catch (Exception exception)
             {
@@ -199,7 +199,7 @@ namespace CalreZa
             {
                 e.Handled = true;
                 // A double-click on the title area toggles maximize instead of starting a drag.
-                CloseWindowTextBlock_MouseLeftButtonDown(sender, e);
+                MaximizeRestoreButton_MouseLeftButtonDown(sender, e);
                 return;
             }
 
@@ -215,16 +215,13 @@ namespace CalreZa
             WindowState = WindowState.Minimized;
         }
 
-        /// <summary>
-        /// Despite its name, this handler toggles between maximized and normal.
-        /// </summary>
-        private void CloseWindowTextBlock_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void MaximizeRestoreButton_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             e.Handled = true;
             WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
         }
 
-        private void BottomExitTextBlock_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void ExitButton_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             e.Handled = true;
             // The pipe listener is stopped before the application shuts down.
@@ -377,7 +374,7 @@ namespace CalreZa
                 return;
             }
 
-            InitProcessPanel.ChangeProcess(value);
+            InitProcessPanel.AddProgress(value);
         }
 
         private async Task<bool> CheckForApplicationUpdateAsync(WebStartParaModel parameters)
@@ -436,7 +433,7 @@ namespace CalreZa
             }
 
             WindowChrome.ApplyRoundedCorners(this);
-            WindowChrome.SetCaptionColor(this, Color.FromRgb(0xFF, 0x83, 0x00));
+            WindowChrome.SetCaptionColor(this, ThemeColors.AccentColor);
         }
 
         private void OnLocationChanged(object? sender, EventArgs e)

@@ -60,7 +60,7 @@ internal static class AppState
 
 	public static bool IsBusy = false;
 
-	public static string? StatusMessage = StringTable.LocalizedText18();
+	public static string? WebStartProductId = StringTable.LocalizedText18();
 
 	public static string StartupArguments = StringTable.LocalizedText18();
 }

@@ -11,28 +11,28 @@ internal static class ThumbnailHelper
 
 	public static int GetScaledWidth(global::System.Windows.Media.Imaging.BitmapSource source, bool scaleDown, int threshold = 80)
 	{
-		int textureHeight = source.PixelWidth;
+		int pixelWidth = source.PixelWidth;
 		if (!scaleDown)
 		{
-			return textureHeight;
+			return pixelWidth;
 		}
-		if (textureHeight > threshold)
+		if (pixelWidth > threshold)
 		{
 			// Quarter width kept within 28..40 px, e.g. 200 px gives 50, clamped to 40; 100 px
 			// gives 25, raised to 28.
-			return global::System.Math.Clamp(textureHeight / 4, 28, 40);
+			return global::System.Math.Clamp(pixelWidth / 4, MinScaledWidth, MaxScaledWidth);
 		}
-		return textureHeight;
+		return pixelWidth;
 	}
 
 	public static global::System.Windows.Media.Imaging.BitmapSource GetThumbnail(global::System.Windows.Media.Imaging.BitmapImage image, bool scaleDown)
 	{
-		int num = GetScaledWidth(image, scaleDown);
+		int scaledWidth = GetScaledWidth(image, scaleDown);
 		// Skips rescaling when the computed width would not shrink the image.
-		if (num >= image.PixelWidth)
+		if (scaledWidth >= image.PixelWidth)
 		{
 			return image;
 		}
-		return global::App.ImageScaler.ScaleToWidth(image, num);
+		return global::App.ImageScaler.ScaleToWidth(image, scaledWidth);
 	}
 }

@@ -50,7 +50,7 @@ namespace CalreZa.Dialogs
                 rootBorder.CornerRadius = new CornerRadius(_borderRounding);
             }
 
-            SourceInitialized += MainWindow_SourceInitialized;
+            SourceInitialized += Window_SourceInitialized;
             SizeChanged += OnWindowSizeChanged;
             DpiChanged += OnWindowDpiChanged;
 
@@ -88,13 +88,13 @@ namespace CalreZa.Dialogs
         /// <summary>
         /// Runs once: the handler removes itself because the window handle is created only once.
         /// </summary>
-        private void MainWindow_SourceInitialized(object? sender, EventArgs e)
+        private void Window_SourceInitialized(object? sender, EventArgs e)
         {
-            SourceInitialized -= MainWindow_SourceInitialized;
+            SourceInitialized -= Window_SourceInitialized;
             if (!WindowsVersion.IsWindows11OrNewer()) return;
 
             WindowChrome.ApplyRoundedCorners(this);
-            WindowChrome.SetCaptionColor(this, System.Windows.Media.Color.FromRgb(255, 131, 0));
+            WindowChrome.SetCaptionColor(this, ThemeColors.AccentColor);
         }
 
         private void UpdateWindowShape()
@@ -106,9 +106,7 @@ namespace CalreZa.Dialogs
 
         public static AppDialogResult Show(string gameId, Window? owner = null)
         {
-            string debugText = $"{StringTable.LocalizedText329()}{gameId}" +
-                               $"{StringTable.LocalizedText123()}{Environment.Is64BitProcess}";
-            Logger.Log(debugText, false);
+            Logger.Log($"{StringTable.LocalizedText329()}{gameId}" + $"{StringTable.LocalizedText123()}{Environment.Is64BitProcess}", false);
 
             // With no owner given the main window is used; when both are null the dialog is not
             // centred.

@@ -39,9 +39,9 @@ namespace CalreZa.Dialogs
                 rootBorder.CornerRadius = new CornerRadius(_borderRounding);
             }
 
-            SourceInitialized += MainWindow_SourceInitialized;
-            SizeChanged += MainWindow_SizeChanged;
-            DpiChanged += MainWindow_DpiChanged;
+            SourceInitialized += Window_SourceInitialized;
+            SizeChanged += Window_SizeChanged;
+            DpiChanged += Window_DpiChanged;
 
             contractBox.Text = contractText;
             // In single-button mode the decline button is hidden and the confirm label is
@@ -53,17 +53,17 @@ namespace CalreZa.Dialogs
                 confirmText.Text = StringTable.LocalizedText331();
             }
 
-            Loaded += MainWindow_Loaded;
+            Loaded += Window_Loaded;
         }
 
-        private void MainWindow_SourceInitialized(object? sender, EventArgs e)
+        private void Window_SourceInitialized(object? sender, EventArgs e)
         {
             // The handle is created only once, so the handler detaches after its first run.
-            SourceInitialized -= MainWindow_SourceInitialized;
+            SourceInitialized -= Window_SourceInitialized;
             if (!WindowsVersion.IsWindows11OrNewer()) return;
 
             WindowChrome.ApplyRoundedCorners(this);
-            WindowChrome.SetCaptionColor(this, Color.FromRgb(255, 131, 0));
+            WindowChrome.SetCaptionColor(this, ThemeColors.AccentColor);
         }
 
         private void UpdateWindowShape()
@@ -89,7 +89,7 @@ namespace CalreZa.Dialogs
                 DragMove();
         }
 
-        private void OnExitClick(object sender, MouseButtonEventArgs e)
+        private void OnConfirmClick(object sender, MouseButtonEventArgs e)
         {
             Result = AppDialogResult.OK;
             Close();
@@ -100,17 +100,17 @@ namespace CalreZa.Dialogs
             Result = AppDialogResult.Cancel;
             Close();
         }
-        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             UpdateWindowShape();
         }
 
-        private void MainWindow_DpiChanged(object sender, DpiChangedEventArgs e)
+        private void Window_DpiChanged(object sender, DpiChangedEventArgs e)
         {
             UpdateWindowShape();
         }
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // Stored centre coordinates override CenterOwner from Show. For example, a centre of
             // 800,500 and a 400 by 300 window gives Left 600 and Top 350. Width and Height are

@@ -24,9 +24,9 @@ namespace CalreZa.Dialogs
         /// draws its own rounded border.
         /// </summary>
         private const double WindowRadius = 10.0;
-        private readonly ProductSetting _eData;
-        private readonly long _freeSpaceDownload;
-        private readonly long _freeSpaceInstall;	
+        private readonly ProductSetting _productSetting;
+        private readonly long _requiredDownloadSpace;
+        private readonly long _requiredInstallSpace;	
         private readonly string productFolderName;	
         /// <summary>
         /// Cleared by ShowSpaceStatus when either drive has less free space than required. Confirm
@@ -62,7 +62,7 @@ namespace CalreZa.Dialogs
                 if (global::App.WindowsVersion.IsWindows11OrNewer())
                 {
                     global::App.WindowChrome.ApplyRoundedCorners(this);
-                    global::App.WindowChrome.SetCaptionColor(this, Color.FromRgb(255, 131, 0));
+                    global::App.WindowChrome.SetCaptionColor(this, ThemeColors.AccentColor);
                 }
             };
 
@@ -73,10 +73,10 @@ namespace CalreZa.Dialogs
 
             // These are the space the game needs, not free space. ShowSpaceStatus compares
             // measured free space against them.
-            _freeSpaceDownload = totalDownload;
-            _freeSpaceInstall = totalInstall;
+            _requiredDownloadSpace = totalDownload;
+            _requiredInstallSpace = totalInstall;
             this.productFolderName = productFolderName;
-            _eData = productSetting;
+            _productSetting = productSetting;
             // Positioning waits for Loaded so Width and Height are final. This centres the window
             // on the stored point, then pulls it back on screen if needed.
             Loaded += (s, e) =>
@@ -88,8 +88,8 @@ namespace CalreZa.Dialogs
                 }
                 global::App.WindowPositioner.EnsureOnScreen(this);
 
-                global::App.DiagnosticLog.Log("DL_USER_ACTION_START", _eData.ProductID); // 用戶開始設定路徑
-                global::App.DiagnosticLog.LogWindowPosition("DL_USER_ACTION_END", this, _eData.ProductID);
+                global::App.DiagnosticLog.Log("DL_USER_ACTION_START", _productSetting.ProductID); // 用戶開始設定路徑
+                global::App.DiagnosticLog.LogWindowPosition("DL_USER_ACTION_END", this, _productSetting.ProductID);
 
                 UpdateRoundedOverlay();
                 // Fire-and-forget: the window shows at once and the labels fill in when the
@@ -151,8 +151,7 @@ namespace CalreZa.Dialogs
                 // Windows 保持原生
                 return;
             }
-            // Same radius as WindowRadius, kept as a literal here.
-            global::App.ElementClipper.ApplyClip(RootBorder, 10.0);
+            global::App.ElementClipper.ApplyClip(RootBorder, WindowRadius);
         }
 
         /// <summary>
@@ -161,22 +160,22 @@ namespace CalreZa.Dialogs
         /// </summary>
         private void UpdatePathTextCheck()
         {
-            string s = FileSavePathBox.Text ?? AppPath.DownloadPath;
-            string i = InstallPathBox.Text ?? AppPath.DownloadPath;
-            var (n, m) = global::App.DiskSpace.GetFreeSpaceWithTimeout(s, i, 4000, out var ready);
-            ShowSpaceStatus(n, m, ready);
+            string downloadPath = FileSavePathBox.Text ?? AppPath.DownloadPath;
+            string installPath = InstallPathBox.Text ?? AppPath.DownloadPath;
+            var (downloadAvailable, installAvailable) = global::App.DiskSpace.GetFreeSpaceWithTimeout(downloadPath, installPath, global::App.DiskSpace.DefaultTimeoutMs, out var timedOut);
+            ShowSpaceStatus(downloadAvailable, installAvailable, timedOut);
         }
 
         /// <summary>
         /// A negative available value means the drive could not be measured. That side shows the
         /// required size only, in gray, and does not block.
         /// </summary>
-        private void ShowSpaceStatus(long downloadAvailable, long installAvailable, bool ready)
+        private void ShowSpaceStatus(long downloadAvailable, long installAvailable, bool timedOut)
         {
             var redBrush = Brushes.Red;
             var grayBrush = new SolidColorBrush(Color.FromRgb(140, 140, 140)); // #8C8C8C;
 
-            // 步驟 1: 預設使用灰色
+            // 預設使用灰色
             DownloadSpaceLabel.Foreground = grayBrush;
             InstallSpaceLabel.Foreground = grayBrush;
             // Reset each call so a previous failure doesn't stick after the user picks a roomier
@@ -184,7 +183,7 @@ namespace CalreZa.Dialogs
             _checkSpace = true;
 
             // When this flag is set, neither side is compared and _checkSpace stays true.
-            if (ready)
+            if (timedOut)
             {
                 DownloadSpaceLabel.Text = StringTable.LocalizedText340();
                 InstallSpaceLabel.Text = StringTable.LocalizedText340();
@@ -195,58 +194,58 @@ namespace CalreZa.Dialogs
             {
                 // Example: 12.5 GB needed and 8.0 GB free turns the label red and sets _checkSpace
                 // false.
-                if (downloadAvailable < _freeSpaceDownload)
+                if (downloadAvailable < _requiredDownloadSpace)
                 {
                     DownloadSpaceLabel.Foreground = redBrush;
                     _checkSpace = false;
-                    DownloadSpaceLabel.Text = $"{StringTable.LocalizedText341()}{Utilities.ConvertToGB(_freeSpaceDownload):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(downloadAvailable):F2}{StringTable.LocalizedText342()}";
+                    DownloadSpaceLabel.Text = $"{StringTable.LocalizedText341()}{Utilities.ConvertToGB(_requiredDownloadSpace):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(downloadAvailable):F2}{StringTable.LocalizedText342()}";
                 }
                 else
                 {
                     DownloadSpaceLabel.Foreground = grayBrush;
-                    DownloadSpaceLabel.Text = $"{StringTable.LocalizedText341()}{Utilities.ConvertToGB(_freeSpaceDownload):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(downloadAvailable):F2}{StringTable.LocalizedText343()}";
+                    DownloadSpaceLabel.Text = $"{StringTable.LocalizedText341()}{Utilities.ConvertToGB(_requiredDownloadSpace):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(downloadAvailable):F2}{StringTable.LocalizedText343()}";
                 }
             }
             else
             {
                 DownloadSpaceLabel.Foreground = grayBrush;
-                DownloadSpaceLabel.Text = $"{StringTable.LocalizedText344()}{Utilities.ConvertToGB(_freeSpaceDownload):F2}{StringTable.LocalizedText343()}";
+                DownloadSpaceLabel.Text = $"{StringTable.LocalizedText344()}{Utilities.ConvertToGB(_requiredDownloadSpace):F2}{StringTable.LocalizedText343()}";
             }
 
             if (installAvailable >= 0)
             {
-                if (installAvailable < _freeSpaceInstall)
+                if (installAvailable < _requiredInstallSpace)
                 {
                     InstallSpaceLabel.Foreground = redBrush;
                     _checkSpace = false;
-                    InstallSpaceLabel.Text = $"{StringTable.LocalizedText345()}{Utilities.ConvertToGB(_freeSpaceInstall):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(installAvailable):F2}{StringTable.LocalizedText342()}";
+                    InstallSpaceLabel.Text = $"{StringTable.LocalizedText345()}{Utilities.ConvertToGB(_requiredInstallSpace):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(installAvailable):F2}{StringTable.LocalizedText342()}";
                 }
                 else
                 {
                     InstallSpaceLabel.Foreground = grayBrush;
-                    InstallSpaceLabel.Text = $"{StringTable.LocalizedText345()}{Utilities.ConvertToGB(_freeSpaceInstall):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(installAvailable):F2}{StringTable.LocalizedText343()}";
+                    InstallSpaceLabel.Text = $"{StringTable.LocalizedText345()}{Utilities.ConvertToGB(_requiredInstallSpace):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(installAvailable):F2}{StringTable.LocalizedText343()}";
                 }
             }
             else
             {
                 InstallSpaceLabel.Foreground = grayBrush;
-                InstallSpaceLabel.Text = $"{StringTable.LocalizedText346()}{Utilities.ConvertToGB(_freeSpaceInstall):F2}{StringTable.LocalizedText343()}";
+                InstallSpaceLabel.Text = $"{StringTable.LocalizedText346()}{Utilities.ConvertToGB(_requiredInstallSpace):F2}{StringTable.LocalizedText343()}";
             }
         }
 
 
         private async Task CheckDiskSpaceAndRequirementAsync()
         {
-            global::App.DiagnosticLog.Log(StringTable.LocalizedText574(), _eData.ProductID);
+            global::App.DiagnosticLog.Log(StringTable.LocalizedText574(), _productSetting.ProductID);
             try
             {
-                var s = FileSavePathBox.Text ?? AppPath.DownloadPath;
-                var i = InstallPathBox.Text ?? AppPath.DownloadPath;
+                var downloadPath = FileSavePathBox.Text ?? AppPath.DownloadPath;
+                var installPath = InstallPathBox.Text ?? AppPath.DownloadPath;
                 // ConfigureAwait(true) resumes on the UI thread, which ShowSpaceStatus needs to
                 // touch the labels.
-                var (n, m, i1) = await global::App.DiskSpace.GetFreeSpaceAsync(s, i, 4000).ConfigureAwait(true);
-                ShowSpaceStatus(n, m, i1);
-                global::App.DiagnosticLog.Log(StringTable.LocalizedText575(), _eData.ProductID);
+                var (downloadAvailable, installAvailable, timedOut) = await global::App.DiskSpace.GetFreeSpaceAsync(downloadPath, installPath, global::App.DiskSpace.DefaultTimeoutMs).ConfigureAwait(true);
+                ShowSpaceStatus(downloadAvailable, installAvailable, timedOut);
+                global::App.DiagnosticLog.Log(StringTable.LocalizedText575(), _productSetting.ProductID);
             }
             catch (Exception ex)
             {
@@ -254,7 +253,7 @@ namespace CalreZa.Dialogs
             }
         }
 
-        private void FileSavePathTextBox_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void BrowseFileSavePath_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Paths can't change while another operation is running.
             if (AppState.IsBusy)
@@ -277,7 +276,7 @@ namespace CalreZa.Dialogs
 
         }
 
-        private void InstallPathTextBox_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void BrowseInstallPath_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (AppState.IsBusy)
             {
@@ -304,7 +303,7 @@ namespace CalreZa.Dialogs
             {
                 // Any exception, including network failure, is only logged. The user sees no
                 // message in that case.
-                var response = await APISender.HttpGetAsync(StringTable.LocalizedText577() + _eData.ProductID + StringTable.LocalizedText578(), StringTable.LocalizedText18());
+                var response = await APISender.HttpGetAsync(StringTable.LocalizedText577() + _productSetting.ProductID + StringTable.LocalizedText578(), StringTable.LocalizedText18());
                 if (response.IsSuccessStatusCode)
                 {
                     // The licence text is decoded with code page 950, not the response's declared
@@ -340,7 +339,7 @@ namespace CalreZa.Dialogs
             }
 
             // Preserve trust only when the resolved file save path is actually unchanged.
-            var originalResolvedPath = Path.GetFullPath(_eData.FileSavePath ?? AppPath.DownloadPath);
+            var originalResolvedPath = Path.GetFullPath(_productSetting.FileSavePath ?? AppPath.DownloadPath);
             // Both sides are normalised with GetFullPath and compared case-insensitively, so
             // "C:\Games\X" and "c:\games\x\." count as the same. GetFullPath throws on an invalid
             // path typed into the box.
@@ -349,14 +348,14 @@ namespace CalreZa.Dialogs
                                StringComparison.OrdinalIgnoreCase))
             {
                 // 路徑真的被改變了，才清除信任
-                _eData.ClearManifestSha256Trust();
+                _productSetting.ClearManifestSha256Trust();
             }
 
             // The raw box text is stored, not the resolved path.
-            _eData.FileSavePath = FileSavePathBox.Text;
-            _eData.InstallPath = InstallPathBox.Text;
-            _eData.IfSetPath = true;
-            _eData.IfAutoInstall = AutoInstallCheckBox.IsChecked == true;
+            _productSetting.FileSavePath = FileSavePathBox.Text;
+            _productSetting.InstallPath = InstallPathBox.Text;
+            _productSetting.IfSetPath = true;
+            _productSetting.IfAutoInstall = AutoInstallCheckBox.IsChecked == true;
 
             // A failure to stop the service is reported but doesn't cancel the save.
             try

@@ -41,7 +41,7 @@ namespace CalreZa.Dialogs
                 if (global::App.WindowsVersion.IsWindows11OrNewer())
                 {
                     global::App.WindowChrome.ApplyRoundedCorners(this);
-                    global::App.WindowChrome.SetCaptionColor(this, Color.FromRgb(255, 131, 0));
+                    global::App.WindowChrome.SetCaptionColor(this, ThemeColors.AccentColor);
                 }
             };
 
@@ -84,8 +84,7 @@ namespace CalreZa.Dialogs
                 // Windows 保持原生
                 return;
             }
-            // Same radius as WindowRadius, kept as a literal here.
-            global::App.ElementClipper.ApplyClip(MessageBorder, 10.0);
+            global::App.ElementClipper.ApplyClip(MessageBorder, WindowRadius);
         }
 
         private void OnOKButtonClick(object sender, MouseButtonEventArgs e)

@@ -21,7 +21,7 @@ namespace CalreZa.Dialogs
     public partial class TorrentScatterSettingsWindow : Window
     {
         private const double WindowRadius = 10.0;
-        private readonly ProductSetting _eData;
+        private readonly ProductSetting _productSetting;
         private readonly long _requiredSpace;
         private readonly string productFolderName;
         /// <summary>Cleared when the drive has less free space than required; Confirm warns but still saves.</summary>
@@ -47,7 +47,7 @@ namespace CalreZa.Dialogs
                 if (global::App.WindowsVersion.IsWindows11OrNewer())
                 {
                     global::App.WindowChrome.ApplyRoundedCorners(this);
-                    global::App.WindowChrome.SetCaptionColor(this, Color.FromRgb(255, 131, 0));
+                    global::App.WindowChrome.SetCaptionColor(this, ThemeColors.AccentColor);
                 }
             };
             SizeChanged += (s, e) => UpdateRoundedOverlay();
@@ -55,7 +55,7 @@ namespace CalreZa.Dialogs
 
             _requiredSpace = requiredSpace;
             this.productFolderName = productFolderName;
-            _eData = productSetting;
+            _productSetting = productSetting;
             TitleText.Text = productData.ProductName;
             Loaded += (s, e) =>
             {
@@ -149,7 +149,7 @@ namespace CalreZa.Dialogs
             InstallSpaceLabel.Text = $"{StringTable.LocalizedText345()}{Utilities.ConvertToGB(_requiredSpace):F2}{StringTable.LocalizedText161()}{Utilities.ConvertToGB(available):F2}{(enough ? StringTable.LocalizedText343() : StringTable.LocalizedText342())}";
         }
 
-        private void InstallPathTextBox_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void BrowseInstallPath_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // The folder can't change while another operation is running.
             if (AppState.IsBusy)
@@ -171,7 +171,7 @@ namespace CalreZa.Dialogs
             try
             {
                 // Same licence text and code page as GameSettingsWindow; failures are only logged.
-                using var response = await APISender.HttpGetAsync(StringTable.LocalizedText577() + _eData.ProductID + StringTable.LocalizedText578(), StringTable.LocalizedText18());
+                using var response = await APISender.HttpGetAsync(StringTable.LocalizedText577() + _productSetting.ProductID + StringTable.LocalizedText578(), StringTable.LocalizedText18());
                 if (!response.IsSuccessStatusCode)
                 {
                     CustomMessageBox.Show(StringTable.LocalizedText579(), StringTable.LocalizedText580(), false, this);
@@ -197,15 +197,15 @@ namespace CalreZa.Dialogs
                 CustomMessageBox.Show(StringTable.LocalizedText348(), StringTable.LocalizedText163(), false, this);
 
             // Trust is kept only when the resolved folder is unchanged.
-            var originalResolvedPath = Path.GetFullPath(_eData.FileSavePath ?? AppPath.DownloadPath);
+            var originalResolvedPath = Path.GetFullPath(_productSetting.FileSavePath ?? AppPath.DownloadPath);
             if (!string.Equals(originalResolvedPath, Path.GetFullPath(InstallPathBox.Text), StringComparison.OrdinalIgnoreCase))
-                _eData.ClearManifestSha256Trust();
+                _productSetting.ClearManifestSha256Trust();
 
             // One folder serves both download and install in this mode.
-            _eData.FileSavePath = InstallPathBox.Text;
-            _eData.InstallPath = InstallPathBox.Text;
-            _eData.IfSetPath = true;
-            _eData.IfAutoInstall = AutoInstallCheckBox.IsChecked == true;
+            _productSetting.FileSavePath = InstallPathBox.Text;
+            _productSetting.InstallPath = InstallPathBox.Text;
+            _productSetting.IfSetPath = true;
+            _productSetting.IfAutoInstall = AutoInstallCheckBox.IsChecked == true;
 
             try
             {

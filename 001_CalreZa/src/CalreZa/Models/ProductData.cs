@@ -132,11 +132,11 @@ namespace CalreZa.Models
         [JsonPropertyName("files")]
         public List<FileManifestEntry>? Files { get; set; }
         /// <summary>
-        /// Same name as TorrentFilName, prefixed with BaseUrl and a path piece; both depend on
+        /// Same name as TorrentFileName, prefixed with BaseUrl and a path piece; both depend on
         /// ProductId and Version being set.
         /// </summary>
         public string TorrentUrl => $"{BaseUrl}{StringTable.LocalizedText321()}{ProductId}{StringTable.LocalizedText322()}{Version}{StringTable.LocalizedText323()}";
-        public string TorrentFilName => $"{ProductId}{StringTable.LocalizedText322()}{Version}{StringTable.LocalizedText323()}";
+        public string TorrentFileName => $"{ProductId}{StringTable.LocalizedText322()}{Version}{StringTable.LocalizedText323()}";
     }
 
     /// <summary>

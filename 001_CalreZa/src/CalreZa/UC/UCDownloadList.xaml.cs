@@ -89,15 +89,15 @@ public partial class UCDownloadList : UserControl
         });
     }
 
-    /// <summary>Web start: the product that ResolveProductAsync put in AppState.StatusMessage.</summary>
+    /// <summary>Web start: the product that ResolveProductAsync put in AppState.WebStartProductId.</summary>
     public void PreStartDownload()
     {
-        OnUi(() => FindItem(AppState.StatusMessage)?.PreStartDownload());
+        OnUi(() => FindItem(AppState.WebStartProductId)?.PreStartDownload());
     }
 
     public void PreSelectGamePath()
     {
-        OnUi(() => FindItem(AppState.StatusMessage)?.PreSelectGamePath());
+        OnUi(() => FindItem(AppState.WebStartProductId)?.PreSelectGamePath());
     }
 
     /// <summary>A removed product's card drops its installed state and reloads.</summary>

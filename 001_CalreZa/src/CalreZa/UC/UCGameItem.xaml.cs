@@ -264,7 +264,7 @@ namespace CalreZa.UC
             PrimaryActionBorder.IsEnabled = true;
         }
 
-        internal void StartInstallAsync(int session, int version, int done, int total, string sizeText, string pathText)
+        internal void ReportVerifyProgress(int session, int version, int done, int total, string sizeText, string pathText)
         {
             // A progress report stamped with an older cancel version is dropped here, so a worker
             // from a stopped session cannot write to the card after the stop has bumped the
@@ -430,7 +430,6 @@ namespace CalreZa.UC
             SharedState.Current()?.ReSortGameList(productId);
             ProductSetting setting = GetOrCreateProductSetting(productInfo);
             int fileCount = torrent.Files.Count;
-            string fileCountText = fileCount.ToString();
             // The same GB value is formatted twice around a separator, so the size line starts as
             // the total against itself. Example: a 12.5 GB torrent gives the same number on both
             // sides.
@@ -440,7 +439,7 @@ namespace CalreZa.UC
                 + StringTable.LocalizedText141();
             // The count text likewise starts as the file count over itself, which reads as the
             // full set.
-            downloadTask = StartDownloadTaskAsync(setting, productData, torrent, fileCount, sizeText, $"{fileCount}{StringTable.LocalizedText54()}{fileCountText}", ProductInstaller.ManifestCheckMode.Manual);
+            downloadTask = StartDownloadTaskAsync(setting, productData, torrent, fileCount, sizeText, $"{fileCount}{StringTable.LocalizedText54()}{fileCount}", ProductInstaller.ManifestCheckMode.Manual);
         }
 
         internal void InvokeCompleteInstall()
@@ -718,12 +717,12 @@ namespace CalreZa.UC
                     // The torrent is captured before the work goes to the background, so a torrent
                     // reassigned later does not change this run.
                     Torrent? currentTorrent = torrent;
-                    AsyncExtension.AsyncProcess(new Action(async () =>
-                        await ProductInstaller.RunScatterRemoveAsync(this, productId, productData, setting, currentTorrent).ConfigureAwait(false)));
+                    AsyncExtension.AsyncProcess(async () =>
+                        await ProductInstaller.RunScatterRemoveAsync(this, productId, productData, setting, currentTorrent).ConfigureAwait(false));
                     return;
                 }
 
-                AsyncExtension.AsyncProcess(new Action(LaunchInstaller));
+                AsyncExtension.AsyncProcess(LaunchInstaller);
                 return;
             }
 
@@ -755,7 +754,7 @@ namespace CalreZa.UC
             {
                 IsInstalled = false;
                 Interlocked.Increment(ref installAttempt);
-                service.EnableFlushing();
+                service.PauseDownloads();
                 AppState.ResetSession();
                 PrimaryActionText.Text = StringTable.LocalizedText175();
                 PrimaryActionBorder.IsEnabled = false;
@@ -800,7 +799,7 @@ namespace CalreZa.UC
             }
 
             //開啟設定視窗
-            AppDialogResult settingDiaRes;
+            AppDialogResult settingsDialogResult;
             if (productInfo.InstallMode == 1)
             {
                 if (productData == null)
@@ -819,16 +818,16 @@ namespace CalreZa.UC
                 }
 
                 DiagnosticLog.Log(StringTable.LocalizedText181(), productId);
-                settingDiaRes = TorrentScatterSettingsWindow.Show(productId, productInfo.ProductFolderName, plannedSize, productData, false);
+                settingsDialogResult = TorrentScatterSettingsWindow.Show(productId, productInfo.ProductFolderName, plannedSize, productData, false);
             }
             else
             {
                 DiagnosticLog.Log(StringTable.LocalizedText182(), productId);
-                settingDiaRes = GameSettingsWindow.Show(productId, productInfo.ProductFolderName, torrent.TotalSize, productInfo.HdSpace, false);
+                settingsDialogResult = GameSettingsWindow.Show(productId, productInfo.ProductFolderName, torrent.TotalSize, productInfo.HdSpace, false);
             }
 
-            DiagnosticLog.Log(StringTable.LocalizedText183(), $"{productId}{StringTable.LocalizedText184()}{settingDiaRes}");
-            if (settingDiaRes == AppDialogResult.Cancel)
+            DiagnosticLog.Log(StringTable.LocalizedText183(), $"{productId}{StringTable.LocalizedText184()}{settingsDialogResult}");
+            if (settingsDialogResult == AppDialogResult.Cancel)
                 return;
 
             _ = WaitAndBeginDownloadAsync(service);
@@ -907,7 +906,7 @@ namespace CalreZa.UC
             // code relies on it: SetProgressValue ignores backward steps while it is set, and
             // EnablePrimaryActionIfIdle leaves the button alone.
             IsInstalled = true;
-            service.DisableFlushing();
+            service.ResumeDownloads();
             PrimaryActionText.Text = StringTable.LocalizedText188();
             PrimaryActionBorder.IsEnabled = true;
             // The card claims the global busy slot for this product; other cards check it through
@@ -1018,8 +1017,8 @@ namespace CalreZa.UC
                 }
 
                 Torrent? currentTorrent = torrent;
-                AsyncExtension.AsyncProcess(new Action(async () =>
-                    await ProductInstaller.RunScatterRemoveAsync(this, productId, productData, setting, currentTorrent).ConfigureAwait(false)));
+                AsyncExtension.AsyncProcess(async () =>
+                    await ProductInstaller.RunScatterRemoveAsync(this, productId, productData, setting, currentTorrent).ConfigureAwait(false));
                 return;
             }
 
@@ -1196,7 +1195,7 @@ namespace CalreZa.UC
                 {
                     var request = new LaunchRequest { ProductId = productId };
                     request.SetOwnerWindow(OwnerWindow);
-                    if (await ScatterUninstallFlow.RunLaunchAsync(request).ConfigureAwait(true) != DownloadState.Idle)
+                    if (await ScatterUninstallFlow.RunRemovalAsync(request).ConfigureAwait(true) != DownloadState.Idle)
                         return;
 
                     await Dispatcher.InvokeAsync(new Action(NotifyScatterSuccess));
@@ -1464,7 +1463,7 @@ namespace CalreZa.UC
 
         void SelectGamePath_Click(object sender, RoutedEventArgs e)
         {
-            AsyncExtension.AsyncProcess(new Action(CheckServiceAsync));
+            AsyncExtension.AsyncProcess(CheckServiceAsync);
         }
 
         /// <summary>
@@ -1570,12 +1569,12 @@ namespace CalreZa.UC
         }
 
         /// <summary>
-        /// Called from the path selection flow, which may run off the UI thread, so the folder
-        /// dialog is always opened through the dispatcher.
+        /// Called from the path selection flow, which may run off the UI thread, so the dialog
+        /// that picks the executable is always opened through the dispatcher.
         /// </summary>
         private string SelectPath(string path, string title)
         {
-            return Dispatcher.Invoke(() => FileDialogs.SelectFolder(Window.GetWindow(this), path, title));
+            return Dispatcher.Invoke(() => FileDialogs.SelectExecutable(Window.GetWindow(this), path, title));
         }
     }
 }

@@ -13,7 +13,7 @@ public partial class UCInitProcess : UserControl
     /// Adds value to the bar and clamps at 100, so a call from any thread is marshalled to the UI
     /// thread; e.g. 95 plus 10 shows 100.
     /// </summary>
-    public void ChangeProcess(int value)
+    public void AddProgress(int value)
     {
         if (!Dispatcher.CheckAccess())
         {

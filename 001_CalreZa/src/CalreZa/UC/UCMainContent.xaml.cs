@@ -23,9 +23,9 @@ public partial class UCMainContent : UserControl
         // matches neither leaves the content host empty.
         if (title == StringTable.LocalizedText211())
         {
-            UCDownloadList uCDownloadList = new();
-            contentHost.Content = uCDownloadList;
-            SharedState.Current(uCDownloadList);
+            UCDownloadList downloadList = new();
+            contentHost.Content = downloadList;
+            SharedState.Current(downloadList);
         }
         else if (title == StringTable.LocalizedText212())
         {

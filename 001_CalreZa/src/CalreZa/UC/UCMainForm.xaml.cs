@@ -30,9 +30,9 @@ public partial class UCMainForm : UserControl
     private const double SpacingWhenOpen = 10.0;
     private const double SpacingWhenClosed = 8.0;
 
-    private static readonly Color AccentOrange = Color.FromRgb(255, 131, 0);
+    private static readonly Color AccentOrange = ThemeColors.AccentColor;
     private static readonly Color LightGrayPanel = Color.FromRgb(240, 240, 240);
-    private static readonly Color LightIcon = Color.FromRgb(180, 180, 180);
+    private static readonly Color HoverBackground = Color.FromRgb(180, 180, 180);
 
     private BitmapImage? _openIcon;
     private BitmapImage? _openLightIcon;
@@ -73,8 +73,7 @@ public partial class UCMainForm : UserControl
         // running animation completes.
         if (_isAnimating) return;
 
-        bool collapse = !_isSidebarCollapsed;
-        ToggleSidebar(collapse);
+        ToggleSidebar(!_isSidebarCollapsed);
     }
 
     private void ToggleSidebar(bool collapse)
@@ -129,7 +128,7 @@ public partial class UCMainForm : UserControl
         {
             // Both branches reset the label grids the same way; only the icon margin differs, 10
             // open against 8 closed.
-            Grid[] grids = { menuTextOne, tabOneLabel, tabTwoLabel };
+            Grid[] grids = { menuToggleLabel, tabOneLabel, tabTwoLabel };
 
             foreach (Grid item in grids)
             {
@@ -147,7 +146,7 @@ public partial class UCMainForm : UserControl
         }
         else
         {
-            Grid[] grids = { menuTextOne, tabOneLabel, tabTwoLabel };
+            Grid[] grids = { menuToggleLabel, tabOneLabel, tabTwoLabel };
 
             foreach (Grid item in grids)
             {
@@ -175,15 +174,15 @@ public partial class UCMainForm : UserControl
         // separate flag is kept.
         bool isHovered =
             menuToggle.Background is SolidColorBrush b &&
-            b.Color == LightIcon;
+            b.Color == HoverBackground;
 
-        var src = isHovered ? _openLightIcon : _openIcon;
-        menuToggleIcon.Source = ToSource(src!);
+        var toggleIcon = isHovered ? _openLightIcon : _openIcon;
+        menuToggleIcon.Source = ToSource(toggleIcon!);
     }
 
     private void GridOpenCloseGrid_MouseEnter(object sender, MouseEventArgs e)
     {
-        menuToggle.Background = new SolidColorBrush(LightIcon);
+        menuToggle.Background = new SolidColorBrush(HoverBackground);
         RefreshIconForCurrentState();
     }
 
@@ -234,7 +233,7 @@ public partial class UCMainForm : UserControl
         // icon.
         if (tabOneButton.Background is SolidColorBrush background && background.Color == AccentOrange) return;
 
-        tabOneButton.Background = new SolidColorBrush(LightIcon);
+        tabOneButton.Background = new SolidColorBrush(HoverBackground);
         tabOneImage.Source = ToSource(_menuLightIcon);
     }
 
@@ -250,7 +249,7 @@ public partial class UCMainForm : UserControl
     {
         if (tabTwoButton.Background is SolidColorBrush background && background.Color == AccentOrange) return;
 
-        tabTwoButton.Background = new SolidColorBrush(LightIcon);
+        tabTwoButton.Background = new SolidColorBrush(HoverBackground);
         tabTwoImage.Source = ToSource(_settingLightIcon);
     }
 
@@ -270,11 +269,11 @@ public partial class UCMainForm : UserControl
             tabOneButton.Background is SolidColorBrush b &&
             b.Color == AccentOrange;
 
-        var src1 = showSelected ? _menuLightIcon : _menuIcon;
-        tabOneImage.Source = ToSource(src1!);
+        var tabOneIcon = showSelected ? _menuLightIcon : _menuIcon;
+        tabOneImage.Source = ToSource(tabOneIcon!);
 
-        var src2 = showSelected ? _settingIcon : _settingLightIcon;
-        tabTwoImage.Source = ToSource(src2!);
+        var tabTwoIcon = showSelected ? _settingIcon : _settingLightIcon;
+        tabTwoImage.Source = ToSource(tabTwoIcon!);
     }
 
     #endregion

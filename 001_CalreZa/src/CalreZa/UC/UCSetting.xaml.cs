@@ -36,9 +36,9 @@ namespace CalreZa.UC
             if (!FeatureGate.IsEnabled)
                 return;
 
-            SavePathPanel.Visibility = Visibility.Visible;
-            ShortcutPathBox.Text = AppState.Config.FileSavePath;
             ShortcutPanel.Visibility = Visibility.Visible;
+            ShortcutPathBox.Text = AppState.Config.FileSavePath;
+            ModePanel.Visibility = Visibility.Visible;
             InitFilterComboBox();
             // The three list loads are started without being awaited, so the control finishes
             // loading while they run. Each one fills its combo box later through the Dispatcher.
@@ -64,18 +64,18 @@ namespace CalreZa.UC
             // GetModes runs off the UI thread. ConfigureAwait(false) means the code after it may
             // not be on the UI thread, so all combo box changes are marshalled back through
             // Dispatcher.InvokeAsync.
-            IReadOnlyList<LabelSet> modes = await Task.Run(ModeService.GetModes).ConfigureAwait(false);
+            IReadOnlyList<LabelSet> products = await Task.Run(ModeService.GetModes).ConfigureAwait(false);
             await Dispatcher.InvokeAsync(() =>
             {
                 // Clearing the list first keeps repeated loads, such as the reload after a run,
                 // from adding duplicate items.
                 ModeComboBox.Items.Clear();
-                foreach (LabelSet mode in modes)
+                foreach (LabelSet product in products)
                 {
                     ModeComboBox.Items.Add(new ComboBoxItem
                     {
-                        Content = mode.Edition + StringTable.LocalizedText498() + mode.DisplayName + StringTable.LocalizedText69(),
-                        Tag = mode.DisplayName
+                        Content = product.Edition + StringTable.LocalizedText498() + product.DisplayName + StringTable.LocalizedText69(),
+                        Tag = product.DisplayName
                     });
                 }
                 // Selects the first entry only when the list is not empty. If nothing is selected,
@@ -99,8 +99,8 @@ namespace CalreZa.UC
         private ScanState GetFilterState()
         {
             // Falls back to Ready when nothing is selected or the tag is of another type.
-            return (FilterComboBox.SelectedItem as ComboBoxItem)?.Tag is ScanState m
-                ? m
+            return (FilterComboBox.SelectedItem as ComboBoxItem)?.Tag is ScanState state
+                ? state
                 : ScanState.Ready;
         }
 
@@ -246,8 +246,8 @@ namespace CalreZa.UC
             // parent elements.
             e.Handled = true;
 
-            string? modeName = GetComboTag(ModeComboBox);
-            if (string.IsNullOrWhiteSpace(modeName))
+            string? productId = GetComboTag(ModeComboBox);
+            if (string.IsNullOrWhiteSpace(productId))
             {
                 CustomMessageBox.Show(StringTable.LocalizedText516(), StringTable.LocalizedText517(), false, WindowObj);
                 return;
@@ -255,7 +255,7 @@ namespace CalreZa.UC
 
             // A blocked mode is rejected before probing. The service's reason is shown when it
             // gives one.
-            if (ModeService.IsBlocked(modeName, out string? blockReason))
+            if (ModeService.IsBlocked(productId, out string? blockReason))
             {
                 CustomMessageBox.Show(blockReason ?? StringTable.LocalizedText518(), StringTable.LocalizedText517(), false, WindowObj);
                 return;
@@ -267,7 +267,7 @@ namespace CalreZa.UC
             ProbeOptions probe;
             try
             {
-                probe = await ModeService.ProbeAsync(modeName, filter).ConfigureAwait(true);
+                probe = await ModeService.ProbeAsync(productId, filter).ConfigureAwait(true);
             }
             catch (Exception ex)
             {
@@ -277,7 +277,7 @@ namespace CalreZa.UC
 
             if (!probe.IsEnabled)
             {
-                CustomMessageBox.Show(probe.Note ?? StringTable.LocalizedText520(), StringTable.LocalizedText517(), false, WindowObj);
+                CustomMessageBox.Show(probe.Reason ?? StringTable.LocalizedText520(), StringTable.LocalizedText517(), false, WindowObj);
                 return;
             }
 
@@ -323,7 +323,7 @@ namespace CalreZa.UC
             DownloadSettings result;
             try
             {
-                result = await ModeService.RunAsync(modeName, filter, force).ConfigureAwait(true);
+                result = await ModeService.RunAsync(productId, filter, force).ConfigureAwait(true);
             }
             catch (Exception ex)
             {
@@ -333,7 +333,7 @@ namespace CalreZa.UC
 
             if (!result.IsEnabled)
             {
-                CustomMessageBox.Show(result.Label ?? StringTable.LocalizedText529(), StringTable.LocalizedText517(), false, WindowObj);
+                CustomMessageBox.Show(result.Reason ?? StringTable.LocalizedText529(), StringTable.LocalizedText517(), false, WindowObj);
                 return;
             }
 
@@ -437,16 +437,16 @@ namespace CalreZa.UC
 
         private async Task LoadPhasesAsync()
         {
-            var phases = await Task.Run(ModeService.GetModes).ConfigureAwait(false);
+            var products = await Task.Run(ModeService.GetModes).ConfigureAwait(false);
             await Dispatcher.InvokeAsync(() =>
             {
                 PhaseComboBox.Items.Clear();
-                foreach (var phase in phases)
+                foreach (var product in products)
                 {
                     PhaseComboBox.Items.Add(new ComboBoxItem
                     {
-                        Content = phase.Edition + StringTable.LocalizedText498() + phase.DisplayName + StringTable.LocalizedText69(),
-                        Tag = phase.DisplayName
+                        Content = product.Edition + StringTable.LocalizedText498() + product.DisplayName + StringTable.LocalizedText69(),
+                        Tag = product.DisplayName
                     });
                 }
                 if (PhaseComboBox.Items.Count > 0)
@@ -528,12 +528,12 @@ namespace CalreZa.UC
             CustomMessageBox.Show(sb.ToString(), StringTable.LocalizedText499(), false, WindowObj);
         }
 
-        private void SetProductSettingPath(ProductSetting s)
+        private void SetProductSettingPath(ProductSetting setting)
         {
             // Settings whose product is missing from the catalog are left unchanged rather than
             // given guessed paths.
-            var p = AppState.ProductCatalog.Products.FirstOrDefault(x => x.ProductId == s.ProductID);
-            if (p == null)
+            var product = AppState.ProductCatalog.Products.FirstOrDefault(x => x.ProductId == setting.ProductID);
+            if (product == null)
             {
                 return;
             }
@@ -541,19 +541,19 @@ namespace CalreZa.UC
             // With InstallMode 1 the download and install folders are the same folder under the
             // install path. Any other mode keeps the download folder under the save path and the
             // install folder under the install path.
-            if (p.InstallMode == 1)
+            if (product.InstallMode == 1)
             {
-                s.FileSavePath = InstallPathBox.Text + StringTable.LocalizedText83() + p.ProductFolderName;
-                s.InstallPath = s.FileSavePath;
+                setting.FileSavePath = InstallPathBox.Text + StringTable.LocalizedText83() + product.ProductFolderName;
+                setting.InstallPath = setting.FileSavePath;
             }
             else
             {
-                s.FileSavePath = SavePathBox.Text + StringTable.LocalizedText83() + p.ProductFolderName;
-                s.InstallPath = InstallPathBox.Text + StringTable.LocalizedText83() + p.ProductFolderName;
+                setting.FileSavePath = SavePathBox.Text + StringTable.LocalizedText83() + product.ProductFolderName;
+                setting.InstallPath = InstallPathBox.Text + StringTable.LocalizedText83() + product.ProductFolderName;
             }
 
             // Resets IfSetPath after both paths are rewritten from the text boxes.
-            s.IfSetPath = false;
+            setting.IfSetPath = false;
         }
     }
 }

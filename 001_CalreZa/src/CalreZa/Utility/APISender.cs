@@ -14,14 +14,14 @@ namespace CalreZa.Utility
     /// </summary>
     public static class APISender
     {
-        static readonly HttpClient WasherSuperHttp;
+        static readonly HttpClient SharedHttpClient;
 
         static APISender()
         {
             // A single handler is reused for the whole process. Pooled connections are replaced
             // after one minute, so a changed DNS entry is picked up without restarting the app.
             // Compressed responses (gzip, deflate, brotli) are decompressed automatically.
-            WasherSuperHttp = new HttpClient(new SocketsHttpHandler()
+            SharedHttpClient = new HttpClient(new SocketsHttpHandler()
             {
                 AutomaticDecompression = DecompressionMethods.All,
                 PooledConnectionLifetime = TimeSpan.FromMinutes(1)
@@ -29,7 +29,7 @@ namespace CalreZa.Utility
             });
             ServicePointManager.DnsRefreshTimeout = (int)TimeSpan.FromMinutes(5).TotalMilliseconds;
             // Keeps connections alive between requests so the pool can reuse them.
-            WasherSuperHttp.DefaultRequestHeaders.ConnectionClose = false;
+            SharedHttpClient.DefaultRequestHeaders.ConnectionClose = false;
         }
 
         /// <summary>
@@ -40,22 +40,21 @@ namespace CalreZa.Utility
             // The content type string is the Description of the enum's Display attribute. It must
             // be a valid media type, or the StringContent below throws.
             string ContentType = Utilities.GetEnumDisplayAttribute(DataType).Description;
-            HttpResponseMessage HttpResponseData = new HttpResponseMessage();
-            HttpRequestMessage Xrequest = new HttpRequestMessage();
-            Xrequest.Method = UseMethod;
+            HttpRequestMessage request = new HttpRequestMessage();
+            request.Method = UseMethod;
             // The client has no BaseAddress, so APIPath must be an absolute URI. A relative path
             // throws UriFormatException before anything is sent.
-            Xrequest.RequestUri = new Uri(APIPath);
+            request.RequestUri = new Uri(APIPath);
             if (!string.IsNullOrWhiteSpace(AuthorizationToken))
             {
                 // The token is sent exactly as given, with no scheme such as "Bearer" added.
                 // Headers.Add validates the value and throws FormatException if it is malformed.
                 // An empty or whitespace token means no Authorization header at all.
-                Xrequest.Headers.Add("Authorization", AuthorizationToken as string ?? "");
+                request.Headers.Add("Authorization", AuthorizationToken);
             }
-            Xrequest.Headers.TryAddWithoutValidation("Content-Type", ContentType);
+            request.Headers.TryAddWithoutValidation("Content-Type", ContentType);
             // Marker header added to every request from this client.
-            Xrequest.Headers.Add("IsSenderPC", "y");
+            request.Headers.Add("IsSenderPC", "y");
             if (Headers != null)
             {
                 foreach (var header in Headers)
@@ -63,44 +62,41 @@ namespace CalreZa.Utility
                     // Headers.Add throws for names that belong on the content, such as
                     // Content-Type, and for invalid names or values. One bad entry stops the whole
                     // send.
-                    Xrequest.Headers.Add(header.Key, header.Value);
+                    request.Headers.Add(header.Key, header.Value);
                 }
             }
             // The Content-Type actually sent on the body comes from this content, with a UTF-8
             // charset. A null jsonObj throws ArgumentNullException. A body is attached whatever
             // the method, including GET.
-            Xrequest.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
+            request.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
             // By default the whole response body is buffered before this returns. The client's
             // default timeout applies. The caller owns the returned response and should dispose
             // it.
-            HttpResponseData = await WasherSuperHttp.SendAsync(Xrequest);
-            return HttpResponseData;
+            return await SharedHttpClient.SendAsync(request);
         }
         public static HttpResponseMessage HttpSend(HttpMethod UseMethod, string jsonObj, string UserHashKey, string UserIV, string APIPath, ContentTypeEnum DataType, string AuthorizationToken, bool WithKeyIV, Dictionary<string, string> Headers = null)
         {
             string ContentType = Utilities.GetEnumDisplayAttribute(DataType).Description;
-            HttpResponseMessage HttpResponseData = new HttpResponseMessage();
-            HttpRequestMessage Xrequest = new HttpRequestMessage();
-            Xrequest.Method = UseMethod;
-            Xrequest.RequestUri = new Uri(APIPath);
+            HttpRequestMessage request = new HttpRequestMessage();
+            request.Method = UseMethod;
+            request.RequestUri = new Uri(APIPath);
             if (!string.IsNullOrWhiteSpace(AuthorizationToken))
             {
-                Xrequest.Headers.Add("Authorization", AuthorizationToken as string ?? "");
+                request.Headers.Add("Authorization", AuthorizationToken);
             }
-            Xrequest.Headers.TryAddWithoutValidation("Content-Type", ContentType);
-            Xrequest.Headers.Add("IsSenderPC", "y");
+            request.Headers.TryAddWithoutValidation("Content-Type", ContentType);
+            request.Headers.Add("IsSenderPC", "y");
             if (Headers != null)
             {
                 foreach (var header in Headers)
                 {
-                    Xrequest.Headers.Add(header.Key, header.Value);
+                    request.Headers.Add(header.Key, header.Value);
                 }
             }
-            Xrequest.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
+            request.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
             // Blocks the calling thread until the response is fully read. Calling it from the WPF
             // UI thread freezes the window for that time.
-            HttpResponseData = WasherSuperHttp.Send(Xrequest);
-            return HttpResponseData;
+            return SharedHttpClient.Send(request);
         }
 
         /// <summary>
@@ -108,32 +104,28 @@ namespace CalreZa.Utility
         /// </summary>
         public static async Task<HttpResponseMessage> HttpGetAsync(string APIPath, string AuthorizationToken)
         {
-            HttpResponseMessage HttpResponseData = new HttpResponseMessage();
-            HttpRequestMessage Xrequest = new HttpRequestMessage();
-            Xrequest.Method = HttpMethod.Get;
-            Xrequest.RequestUri = new Uri(APIPath);
+            HttpRequestMessage request = new HttpRequestMessage();
+            request.Method = HttpMethod.Get;
+            request.RequestUri = new Uri(APIPath);
             if (!string.IsNullOrWhiteSpace(AuthorizationToken))
             {
-                Xrequest.Headers.Add("Authorization", AuthorizationToken as string ?? "");
+                request.Headers.Add("Authorization", AuthorizationToken);
             }
-            Xrequest.Headers.Add("IsSenderPC", "y");
+            request.Headers.Add("IsSenderPC", "y");
             // No body and no Content-Type are set for GET.
-            HttpResponseData = await WasherSuperHttp.SendAsync(Xrequest);
-            return HttpResponseData;
+            return await SharedHttpClient.SendAsync(request);
         }
         public static HttpResponseMessage HttpGet(string APIPath, string AuthorizationToken)
         {
-            HttpResponseMessage HttpResponseData = new HttpResponseMessage();
-            HttpRequestMessage Xrequest = new HttpRequestMessage();
-            Xrequest.Method = HttpMethod.Get;
-            Xrequest.RequestUri = new Uri(APIPath);
+            HttpRequestMessage request = new HttpRequestMessage();
+            request.Method = HttpMethod.Get;
+            request.RequestUri = new Uri(APIPath);
             if (!string.IsNullOrWhiteSpace(AuthorizationToken))
             {
-                Xrequest.Headers.Add("Authorization", AuthorizationToken as string ?? "");
+                request.Headers.Add("Authorization", AuthorizationToken);
             }
-            Xrequest.Headers.Add("IsSenderPC", "y");
-            HttpResponseData = WasherSuperHttp.Send(Xrequest);
-            return HttpResponseData;
+            request.Headers.Add("IsSenderPC", "y");
+            return SharedHttpClient.Send(request);
         }
 
         /// <summary>
@@ -142,19 +134,17 @@ namespace CalreZa.Utility
         public static async Task<HttpResponseMessage> HttpPostAsync(string jsonObj, string UserHashKey, string UserIV, string APIPath, ContentTypeEnum DataType, string AuthorizationToken, bool WithKeyIV)
         {
             string ContentType = Utilities.GetEnumDisplayAttribute(DataType).Description;
-            HttpResponseMessage HttpResponseData = new HttpResponseMessage();
-            HttpRequestMessage Xrequest = new HttpRequestMessage();
-            Xrequest.Method = HttpMethod.Post;
-            Xrequest.RequestUri = new Uri(APIPath);
+            HttpRequestMessage request = new HttpRequestMessage();
+            request.Method = HttpMethod.Post;
+            request.RequestUri = new Uri(APIPath);
             if (!string.IsNullOrWhiteSpace(AuthorizationToken))
             {
-                Xrequest.Headers.Add("Authorization", AuthorizationToken as string ?? "");
+                request.Headers.Add("Authorization", AuthorizationToken);
             }
-            Xrequest.Headers.TryAddWithoutValidation("Content-Type", ContentType);
-            Xrequest.Headers.Add("IsSenderPC", "y");
-            Xrequest.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
-            HttpResponseData = await WasherSuperHttp.SendAsync(Xrequest);
-            return HttpResponseData;
+            request.Headers.TryAddWithoutValidation("Content-Type", ContentType);
+            request.Headers.Add("IsSenderPC", "y");
+            request.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
+            return await SharedHttpClient.SendAsync(request);
         }
 
         /// <summary>
@@ -163,19 +153,17 @@ namespace CalreZa.Utility
         public static async Task<HttpResponseMessage> HttpPutAsync(string jsonObj, string UserHashKey, string UserIV, string APIPath, ContentTypeEnum DataType, string AuthorizationToken, bool WithKeyIV)
         {
             string ContentType = Utilities.GetEnumDisplayAttribute(DataType).Description;
-            HttpResponseMessage HttpResponseData = new HttpResponseMessage();
-            HttpRequestMessage Xrequest = new HttpRequestMessage();
-            Xrequest.Method = HttpMethod.Put;
-            Xrequest.RequestUri = new Uri(APIPath);
+            HttpRequestMessage request = new HttpRequestMessage();
+            request.Method = HttpMethod.Put;
+            request.RequestUri = new Uri(APIPath);
             if (!string.IsNullOrWhiteSpace(AuthorizationToken))
             {
-                Xrequest.Headers.Add("Authorization", AuthorizationToken as string ?? "");
+                request.Headers.Add("Authorization", AuthorizationToken);
             }
-            Xrequest.Headers.TryAddWithoutValidation("Content-Type", ContentType);
-            Xrequest.Headers.Add("IsSenderPC", "y");
-            Xrequest.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
-            HttpResponseData = await WasherSuperHttp.SendAsync(Xrequest);
-            return HttpResponseData;
+            request.Headers.TryAddWithoutValidation("Content-Type", ContentType);
+            request.Headers.Add("IsSenderPC", "y");
+            request.Content = new StringContent(jsonObj, Encoding.UTF8, ContentType);
+            return await SharedHttpClient.SendAsync(request);
         }
     }
 }

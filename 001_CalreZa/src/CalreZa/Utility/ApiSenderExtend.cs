@@ -91,7 +91,7 @@ namespace CalreZa.Utility
         /// <returns>回傳指定泛型類別object與Status Code</returns>
         public static async Task<(T, int)> APIRestResponseAsync<T>(this APIQueryModel apiQueryModel, bool WithKeyIV = true, Dictionary<string, string> Headers = null) where T : class, new()
         {
-            var httpMethodR = GetHttpMethodEnumType(apiQueryModel.FormMethod);
+            var httpMethod = GetHttpMethodEnumType(apiQueryModel.FormMethod);
             HttpResponseMessage response = new HttpResponseMessage();
             switch (apiQueryModel.FormMethod)
             {
@@ -101,7 +101,7 @@ namespace CalreZa.Utility
                 case Enum.HttpMethodEnum.Post:
                 case Enum.HttpMethodEnum.Put:
                 case Enum.HttpMethodEnum.Delete:
-                    response = await APISender.HttpSendAsync(httpMethodR, apiQueryModel.JsonString, apiQueryModel.HashKey, apiQueryModel.HashIV, apiQueryModel.ApiUrl, apiQueryModel.DataType, apiQueryModel.AuthorizationToken, WithKeyIV, Headers);
+                    response = await APISender.HttpSendAsync(httpMethod, apiQueryModel.JsonString, apiQueryModel.HashKey, apiQueryModel.HashIV, apiQueryModel.ApiUrl, apiQueryModel.DataType, apiQueryModel.AuthorizationToken, WithKeyIV, Headers);
                     break;
                 default:
                     break;
@@ -114,34 +114,34 @@ namespace CalreZa.Utility
                 string responseContent = await response.Content.ReadAsStringAsync();
                 return (string.IsNullOrWhiteSpace(responseContent) ? new T() : ConvertUtilities.JsonDeserialize<T>(responseContent, true), (int)response.StatusCode);
             }
-            T status = new T(); ;
-            var properties = status.GetType().GetProperty(StringTable.LocalizedText22());
-            if (properties != null)
+            T fallback = new T(); ;
+            var statusProperty = fallback.GetType().GetProperty(StringTable.LocalizedText22());
+            if (statusProperty != null)
             {
-                var type = properties.PropertyType;
-                var Value = await response.Content.ReadAsStringAsync();
-                object atts;
-                if(type.Name.ToLower() == StringTable.LocalizedText23()){
-                    atts = Convert.ChangeType(Value, type);
+                var propertyType = statusProperty.PropertyType;
+                var errorBody = await response.Content.ReadAsStringAsync();
+                object propertyValue;
+                if(propertyType.Name.ToLower() == StringTable.LocalizedText23()){
+                    propertyValue = Convert.ChangeType(errorBody, propertyType);
                 }else{
-                    atts = ConvertUtilities.JsonDeserializeObject(Value, type);
+                    propertyValue = ConvertUtilities.JsonDeserializeObject(errorBody, propertyType);
                 }
-                properties.SetValue(status, atts);
-                return (status, (int)response.StatusCode);
+                statusProperty.SetValue(fallback, propertyValue);
+                return (fallback, (int)response.StatusCode);
             }
             else
             {
                 try
                 {
                     var Content = await response.Content.ReadAsStringAsync();
-                    T obj = ConvertUtilities.JsonDeserialize<T>(Content, true);
-                    if (obj == null)
+                    T parsed = ConvertUtilities.JsonDeserialize<T>(Content, true);
+                    if (parsed == null)
                     {
-                        return (status, (int)response.StatusCode);
+                        return (fallback, (int)response.StatusCode);
                     }
                     else
                     {
-                        return (obj, (int)response.StatusCode);
+                        return (parsed, (int)response.StatusCode);
                     }
                 }
                 catch (Exception)
@@ -162,13 +162,13 @@ namespace CalreZa.Utility
         {
             //  使用靜態方式
             using var response = await APISender.HttpGetAsync(apiQueryModel.ApiUrl, StringTable.LocalizedText18());
-            T Item1 = default(T);
+            T result = default(T);
             int StatusCode = (int)response.StatusCode;
             // Here only 200 is success, not 202, and failure returns default(T), which is null for
             // reference types, instead of a fresh instance.
             if (StatusCode != (int)HttpStatusCode.OK)  // 回傳結果失敗 !
             {
-                return (Item1, StatusCode);
+                return (result, StatusCode);
             }
 
             var type = typeof(T);
@@ -176,11 +176,11 @@ namespace CalreZa.Utility
             // T is unconstrained here, so the text-conversion branch lets a plain string type get
             // the body as is, with no JSON parsing.
             if(type.Name.ToLower() == StringTable.LocalizedText23()){
-                Item1 = (T)Convert.ChangeType(Content, type);
+                result = (T)Convert.ChangeType(Content, type);
             }else{
-                Item1 = (T)ConvertUtilities.JsonDeserializeObject(Content, type);
+                result = (T)ConvertUtilities.JsonDeserializeObject(Content, type);
             }
-            return (Item1, StatusCode);
+            return (result, StatusCode);
         }
 
         /// <summary>
