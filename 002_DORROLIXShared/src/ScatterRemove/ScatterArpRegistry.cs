@@ -79,8 +79,7 @@ public static class ScatterArpRegistry
             // A full path keeps the uninstall command valid whatever the working directory is. The
             // command starts this downloader, which takes the --remove-scatter switch.
             exePath = Path.GetFullPath(exePath);
-            var args = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\"";
-            var quietArgs = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\" --quiet";
+            var args = BuildUninstallCommand(exePath, quiet: false);
             var safePublisher = string.IsNullOrWhiteSpace(publisher) ? "Brivolio Digital Entertainment" : publisher.Trim();
 
             using var key = Registry.CurrentUser.CreateSubKey(UninstallPath + safeId);
@@ -96,7 +95,7 @@ public static class ScatterArpRegistry
             // Date in the yyyyMMdd form used by uninstall entries.
             key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
             key.SetValue("UninstallString", args);
-            key.SetValue("QuietUninstallString", quietArgs);
+            key.SetValue("QuietUninstallString", BuildUninstallCommand(exePath, quiet: true));
             key.SetValue("InstallLocation", fullLocation);
             key.SetValue("DisplayIcon", displayIcon ?? string.Empty);
             // This value tags the entry as ours; enumeration and healing skip keys without it.
@@ -308,8 +307,7 @@ public static class ScatterArpRegistry
                     if (!File.Exists(exePath))
                         continue;
 
-                    var desiredArgs = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\"";
-                    var desiredQuietArgs = $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\" --quiet";
+                    var desiredArgs = BuildUninstallCommand(exePath, quiet: false);
                     var current = key.GetValue("UninstallString") as string ?? string.Empty;
                     // Only UninstallString is compared; QuietUninstallString is rewritten only
                     // together with it.
@@ -317,7 +315,7 @@ public static class ScatterArpRegistry
                         continue;
 
                     key.SetValue("UninstallString", desiredArgs);
-                    key.SetValue("QuietUninstallString", desiredQuietArgs);
+                    key.SetValue("QuietUninstallString", BuildUninstallCommand(exePath, quiet: true));
                     ScatterRemoveLog.Write("已自癒 Engine scatter ARP: " + dorrolixId + " | " + exePath);
                 }
                 catch (Exception ex)
@@ -362,6 +360,12 @@ public static class ScatterArpRegistry
         var cleaned = new string(trimmed).Trim();
         return string.IsNullOrWhiteSpace(cleaned) ? string.Empty : cleaned;
     }
+
+    /// <summary>
+    /// The uninstall command: this downloader with --remove-scatter and the embedded executable.
+    /// </summary>
+    private static string BuildUninstallCommand(string exePath, bool quiet) =>
+        $"\"{Environment.ProcessPath}\" --remove-scatter \"{exePath}\"" + (quiet ? " --quiet" : string.Empty);
 
     private static string? NormalizeInstallLocation(string? installLocation)
     {
